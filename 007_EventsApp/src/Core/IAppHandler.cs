@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace EventsApp.Core
+{
+    public interface IAppHandler
+    {
+        Task<bool> LaunchApp(string uri);
+    }
+}

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace EventsApp
+{
+    /// <summary>
+    /// Adds no members to Image; only the distinct type differs.
+    /// </summary>
+    public class ImageCircle : Image
+    {
+        public ImageCircle()
+        {
+        }
+    }
+}
