@@ -1,7 +1,10 @@
 // Stand-in for the events server (README, "Stand-ins"): ASP.NET Core minimal API on 127.0.0.1,
 // data seeded from the JSON files in data/ and kept in memory. Logins are checked against the seed
 // users, tokens are random and mapped to their user, contents are listed, served with
-// Last-Modified, stored and deleted.
+// Last-Modified, stored and deleted. Seed users (data/users.json, MD5 of the password): mario/mario123,
+// anna/anna123, staff/staff123 and guest/guest123 (the legacy guest of config ExternalUser). Settings
+// (data/settings.json, overridden by environment variables of the same name): EVENTSAPP_GUEST_PSK,
+// EVENTSAPP_API_KEY, EVENTSAPP_JWT_SECRET, EVENTSAPP_MINDSPHERE_CLIENT_ID/_SECRET.
 using System;
 using System.IO;
 using System.Linq;
@@ -92,6 +95,7 @@ namespace EventsServer
             });
 
             SignIn.Map(app, store);
+            Account.Map(app, store);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

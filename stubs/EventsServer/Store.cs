@@ -18,6 +18,8 @@ namespace EventsServer
         public string UserName { get; set; }
         /// <summary>MD5 hex of the password, as the app sends it.</summary>
         public string Password { get; set; }
+        /// <summary>A second accepted hash (device guests: the SHA hex the app hashed may be upper case).</summary>
+        public string AltPassword { get; set; }
         public string Email { get; set; }
         public string Name { get; set; }
         public string Surname { get; set; }
@@ -43,6 +45,15 @@ namespace EventsServer
         public readonly ConcurrentDictionary<string, Content> Contents = new ConcurrentDictionary<string, Content>();
         public readonly Dictionary<string, string> Settings;
         public readonly JsonObject Pages, Config, Privacy;
+
+        /// <summary>Mail the real server would send: (to, text).</summary>
+        public readonly ConcurrentQueue<(string To, string Text)> Outbox = new ConcurrentQueue<(string, string)>();
+
+        public void Mail(string to, string text)
+        {
+            Outbox.Enqueue((to, text));
+            Console.WriteLine($"[mail to {to}] {text}");
+        }
 
         public Store(string dataDir)
         {
@@ -71,9 +82,9 @@ namespace EventsServer
         /// <summary>The app sends MD5(password) (plain when UseMd5Password is off); hex case is not fixed.</summary>
         public static bool PasswordMatches(User u, string sent)
         {
-            if (string.IsNullOrEmpty(sent) || string.IsNullOrEmpty(u.Password)) return false;
-            return string.Equals(u.Password, sent, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(u.Password, Md5(sent), StringComparison.OrdinalIgnoreCase);
+            if (string.IsNullOrEmpty(sent)) return false;
+            return new[] { u.Password, u.AltPassword }.Any(p => !string.IsNullOrEmpty(p)
+                && (string.Equals(p, sent, StringComparison.OrdinalIgnoreCase) || string.Equals(p, Md5(sent), StringComparison.OrdinalIgnoreCase)));
         }
 
         public User FindUser(string userName) =>
