@@ -14,12 +14,33 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace EventsServer
 {
+    /// <summary>The app's realtime hub; a connection joins the group "user_{id}" of its token's user.</summary>
+    public class RealtimeHub : Hub
+    {
+        readonly Store store;
+        public RealtimeHub(Store store) { this.store = store; }
+
+        public override async Task OnConnectedAsync()
+        {
+            var c = Context.GetHttpContext();
+            var u = store.UserOfToken(c?.Request.Query["access_token"].ToString()) ?? (c == null ? null : ServerHost.Caller(store, c));
+            if (u == null)
+            {
+                Context.Abort();
+                return;
+            }
+            await Groups.AddToGroupAsync(Context.ConnectionId, "user_" + u.Id);
+            await base.OnConnectedAsync();
+        }
+    }
+
     public static class ServerHost
     {
         public record AuthRequest(string username, string password, bool remember);
@@ -32,6 +53,7 @@ namespace EventsServer
             var builder = WebApplication.CreateBuilder();
             builder.WebHost.UseUrls(url);
             builder.Services.AddSingleton(store);
+            builder.Services.AddSignalR();
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
             var app = builder.Build();
             app.MapGet("/", () => "EventsServer");
@@ -94,6 +116,8 @@ namespace EventsServer
                 return store.Contents.TryRemove("/" + key, out _) ? Results.Ok() : Results.NotFound();
             });
 
+            app.UseWebSockets();
+            app.MapHub<RealtimeHub>("/signalr/realtime");
             SignIn.Map(app, store);
             Account.Map(app, store);
 
