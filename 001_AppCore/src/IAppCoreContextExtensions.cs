@@ -1,0 +1,32 @@
+using AppCore.Interfaces;
+using System;
+
+namespace AppCore
+{
+    /// <summary>
+    /// Generic forms of the bootstrapper's Register calls (by type, by instance, by factory).
+    /// The generic ResolveModule&lt;T&gt;() is a member of IAppCoreContext.
+    /// </summary>
+    public static class IAppCoreContextExtensions
+    {
+        public static IAppCoreBootstrapper Register<T>(this IAppCoreBootstrapper bootstrapper) where T : class
+        {
+            return bootstrapper.Register(typeof(T), typeof(T));
+        }
+
+        public static IAppCoreBootstrapper Register<TModule, TImplementation>(this IAppCoreBootstrapper bootstrapper) where TImplementation : TModule
+        {
+            return bootstrapper.Register(typeof(TModule), typeof(TImplementation));
+        }
+
+        public static IAppCoreBootstrapper Register<T>(this IAppCoreBootstrapper bootstrapper, Func<IAppCoreContext, T> factory) where T : class
+        {
+            return bootstrapper.Register(typeof(T), c => (IAppModule)factory(c));
+        }
+
+        public static IAppCoreBootstrapper Register<T>(this IAppCoreBootstrapper bootstrapper, T instance) where T : class
+        {
+            return bootstrapper.Register(typeof(T), (object)instance);
+        }
+    }
+}

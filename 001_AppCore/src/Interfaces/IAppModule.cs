@@ -1,0 +1,7 @@
+namespace AppCore.Interfaces
+{
+    public interface IAppModule
+    {
+        IAppCoreContext Context { get; set; }
+    }
+}
