@@ -158,7 +158,7 @@ namespace AppCore
             {
                 var moduleObject = constructor.Invoke(
                     constructor.GetParameters().Select(parameter => parameter.ParameterType)
-                        .Select((ptype) => ptype == appContextType ? this : this.ResolveModule(ptype))
+                        .Select((ptype) => ptype == appContextType ? (object)this : this.ResolveModule(ptype))
                         .ToArray());
 
                 // Modules get this context assigned even when the constructor did not take it.

@@ -1,6 +1,7 @@
 using AppCore.Implementations;
 using AppCore.Interfaces;
 using AppCore.XamAnd.Implementations;
+using HttpClientHandlerFactory = EventsApp.Droid.HttpClientHandlerFactory;
 using Newtonsoft.Json;
 
 namespace AppCore

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DownloadService;
+using static CYTERIA.DownloadService;
 
 namespace CYTERIA
 {

@@ -94,7 +94,7 @@ namespace AppCore.DeferredAppContentModule
 			});
 		}
 
-		public Task<ContentResponse> Fetch(string[] keys, IProgress<float> progress)
+		public Task<ContentResponse> Fetch(string[] keys, IProgress<float> progress = null)
 		{
 			return internalAppContentModule.Fetch(keys, progress);
 		}
@@ -306,7 +306,7 @@ namespace AppCore.DeferredAppContentModule
 
 		private async Task<bool> HasConnection()
 		{
-			return (await localMachine.CheckConnectivity()) != ConnectivityType.None;
+			return (await localMachine.CheckConnectivity()) != ConnectivityStatus.None;
 		}
 
 		private async Task SyncProcess()

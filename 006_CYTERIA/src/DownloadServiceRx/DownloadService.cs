@@ -142,9 +142,9 @@ namespace CYTERIA
 
         public int MaxConcurrentWorker { get; protected set; }
 
-        public DownloadJob PushDownload(string url, string storagePath, object stateObject = null, bool lifo = false)
+        public DownloadJob PushDownload(string url, string storagePath, object stateObject = null, bool lifo = false, bool skipCache = false)
         {
-            var job = new DownloadJob(this) { Url = url, StoragePath = storagePath, StateObject = stateObject };
+            var job = new DownloadJob(this) { Url = url, StoragePath = storagePath, StateObject = stateObject, SkipCache = skipCache };
 
             return pushDownloadJob(job, lifo);
         }
@@ -251,7 +251,7 @@ namespace CYTERIA
             {
                 using (var request = new HttpRequestMessage())
                 {
-                    var lastModifiedDate = _storeService.GetLastModifiedForStoragePath(storagePath);
+                    var lastModifiedDate = dj.SkipCache ? null : _storeService.GetLastModifiedForStoragePath(storagePath);
 
                     if (lastModifiedDate.HasValue)
                     {
@@ -443,6 +443,10 @@ namespace CYTERIA
 
             public string Url { get; set; }
             public string StoragePath { get; set; }
+            /// <summary>
+            /// Set by PushDownload(skipCache: true): the request carries no If-Modified-Since.
+            /// </summary>
+            public bool SkipCache { get; set; }
 
             DownloadServiceObserverCollector<DownloadJobStatus> _statusObservers = new DownloadServiceObserverCollector<DownloadJobStatus>();
 

@@ -85,7 +85,7 @@ namespace AppCore.AppContentModule
         /// Queues one download per key and reports the fraction of jobs that have finished,
         /// whatever their outcome.
         /// </summary>
-        public async Task<ContentResponse> Fetch(string[] keys, IProgress<float> progress)
+        public async Task<ContentResponse> Fetch(string[] keys, IProgress<float> progress = null)
         {
             var jobs = new List<DownloadService.DownloadJob>();
             foreach (string key in keys)
@@ -98,11 +98,11 @@ namespace AppCore.AppContentModule
 
             var collection = jobs.AsCollection();
 
-            // A job counts as finished once its status is neither NotSet nor InProgress, so failed
+            // A job counts as finished once its status is neither Idle nor Started, so failed
             // jobs count too.
             Func<float> countCompleted = () => 
-                jobs.Where(j => j.Status != DownloadService.DownloadJobStatus.NotSet
-                && j.Status != DownloadService.DownloadJobStatus.InProgress).Count();
+                jobs.Where(j => j.Status != DownloadService.DownloadJobStatus.Idle
+                && j.Status != DownloadService.DownloadJobStatus.Started).Count();
 
             if (progress != null)
             {
