@@ -7,6 +7,8 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Splat;
 using Xamarin.Forms;
+using PropertyChangingEventArgs = System.ComponentModel.PropertyChangingEventArgs;
+using PropertyChangingEventHandler = System.ComponentModel.PropertyChangingEventHandler;
 
 namespace PeldeTia
 {

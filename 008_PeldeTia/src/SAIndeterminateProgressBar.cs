@@ -2,7 +2,7 @@ namespace PeldeTia
 {
     using System.Reactive.Linq;
     using CSharpExtensions;
-    using Easings;
+    using static Easings;
     using Xamarin.Forms;
     using SkiaSharp;
     using SkiaSharp.Views.Forms;
