@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using AppCore;
+using AppCore.AppContentModule;
+using AppCore.DeferredAppContentModule;
+using AppCore.Interfaces;
+using AppCore.XamAnd.Implementations;
+using CYTERIA;
+using Xunit;
+
+namespace EventsApp.Tests
+{
+    /// <summary>Connectivity the test switches by hand.</summary>
+    public class SwitchableMachine : ILocalMachineAppModule
+    {
+        public IAppCoreContext Context { get; set; }
+        public ConnectivityStatus Status { get; set; }
+        public Task<ConnectivityStatus> CheckConnectivity() => Task.FromResult(Status);
+    }
+
+    /// <summary>Counts the requests in flight at once, holding each one for a moment.</summary>
+    class ConcurrencyProbe : DelegatingHandler
+    {
+        int current;
+        public int Max;
+
+        public ConcurrencyProbe() : base(new HttpClientHandler()) { }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var now = Interlocked.Increment(ref current);
+            lock (this) Max = Math.Max(Max, now);
+            await Task.Delay(150);
+            try { return await base.SendAsync(request, ct); }
+            finally { Interlocked.Decrement(ref current); }
+        }
+    }
+
+    [Collection("server")]
+    public class ContentTests
+    {
+        readonly ServerFixture server;
+
+        public ContentTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        async Task<IAppCoreContext> loggedIn()
+        {
+            var ctx = TestApp.Bootstrap(server.Url).EnableDeferredAppContentModule("contents").MainContext;
+            Assert.NotNull(await ctx.ResolveModule<IAppAuthModule>().Login("anna", "anna123"));
+            return ctx;
+        }
+
+        static string text(Stream s)
+        {
+            using (var r = new StreamReader(s)) return r.ReadToEnd();
+        }
+
+        [Fact]
+        public async Task ContentsAreListedFetchedOpenedStoredAndDeletedThroughTheCache()
+        {
+            var ctx = await loggedIn();
+            var contents = new AppContentModule(ctx, ctx.ResolveModule<ILocalStorageAppModule>(), ctx.ResolveModule<IJsonSerializer>(), ctx.ResolveModule<IRestAppModule>());
+
+            var doc = Assert.Single(await contents.List("^/languages/.*$"));
+            Assert.False(contents.IsFetched(doc.FileKey));
+            Assert.True((await contents.Fetch(new[] { doc.FileKey })).Success);
+            Assert.Equal(doc.LastModified, File.GetLastWriteTimeUtc(contents.GetLocalPath(doc.FileKey)));
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data/contents/languages/languages.json")), text(await contents.Open("languages/languages.json")));
+
+            Assert.True((await contents.Store("/tests/note.txt", new MemoryStream(Encoding.UTF8.GetBytes("hello")))).Success);
+            Assert.Contains(await contents.List("^/tests/"), d => d.FileKey == "/tests/note.txt");
+            Assert.Equal("hello", text(await contents.Open("/tests/note.txt", false)));
+            Assert.Throws<InvalidDataException>(() => contents.Store("/bad//key", new MemoryStream()).GetAwaiter().GetResult());
+
+            Assert.True((await contents.Delete("/tests/note.txt")).Success);
+            Assert.False(contents.IsFetched("/tests/note.txt"));
+            Assert.Empty(await contents.List("^/tests/"));
+            Assert.Null(await contents.Open("/tests/missing.txt"));
+        }
+
+        [Fact]
+        public async Task DeferredStoreWhileOfflineIsSentOnceOnline()
+        {
+            var machine = new SwitchableMachine { Status = ConnectivityStatus.NotConnected };
+            var ctx = (await loggedIn()).Override(typeof(ILocalMachineAppModule), c => machine);
+            var deferred = ctx.ResolveModule<DeferredAppContentModule>();
+
+            Assert.True((await deferred.Store("/tests/offline.txt", new MemoryStream(Encoding.UTF8.GetBytes("later")))).Success);
+            Assert.Equal(1, await deferred.CountPending());
+            Assert.Equal("later", text(await deferred.Open("/tests/offline.txt")));
+            Assert.Contains(await deferred.List("^/tests/offline.txt$"), d => d.FileKey == "/tests/offline.txt");
+
+            machine.Status = ConnectivityStatus.Connected;
+            await deferred.LaunchDeferredTaskIfNeeded();
+            await deferred.WaitForDeferredSyncTerminated();
+
+            Assert.Equal(0, await deferred.CountPending());
+            var rest = ctx.ResolveModule<IRestAppModule>();
+            Assert.Contains("/tests/offline.txt", (await rest.Get("/contents/list/?q=offline")).Content);
+            Assert.True((await ctx.ResolveModule<IAppContentModule>().Delete("/tests/offline.txt")).Success);
+        }
+
+        static DownloadService downloads(IAppCoreContext ctx, string folder, Func<HttpMessageHandler> handler = null)
+        {
+            var ds = new DownloadService(new DataRepository(ctx.ResolveModule<ILocalStorageAppModule>(), folder));
+            if (handler != null) ds.MessageHandlerFactory = handler;
+            return ds;
+        }
+
+        [Fact]
+        public async Task DownloadQueueRunsFourAtATime()
+        {
+            var ctx = TestApp.Bootstrap(server.Url).MainContext;
+            var probe = new ConcurrencyProbe();
+            var ds = downloads(ctx, "dl", () => probe);
+
+            var jobs = Enumerable.Range(0, 9).Select(i => ds.PushDownload(server.Url + "/contents/languages/languages.json", $"f{i}.json")).ToList();
+            await Task.WhenAll(jobs.Select(j => j.Task));
+
+            Assert.All(jobs, j => Assert.Equal(DownloadService.DownloadJobStatus.Completed, j.Status));
+            Assert.Equal(4, probe.Max);
+        }
+
+        [Fact]
+        public async Task DownloadKeepsTheFileOn304AndDropsAFailedOne()
+        {
+            var ctx = TestApp.Bootstrap(server.Url).MainContext;
+            var storage = ctx.ResolveModule<ILocalStorageAppModule>();
+            var ds = downloads(ctx, "dl");
+            var url = server.Url + "/contents/languages/languages.json";
+
+            Assert.True(await ds.PushDownload(url, "lang.json").Task);
+            var again = ds.PushDownload(url, "lang.json");
+            Assert.True(await again.Task);
+            Assert.True(again.NotModified);
+            Assert.True(storage.Exists(StorageType.Cache, "dl/lang.json"));
+
+            var missing = ds.PushDownload(server.Url + "/contents/nothing/here.json", "none.json");
+            Assert.False(await missing.Task);
+            Assert.Equal(DownloadService.DownloadJobStatus.Failed, missing.Status);
+            Assert.False(storage.Exists(StorageType.Cache, "dl/none.json"));
+            Assert.False(storage.Exists(StorageType.Cache, "dl/none.json.tmp"));
+        }
+    }
+}
