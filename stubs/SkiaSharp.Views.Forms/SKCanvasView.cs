@@ -49,9 +49,8 @@ namespace SkiaSharp.Views.Forms
                 {
                     OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
                     surface.Canvas.Flush();
-                    var old = Snapshot;
+                    // The old picture is left to the collector: a reader may still hold it.
                     Snapshot = surface.Snapshot();
-                    old?.Dispose();
                 }
             }
         }
