@@ -41,3 +41,9 @@ namespace Xam.Reactive.Concurrency
         }
     }
 }
+
+// Namespace of the same package that the app imports without using a type from it.
+namespace Xam.Reactive.Bindings
+{
+    internal static class NamespaceMarker { }
+}
