@@ -158,7 +158,7 @@ namespace EventsApp
                 .EnableAppBooking()
                 .EnableAppLead()
                 .Register<LoaderService>()
-                .Register<AppAuthModule>()
+                .Register<Core.AppAuthModule>()
                 .Register<RegistrationModule>()
                 .Register<ProfilesModule>()
                 .Register<PeopleModule>()

@@ -7,7 +7,7 @@ using Xamarin.Forms.Xaml;
 
 namespace EventsApp
 {
-    public partial class DynamicList : ListViewCustomRenderer
+    public partial class DynamicList : Xamarin.Android.ListViewCustomRenderer
     {
         /// <summary>
         /// Read only when a list is constructed, so changing it affects only lists created

@@ -31,6 +31,12 @@ namespace EventsApp.Views
             this.Schedule.MoveToDate = ((ViewModel as BookingScheduleViewModel).Date.Date);
         }
 
+        // A tapped room becomes the selected one, whose bookings the schedule shows.
+        void roomList_ItemTapped(object sender, Syncfusion.ListView.XForms.ItemTappedEventArgs e)
+        {
+            (ViewModel as BookingScheduleViewModel).SelectedRoom = e.ItemData as SARoom;
+        }
+
         async void Schedule_CellTapped(object sender, CellTappedEventArgs args)
         {
             if (args != null)

@@ -15,7 +15,7 @@ namespace EventsApp.Views
 {
     [ViewFor(typeof(NewWorkLogItemViewModel))]
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class NewWorkLogItemPage : EventsApp.Views.ViewPage
+    public partial class NewWorkLogItemPage : ViewPage
     {
         public ToolbarItem SaveToolbarItem { get; }
         public ToolbarItem ExitToolbarItem { get; }
