@@ -69,7 +69,7 @@ namespace EventsApp.Tests
             var ctx = await loggedIn();
             var contents = new AppContentModule(ctx, ctx.ResolveModule<ILocalStorageAppModule>(), ctx.ResolveModule<IJsonSerializer>(), ctx.ResolveModule<IRestAppModule>());
 
-            var doc = Assert.Single(await contents.List("^/languages/.*$"));
+            var doc = Assert.Single(await contents.List("^/languages/languages\\.json$"));
             Assert.False(contents.IsFetched(doc.FileKey));
             Assert.True((await contents.Fetch(new[] { doc.FileKey })).Success);
             Assert.Equal(doc.LastModified, File.GetLastWriteTimeUtc(contents.GetLocalPath(doc.FileKey)));
