@@ -1,0 +1,7 @@
+namespace EventsWS
+{
+    public class QRCodeReadRequest
+    {
+        public string QrCodeData { get; set; }
+    }
+}
