@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -146,11 +145,7 @@ namespace Caching
 
         private string pathFor(string key)
         {
-            using (var md5 = MD5.Create())
-            {
-                var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(key));
-                return Path.Combine(_folder, string.Concat(hash.Select(b => b.ToString("x2"))) + ".json");
-            }
+            return Path.Combine(_folder, MD5.GetMd5String(key) + ".json");
         }
 
         private async Task write(Entry entry)
