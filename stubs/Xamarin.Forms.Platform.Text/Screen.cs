@@ -9,7 +9,7 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>Shows a line of what a device service did (a map opened, a file shared …).</summary>
         public static void Notice(string text)
         {
-            Console.WriteLine($"* {text}");
+            Write($"* {text}");
         }
     }
 }
