@@ -76,7 +76,7 @@ namespace Xamarin.Forms.Platform.Text
                 }
                 Show(dialog);
             });
-            _debounce = new Timer(_ => Device.BeginInvokeOnMainThread(Print));
+            _debounce = _debounce ?? new Timer(_ => Device.BeginInvokeOnMainThread(Print));
             Changed();
         }
 
@@ -88,8 +88,6 @@ namespace Xamarin.Forms.Platform.Text
                 return;
             }
             _app = null;
-            _debounce.Dispose();
-            _debounce = null;
             app.PropertyChanged -= OnChange;
             app.ModalPushed -= OnChange;
             app.ModalPopped -= OnChange;
@@ -340,9 +338,9 @@ namespace Xamarin.Forms.Platform.Text
             picker.SelectedIndex = index;
         }
 
-        // SkiaSharp canvases (SKCanvasView and what derives from it) come from another stand-in, so
-        // they are found by type name, and a touch goes through their public method that takes an
-        // SKTouchEventArgs.
+        // SkiaSharp canvases (SKCanvasView and what derives from it) come from another stand-in that
+        // this one doesn't reference: they are found by type name, and a tap goes through their
+        // public Tap() (a press and a release in the middle).
         static bool IsCanvas(Element e)
         {
             for (var t = e.GetType(); t != null; t = t.BaseType)
@@ -362,30 +360,8 @@ namespace Xamarin.Forms.Platform.Text
 
         static Action Touch(Element e)
         {
-            var deliver = e.GetType().GetMethods()
-                .Where(m => !m.IsStatic && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.Name == "SKTouchEventArgs")
-                .OrderByDescending(m => m.Name.Contains("Touch"))
-                .FirstOrDefault();
-            if (deliver == null)
-            {
-                return null;
-            }
-            object Args(string action, bool inContact)
-            {
-                var type = deliver.GetParameters()[0].ParameterType;
-                var ctor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-                var values = ctor.GetParameters().Select(p =>
-                    p.ParameterType.Name == "SKTouchAction" ? Enum.Parse(p.ParameterType, action)
-                    : p.ParameterType == typeof(bool) ? inContact
-                    : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType)
-                    : null).ToArray();
-                return ctor.Invoke(values);
-            }
-            return () =>
-            {
-                deliver.Invoke(e, new[] { Args("Pressed", true) });
-                deliver.Invoke(e, new[] { Args("Released", false) });
-            };
+            var tap = e.GetType().GetMethod("Tap", Type.EmptyTypes);
+            return tap == null ? null : (Action)(() => tap.Invoke(e, null));
         }
     }
 }

@@ -132,11 +132,12 @@ namespace Xamarin.Forms.Platform.Text
             }
         }
 
-        static void Watch(object o)
+        /// <summary>Follows the changes of what is drawn; true the first time.</summary>
+        static bool Watch(object o)
         {
             if (o == null || _watched.TryGetValue(o, out _))
             {
-                return;
+                return false;
             }
             _watched.Add(o, null);
             if (o is INotifyPropertyChanged p)
@@ -147,6 +148,7 @@ namespace Xamarin.Forms.Platform.Text
             {
                 c.CollectionChanged += (s, e) => Changed();
             }
+            return true;
         }
 
         static void DrawPage(Page page)
@@ -194,7 +196,7 @@ namespace Xamarin.Forms.Platform.Text
             {
                 return;
             }
-            Watch(e);
+            var seen = !Watch(e);
             var view = e as View;
             var enabled = view?.IsEnabled != false;
             var tap = view?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
@@ -254,6 +256,10 @@ namespace Xamarin.Forms.Platform.Text
                     Add(indent, $"[time] {time.Time:hh\\:mm}", null, enabled ? t => time.Time = TimeSpan.Parse(t) : (Action<string>)null);
                     return;
                 case WebView web:
+                    if (!seen)
+                    {
+                        WebViews.Attach(web);
+                    }
                     Add(indent, $"[web] {(web.Source as UrlWebViewSource)?.Url ?? (web.Source as HtmlWebViewSource)?.BaseUrl}");
                     return;
                 case ListView list:
@@ -335,7 +341,7 @@ namespace Xamarin.Forms.Platform.Text
                 }
             }
             Collect(e);
-            return string.Join(" | ", texts);
+            return texts.Count > 0 ? string.Join(" | ", texts) : $"({e.GetType().Name})";
         }
 
         static void DrawList(ListView list, string indent)
@@ -345,54 +351,16 @@ namespace Xamarin.Forms.Platform.Text
                 DrawView(header, indent, false);
             }
             var templated = list.TemplatedItems;
-            if (!list.IsGroupingEnabled)
+            for (int i = 0; i < templated.Count; i++)
             {
-                for (int i = 0; i < templated.Count; i++)
+                var cell = templated[i];
+                var index = i;
+                Watch(cell);
+                Add(indent, "[row] " + Flatten(cell), cell.IsEnabled && list.IsEnabled ? () => list.NotifyRowTapped(index, cell) : (Action)null);
+                if (cell is ViewCell viewCell)
                 {
-                    DrawCell(list, templated[i], i, -1, indent);
+                    DrawView(viewCell.View, indent + "  ", true);
                 }
-                return;
-            }
-            for (int g = 0; g < templated.Count; g++)
-            {
-                var group = (ITemplatedItemsList<Cell>)((IList)templated)[g];
-                if (group.HeaderContent != null)
-                {
-                    _text.AppendLine($"{indent}  # {Flatten(group.HeaderContent)}");
-                }
-                for (int i = 0; i < group.Count; i++)
-                {
-                    DrawCell(list, group[i], g, i, indent);
-                }
-            }
-        }
-
-        static void DrawCell(ListView list, Cell cell, int index, int inGroup, string indent)
-        {
-            Watch(cell);
-            Action tap = null;
-            if (cell.IsEnabled && list.IsEnabled)
-            {
-                tap = inGroup < 0 ? () => list.NotifyRowTapped(index, cell) : (Action)(() => list.NotifyRowTapped(index, inGroup, cell));
-            }
-            if (cell is SwitchCell switchCell)
-            {
-                Add(indent, $"[row] {switchCell.Text} [switch {(switchCell.On ? "on" : "off")}]", () => switchCell.On = !switchCell.On);
-                return;
-            }
-            if (cell is EntryCell entryCell)
-            {
-                Add(indent, $"[row] {entryCell.Label} [entry] {entryCell.Text} <{entryCell.Placeholder}>", tap, t =>
-                {
-                    entryCell.Text = t;
-                    entryCell.SendCompleted();
-                });
-                return;
-            }
-            Add(indent, "[row] " + Flatten(cell), tap);
-            if (cell is ViewCell viewCell)
-            {
-                DrawView(viewCell.View, indent + "  ", true);
             }
         }
 
