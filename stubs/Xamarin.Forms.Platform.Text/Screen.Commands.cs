@@ -80,6 +80,7 @@ namespace Xamarin.Forms.Platform.Text
             Changed();
         }
 
+        /// <summary>The screen goes dark: nothing more is printed, open dialogs are gone.</summary>
         public static void Stop()
         {
             var app = _app;
@@ -88,6 +89,11 @@ namespace Xamarin.Forms.Platform.Text
                 return;
             }
             _app = null;
+            _shownPages.Clear();
+            lock (_dialogs)
+            {
+                _dialogs.Clear();
+            }
             app.PropertyChanged -= OnChange;
             app.ModalPushed -= OnChange;
             app.ModalPopped -= OnChange;
@@ -105,7 +111,8 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>Something on the screen changed: print it again once changes stop for 200 ms.</summary>
         public static void Changed()
         {
-            if (_drawing || _app == null)
+            // What drawing itself sets off (rows built, cells bound) is no change to print.
+            if ((_drawing && !Device.IsInvokeRequired) || _app == null)
             {
                 return;
             }

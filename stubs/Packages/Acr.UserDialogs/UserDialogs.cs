@@ -47,7 +47,7 @@ namespace Acr.UserDialogs
 
         public IProgressDialog Loading(string title = null)
         {
-            var dialog = new Dialog { Title = string.IsNullOrEmpty(title) ? "Loading…" : title };
+            var dialog = new Dialog { Title = string.IsNullOrEmpty(title) ? "Loading" : title };
             Screen.Show(dialog);
             return new Shown(dialog);
         }
