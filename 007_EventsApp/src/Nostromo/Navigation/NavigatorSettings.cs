@@ -1,0 +1,9 @@
+namespace Nostromo.Navigation
+{
+    public class NavigatorSettings
+    {
+        public bool IsModal { get; set; }
+
+        public bool UsePlatformAnimation { get; set; }
+    }
+}

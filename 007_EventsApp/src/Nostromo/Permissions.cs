@@ -1,0 +1,1 @@
+namespace Nostromo { public static class Permissions { } }
