@@ -40,6 +40,7 @@ using FFImageLoading.Config;
 using FFImageLoading.Svg.Forms;
 using Nostromo;
 using Nostromo.Interfaces;
+using Container = Nostromo.Container;
 using Syncfusion.Licensing;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -23,6 +23,7 @@ using Nostromo;
 using Nostromo.Interfaces;
 using Nostromo.Navigation;
 using Nostromo.ViewModels;
+using Container = Nostromo.Container;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Xamarin.Forms;

@@ -11,7 +11,7 @@ using Acr.UserDialogs;
 using AppCore;
 using AppCore.Interfaces;
 
-using Nostromo.Build;
+using Build = Nostromo.Build;
 using Nostromo.Interfaces;
 using Nostromo.Navigation;
 

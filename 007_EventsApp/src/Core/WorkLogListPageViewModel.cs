@@ -18,7 +18,7 @@ using EventsApp.Core.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nostromo.Interfaces;
-using Nostromo.Build;
+using Build = Nostromo.Build;
 using Nostromo.Navigation;
 
 using ReactiveUI;

@@ -59,9 +59,9 @@ namespace EventsApp.Core
     }
 
     /// <summary>
-    /// The app's factory: besides [ViewFor], a view model "XxxViewModel" without a registered view
-    /// finds the view named XxxView, XxxCellView, XxxViewCell, Xxx or XxxPage (the list cells carry
-    /// no [ViewFor]).
+    /// The app's factory: besides [ViewFor], a concrete view model "XxxViewModel" without a
+    /// registered view finds the view named XxxView, XxxCellView, XxxViewCell, Xxx or XxxPage (the
+    /// list cells carry no [ViewFor]).
     /// </summary>
     public class AppDynViewFactory : ViewFactory
     {
@@ -81,7 +81,7 @@ namespace EventsApp.Core
         protected override Type FindViewType(Type viewModelType)
         {
             var viewType = base.FindViewType(viewModelType);
-            if (viewType != null || !viewModelType.Name.EndsWith("ViewModel"))
+            if (viewType != null || viewModelType.GetTypeInfo().IsAbstract || !viewModelType.Name.EndsWith("ViewModel"))
                 return viewType;
 
             var stem = viewModelType.Name.Substring(0, viewModelType.Name.Length - "ViewModel".Length);

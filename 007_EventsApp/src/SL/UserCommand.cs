@@ -2,6 +2,7 @@ using AppCore;
 using EventsApp.Core;
 using EventsApp.Core.Interfaces;
 using Nostromo;
+using DependencyAttribute = Nostromo.DependencyAttribute;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
