@@ -133,7 +133,7 @@ namespace EventsApp
         /// Leading slashes are stripped first, so "/a.jpg" at size 200 becomes "/imgsize/200/a.jpg"
         /// and not "//a.jpg".
         /// </summary>
-        public static string GetKeyImageResized(string filekey, int size) => $"/imgsize/{size}/{filekey.TrimStart('/')}";
+        public static string GetKeyImageResized(this string filekey, int size) => $"/imgsize/{size}/{filekey.TrimStart('/')}";
 
         /// <summary>
         /// A size of zero or less uses the original keys unchanged.

@@ -228,7 +228,7 @@ namespace EventsApp.Core
                 {
                     foreach (var answer in key.Value)
                     {
-                        list.Add(new SurevyAnswerViewModel
+                        list.Add(new SurveyAnswerCellViewModel
                         {
                             Title = answer.Question,
                             Text = answer.Answer

@@ -18,6 +18,7 @@ using Xam.Reactive.Concurrency;
 using Nostromo.Extensions;
 using System.Threading.Tasks;
 using AppCore;
+using CYTERIA;
 
 namespace EventsApp.Core.ViewModels
 {

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
 using AppCore;
+using CYTERIA;
 using AppCore.Interfaces;
 using Caching;
 using EventsApp.Core.Modules;
