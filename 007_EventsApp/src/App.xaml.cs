@@ -159,7 +159,7 @@ namespace EventsApp
                 .EnableAppBooking()
                 .EnableAppLead()
                 .Register<LoaderService>()
-                .Register<AppAuthModule>()
+                .Register<Core.AppAuthModule>()
                 .Register<RegistrationModule>()
                 .Register<ProfilesModule>()
                 .Register<PeopleModule>()
