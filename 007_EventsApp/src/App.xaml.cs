@@ -66,7 +66,7 @@ using EventsApp.Core.Connectivity;
 using Hubs;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
-using ChatPage = EventsApp.Pages.ChatPage;
+using ChatPage = EventsApp.ChatMessagesPage;
 using static AppCore.AppPagesModuleInitializer;
 using static AppCore.AppConfigModuleInitializer;
 using static AppCore.TokenAuthModuleInitializer;

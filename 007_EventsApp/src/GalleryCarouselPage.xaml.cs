@@ -8,6 +8,7 @@ using CarouselView.FormsPlugin.Abstractions;
 using System.Reactive.Disposables;
 using AppCore;
 using Nostromo;
+using Xamarin.Forms.Xaml;
 
 namespace EventsApp
 {

@@ -6,7 +6,6 @@ namespace AppCommon.MobileModels { }
 namespace AppCore.Android.Views { }
 namespace AppCore.AnnouncementsModule { }
 namespace AppCore.AppCoreModule { }
-namespace AppCore.AppPagesModule { }
 namespace AppCore.AuthModule { }
 namespace AppCore.AuthRestModule { }
 namespace AppCore.AuthRestModule.AppCrmModule { }
@@ -44,7 +43,6 @@ namespace AppCore.UserInterface { }
 namespace AppCore.WebApiModule { }
 namespace AppDecoratorModule { }
 namespace CSharpExtensions { }
-namespace DownloadService { }
 namespace EntitiesEngine.interfaces { }
 namespace EntitiesEngine.models { }
 namespace EventsApp.Common.Controls { }
@@ -98,3 +96,6 @@ namespace Android.Views { }
 namespace Android.Widget { }
 namespace Com.Android.DeskClock { }
 namespace Xamarin.Forms.Platform.Android { }
+namespace ReactiveUI.XamForms { }
+namespace ReactiveUI.Fody.Helpers { }
+namespace Xfinium.Pdf.Editing.Resources { }

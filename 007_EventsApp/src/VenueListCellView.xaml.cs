@@ -5,6 +5,8 @@ using Xamarin.Forms.Xaml.Internals;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
+using ViewCell = Xamarin.Forms.ViewCell;
+
 namespace EventsApp
 {
     public partial class VenueListCellView : ViewCell

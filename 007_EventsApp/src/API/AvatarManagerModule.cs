@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using AppCore;
 using AppCore.DeferredAppContentModule;
 using AppCore.Interfaces;
-using AppCore.Utils;
+using static AppCore.Utils;
 using FFImageLoading.Forms;
 
 namespace EventsApp.API

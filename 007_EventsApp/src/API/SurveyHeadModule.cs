@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using AppCore;
 using AppCore.Interfaces;
-using AppCore.Utils;
+using static AppCore.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 using Plugin.Media.Abstractions;
 using Acr.UserDialogs;
 using EventsApp.Core.Interfaces;
-using AppCore.AppPagesModule;
+using AppPagesModule;
 using Plugin.Media;
 using AppCore.AppCoreModule;
 using Plugin.Permissions;

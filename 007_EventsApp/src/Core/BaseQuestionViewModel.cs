@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using Acr.UserDialogs;
 using AppCore.DeferredAppContentModule;
 using AppCore.Interfaces;
-using AppCore.Utils;
+using static AppCore.Utils;
 using EventsApp.Core.Survey;
 using MvvmHelpers;
 using Nostromo.Annotations;

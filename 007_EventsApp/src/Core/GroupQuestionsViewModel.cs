@@ -6,7 +6,7 @@ using System.Windows.Input;
 using Acr.UserDialogs;
 using AppCore.DeferredAppContentModule;
 using AppCore.Interfaces;
-using AppCore.Utils;
+using static AppCore.Utils;
 using Nostromo.Annotations;
 using Nostromo.Interfaces;
 using Nostromo.Navigation;

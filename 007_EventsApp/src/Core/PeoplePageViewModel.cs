@@ -17,7 +17,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Essentials;
-using static AppPagesModule;
+using AppPagesModule;
 
 namespace EventsApp.Core
 {

@@ -3,7 +3,7 @@ using Nostromo.Annotations;
 using Nostromo.Interfaces;
 using ReactiveUI;
 using Acr.UserDialogs;
-using AppCore.Utils;
+using static AppCore.Utils;
 using AppCore.Interfaces;
 
 namespace EventsApp.Core

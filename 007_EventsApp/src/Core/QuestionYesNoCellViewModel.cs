@@ -5,7 +5,7 @@ using MvvmHelpers;
 using Nostromo.Annotations;
 using Nostromo.Interfaces;
 using ReactiveUI;
-using AppCore.Utils;
+using static AppCore.Utils;
 
 namespace EventsApp.Core
 {
