@@ -41,10 +41,12 @@ namespace EventsServer
 
             app.MapGet("/pages/{id}", (string id, string channel) =>
             {
-                var page = (ForChannel(store.Pages, channel) as JsonObject)?[id] ?? (store.Pages["default"] as JsonObject)?[id];
-                if (page == null) return Results.NotFound();
-                var copy = page.DeepClone();
+                JsonNode copy;
+                lock (store.Pages)
+                    copy = ((ForChannel(store.Pages, channel) as JsonObject)?[id] ?? (store.Pages["default"] as JsonObject)?[id])?.DeepClone();
+                if (copy == null) return Results.NotFound();
                 copy["CorrelationId"] = id;
+                Jobs.Stamp(store, copy);
                 return Results.Json(copy);
             });
 
@@ -101,7 +103,7 @@ namespace EventsServer
         }
 
         /// <summary>The channel's entry of a seed object, else its "default" entry.</summary>
-        static JsonNode ForChannel(JsonObject seed, string channel) =>
+        internal static JsonNode ForChannel(JsonObject seed, string channel) =>
             (channel != null ? seed[channel.ToLowerInvariant()] : null) ?? seed["default"];
     }
 }

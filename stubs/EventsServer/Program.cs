@@ -21,7 +21,8 @@ using Microsoft.Extensions.Hosting;
 
 namespace EventsServer
 {
-    /// <summary>The app's realtime hub; a connection joins the group "user_{id}" of its token's user.</summary>
+    /// <summary>The app's realtime hub; a connection joins the group "user_{id}" of its token's user,
+    /// and the group "room:{roomId}" of each chat room it joins (if the user may use the room).</summary>
     public class RealtimeHub : Hub
     {
         readonly Store store;
@@ -36,9 +37,18 @@ namespace EventsServer
                 Context.Abort();
                 return;
             }
+            Context.Items["user"] = u;
             await Groups.AddToGroupAsync(Context.ConnectionId, "user_" + u.Id);
             await base.OnConnectedAsync();
         }
+
+        public Task JoinRoom(string roomId)
+        {
+            if (!Jobs.CanUseRoom(store, (User)Context.Items["user"], roomId)) throw new HubException("room not allowed: " + roomId);
+            return Groups.AddToGroupAsync(Context.ConnectionId, "room:" + roomId);
+        }
+
+        public Task LeaveRoom(string roomId) => Groups.RemoveFromGroupAsync(Context.ConnectionId, "room:" + roomId);
     }
 
     public static class ServerHost
@@ -101,6 +111,9 @@ namespace EventsServer
             app.MapPost("/contents/{**key}", async (string key, HttpContext c) =>
             {
                 if (!Authorized(store, c)) return Results.Unauthorized();
+                // An avatar is changed only by its own user (or with the API key).
+                var avatar = Regex.Match(key, "^images/avatar/(.+)\\.png$");
+                if (avatar.Success && Caller(store, c) is User owner && owner.Id != avatar.Groups[1].Value) return Results.StatusCode(403);
                 var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : null;
                 var file = form?.Files.GetFile("file");
                 if (file == null) return Results.BadRequest(new { Errors = new[] { "missing part 'file'" } });
@@ -120,6 +133,8 @@ namespace EventsServer
             app.MapHub<RealtimeHub>("/signalr/realtime");
             SignIn.Map(app, store);
             Account.Map(app, store);
+            Jobs.Map(app, store);
+            Forms.Map(app, store);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

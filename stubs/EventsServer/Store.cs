@@ -33,7 +33,7 @@ namespace EventsServer
         public DateTime LastModified;
     }
 
-    public class Store
+    public partial class Store
     {
         static readonly JsonSerializerOptions json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 
@@ -69,9 +69,11 @@ namespace EventsServer
             if (Directory.Exists(root))
                 foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
                     Contents["/" + Path.GetRelativePath(root, f).Replace('\\', '/')] = new Content { Data = File.ReadAllBytes(f), LastModified = Second(File.GetLastWriteTimeUtc(f)) };
+            SeedJobs(dataDir);
+            SeedForms(dataDir);
         }
 
-        static T Read<T>(string dir, string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dir, name)), json);
+        internal static T Read<T>(string dir, string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dir, name)), json);
 
         public static DateTime Second(DateTime d) => new DateTime(d.Ticks - d.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 
