@@ -190,7 +190,10 @@ namespace EventsServer
                         return Results.Json(new { success = false, errors = new[] { "Already checked in today at " + code["Place"] } });
                     store.CheckIns[key] = DateTime.UtcNow;
                 }
-                return Results.Json(new { success = true, payload = new { action = (string)code["Action"] }, errors = new string[0] });
+                // No "action" key for a plain check-in: the app then shows its confirmation.
+                var payload = new JsonObject();
+                if (code["Action"] != null) payload["action"] = (string)code["Action"];
+                return Results.Json(new { success = true, payload, errors = new string[0] });
             }));
             app.MapGet("/qrcode/checkins/{code}", (string code, HttpContext c) => !Jobs.IsAdmin(store, c) ? Results.StatusCode(403)
                 : Results.Json(store.CheckIns.Where(k => k.Key.Code == code).Select(k => new { UserId = k.Key.User, Date = k.Value })));

@@ -63,7 +63,7 @@ namespace EventsServer
             var builder = WebApplication.CreateBuilder();
             builder.WebHost.UseUrls(url);
             builder.Services.AddSingleton(store);
-            builder.Services.AddSignalR();
+            builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
             var app = builder.Build();
             app.MapGet("/", () => "EventsServer");
