@@ -47,6 +47,10 @@ namespace EventsWS
         public double Longitude { get; set; }
         public List<string> InterestedIn { get; set; }
         /// <summary>
+        /// Companies already linked to the card; they are not offered again as interests.
+        /// </summary>
+        public List<string> Companies { get; set; }
+        /// <summary>
         /// Interests per lead module id.
         /// </summary>
         public Dictionary<string, List<string>> DictionaryLeadInterest { get; set; } = new Dictionary<string, List<string>>();
