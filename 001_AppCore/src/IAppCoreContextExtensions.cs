@@ -28,5 +28,18 @@ namespace AppCore
         {
             return bootstrapper.Register(typeof(T), (object)instance);
         }
+
+        /// <summary>
+        /// Fills the object's public settable properties that are still null and whose type the
+        /// context can resolve with the modules of that type.
+        /// </summary>
+        public static void Populate(this IAppCoreContext context, object target)
+        {
+            foreach (var property in target.GetType().GetProperties())
+            {
+                if (property.CanWrite && property.GetIndexParameters().Length == 0 && property.GetValue(target) == null && context.CanResolve(property.PropertyType))
+                    property.SetValue(target, context.ResolveModule(property.PropertyType));
+            }
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace EventsApp
         /// BehaviorSubject replays its latest colour to each new subscriber. It starts Transparent
         /// like StatusBarColorCurrent, so the two should be changed together.
         /// </summary>
-        public static IObservable<Color> StatusBarColor { get; private set; } = new System.Reactive.Subjects.BehaviorSubject<Color>(Color.Transparent);
+        public static System.Reactive.Subjects.BehaviorSubject<Color> StatusBarColor { get; private set; } = new System.Reactive.Subjects.BehaviorSubject<Color>(Color.Transparent);
         public static Color StatusBarDefaultColor { get; } = Color.White;
         public static System.Collections.Generic.Dictionary<Type, Color> StatusBarColorPerPageType = new System.Collections.Generic.Dictionary<Type, Color>
         {

@@ -159,7 +159,7 @@ namespace EventsApp
                 .EnableAppBooking()
                 .EnableAppLead()
                 .Register<LoaderService>()
-                .Register<Core.AppAuthModule>()
+                .Register<AppAuthModule>()
                 .Register<RegistrationModule>()
                 .Register<ProfilesModule>()
                 .Register<PeopleModule>()

@@ -10,6 +10,7 @@ using AppCore;
 using Nostromo;
 using Xamarin.Forms.Xaml;
 
+using NavigationPage = Xamarin.Forms.NavigationPage;
 namespace EventsApp
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]

@@ -15,6 +15,7 @@ using EventsApp.Helpers;
 using PeldeTia;
 using System.IO;
 
+using Utils = PeldeTia.Utils;
 namespace EventsApp
 {
     [ViewForAttribute(typeof(LeadGalleryDetailPageViewModel))]

@@ -1,7 +1,6 @@
 // Namespaces the code only imports (using lines) and that hold nothing the program needs: an empty
 // declaration of each lets those using lines compile.
 
-namespace AppAuthModule { }
 namespace AppCommon.MobileModels { }
 namespace AppCore.Android.Views { }
 namespace AppCore.AnnouncementsModule { }

@@ -4,6 +4,7 @@ using PeldeTia;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
+using NavigationPage = Xamarin.Forms.NavigationPage;
 namespace EventsApp
 {
     public partial class OpportunitiesBasePageView : ViewPage

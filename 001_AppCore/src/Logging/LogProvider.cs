@@ -30,7 +30,7 @@ namespace AppCore.Logging
         void Warn(Func<string> messageFunc) => Log(LogLevel.Warn, messageFunc);
         void Error(string message) => Log(LogLevel.Error, () => message);
         void Error(Func<string> messageFunc) => Log(LogLevel.Error, messageFunc);
-        void ErrorException(string message, Exception exception) => Log(LogLevel.Error, () => message, exception);
+        void ErrorException(string message, Exception exception, params object[] args) => Log(LogLevel.Error, () => message, exception, args);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using AppCore;
 using AppCore.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -16,6 +16,9 @@ namespace EventsApp
 
         public bool Panning { get => (bool)GetValue(PanningProperty); set => SetValue(PanningProperty, value); }
         public ICommand TapCommand { get => (ICommand)GetValue(TapCommandProperty); set => SetValue(TapCommandProperty, value); }
+        public bool EnableZoom { get; set; } = true;
+        public bool EnablePan { get; set; } = true;
+        public bool DoubleTapEnabled { get; set; } = true;
 
         double startX, startY;
 
@@ -25,6 +28,8 @@ namespace EventsApp
             pinch.PinchUpdated += (s, e) =>
             {
                 // Each update carries the change since the previous one.
+                if (!EnableZoom)
+                    return;
                 if (e.Status == GestureStatus.Running)
                     Scale = Clamp(Scale * e.Scale, 1, 4);
                 else if (e.Status == GestureStatus.Completed)
@@ -33,7 +38,7 @@ namespace EventsApp
             var pan = new PanGestureRecognizer();
             pan.PanUpdated += (s, e) =>
             {
-                if (!Panning)
+                if (!Panning || !EnablePan)
                     return;
                 if (e.StatusType == GestureStatus.Started)
                 {
@@ -51,6 +56,16 @@ namespace EventsApp
             };
             var tap = new TapGestureRecognizer();
             tap.Tapped += (s, e) => TapCommand?.Execute(null);
+            // A double tap zooms to 2x, or back to the plain image.
+            var doubleTap = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
+            doubleTap.Tapped += (s, e) =>
+            {
+                if (!DoubleTapEnabled)
+                    return;
+                Scale = Scale > 1 ? 1 : 2;
+                Panning = Scale > 1;
+            };
+            GestureRecognizers.Add(doubleTap);
             GestureRecognizers.Add(pinch);
             GestureRecognizers.Add(pan);
             GestureRecognizers.Add(tap);

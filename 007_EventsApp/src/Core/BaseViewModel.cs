@@ -10,7 +10,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using AppAuthModule;
+using EventsApp.Core;
 using AppConfig;
 using AppCore;
 using AppCore.Interfaces;
@@ -197,7 +197,7 @@ namespace EventsApp.Core
             set
             {
                 title = value;
-                RaisePropertyChanged("Title");
+                this.RaisePropertyChanged("Title");
             }
         }
 

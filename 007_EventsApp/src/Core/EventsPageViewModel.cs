@@ -90,7 +90,7 @@ namespace EventsApp.Core
             int paddingH = _parent.Payload["paddingH"]?.Value<int>() ?? 0;
             // The pixel height is divided by density, with a minimum of 1; for example, 3 at
             // density 2 gives 1.5, and a missing value gives 1.
-            float height = Math.Max((_parent.Payload["cellHeight"]?.Value<float>() ?? 0) / Core.Measures.Density, 1);
+            float height = Math.Max((_parent.Payload["cellHeight"]?.Value<float>() ?? 0) / Measures.Density, 1);
             var list = new List<BaseCellViewModel>();
 
             foreach (var elem in dayevents)

@@ -221,7 +221,7 @@ namespace EventsApp.Core
                 if (endSurvey)
                     route = null;
 
-                await surveyService.NavigateToNextOrPrevQuestionGroup(false, Navigator, nextGroup:true, endSurvey:endSurvey, route:route);
+                await surveyService.NavigateToNextOrPrevQuestionGroup(false, Navigator, navigateToNext:true, endSurvey:endSurvey, linkedGroup:route);
             }
             else
             {
@@ -269,7 +269,7 @@ namespace EventsApp.Core
                 surveyService.SaveAnswer(a);
             }
 
-            await surveyService.SaveAndSendAnswers(navigate: false);
+            await surveyService.SaveAndSendAnswers(closeSurveyHead: false);
         }
         public async System.Threading.Tasks.Task SaveFinishAndClose()
         {

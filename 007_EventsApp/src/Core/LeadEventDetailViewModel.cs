@@ -422,7 +422,7 @@ namespace EventsApp.Core
 				{
 					var par = new JObject();
 					par.Add("leadContactEvent", eventContact.CorrelationId);
-					await Pages.NavigatePage(_surveyPage, Navigator, payload: par);
+					await Pages.NavigatePage(_surveyPage, Navigator, options: par);
 				}
 				else
 				{

@@ -506,7 +506,7 @@ namespace EventsApp.Core
                 if("profile_placeholder.png" != avatar)
                 {
                     avatar = value;
-                    RaisePropertyChanged("Avatar");
+                    this.RaisePropertyChanged("Avatar");
                 }
             }
         }
@@ -574,7 +574,7 @@ namespace EventsApp.Core
                 if("profile_placeholder.png" != _avatar)
                 {
                     _avatar = value;
-                    RaisePropertyChanged("Avatar");
+                    this.RaisePropertyChanged("Avatar");
                 }
             }
         }

@@ -95,7 +95,7 @@ namespace EventsApp.Core
 
 		public static void AddResolver(IPageViewModelResolver resolver) => s_resolvers.Add(resolver);
 
-		public async Task<IPageViewModel> GetPageViewModel(string pageId, Func<IDisposable> onFetchFunc, IPageNavigator navigator, string buttonTitle = "", JObject options = null)
+		public async Task<IPageViewModel> GetPageViewModel(string pageId, Func<IDisposable> onFetchFunc = null, IPageNavigator navigator = null, string buttonTitle = "", JObject options = null)
 		{
 			foreach (var pvm in s_resolvers)
 			{
@@ -212,7 +212,7 @@ namespace EventsApp.Core
 						}
 						break;
 					case "booking":
-						vm = Build.ViewModel(() => new Core.ViewModels.BookingDateListPageViewModel(Context, page)); 
+						vm = Build.ViewModel(() => new Core.BookingDateListPageViewModel(Context, page)); 
 						break;
 					case "html":
 						vm = Build.ViewModel(() => new Core.ViewModels.HtmlWebPageViewModel(Context, page));
@@ -221,7 +221,7 @@ namespace EventsApp.Core
 						vm = Build.ViewModel(() => new Core.ViewModels.WebAppPageViewModel(Context, page));
 						break;
 					case "people":
-						vm = Build.ViewModel(() => new Core.ViewModels.PeoplePageViewModel(Context, page));
+						vm = Build.ViewModel(() => new Core.PeoplePageViewModel(Context, page));
 						break;
 					case "userpresence":
 						{
@@ -316,7 +316,7 @@ namespace EventsApp.Core
 
 						return unhandledViewModel;
 					case "worklog":
-						vm = Build.ViewModel(() => new Core.ViewModels.WorkLogListPageViewModel(Context, page, page.CorrelationId));
+						vm = Build.ViewModel(() => new Core.WorkLogListPageViewModel(Context, page, page.CorrelationId));
 						break;
 					case "survey":
 						var resVM = await SurveyService.GetSurveyViewModel(Context, page, navigator, restClient, LocalMachine, catalog, options, this);

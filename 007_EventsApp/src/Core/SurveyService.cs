@@ -472,7 +472,7 @@ namespace EventsApp.Core
             return CheckMandatoryAnswers(nextGroup, alreadyVisited);
         }
 
-        public static async Task<IPageViewModel> GetSurveyViewModel(IAppCoreContext context, AppPage page, IPageNavigator navigator, IRestAppModule restClient, ILocalMachineAppModule localMachine, IAppCatalog catalog, Newtonsoft.Json.Linq.JObject options, NavigationPages navigationPages, object p)
+        public static async Task<IPageViewModel> GetSurveyViewModel(IAppCoreContext context, AppPage page, IPageNavigator navigator, IRestAppModule restClient, ILocalMachineAppModule localMachine, IAppCatalog catalog, Newtonsoft.Json.Linq.JObject options, NavigationPages navigationPages, object p = null)
         {
             // A limit that parses to 1 means only one submission is allowed. That path opens the
             // existing head if it is still editable (status above 0) and reports an

@@ -7,6 +7,7 @@ using EventsApp.Core.Modules;
 using EventsApp.Core.Models;
 using EventsApp.Entities;
 using MvvmHelpers;
+using Nostromo;
 using Nostromo.Helpers;
 using Nostromo.Interfaces;
 using Nostromo.Navigation;

@@ -107,8 +107,8 @@ namespace EventsApp.SL
                     case Device.Android:
                         await UseNativeMapApp(placemark);
                         break;
-                    case Device.WinPhone:
-                    case Device.Windows:
+                    case "WinPhone":
+                    case "Windows":
                         // Windows platforms throw; other platforms not listed do nothing.
                         throw new NotImplementedException("Funzione non completamente implementata su windows");
                 }

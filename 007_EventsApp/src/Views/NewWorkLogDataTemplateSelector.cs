@@ -1,6 +1,7 @@
 using System;
 using Xamarin.Forms;
 using static EventsApp.Core.NewWorkLogItemViewModel;
+using Cell = EventsApp.Core.NewWorkLogItemViewModel.Cell;
 
 namespace EventsApp.Views
 {

@@ -242,7 +242,10 @@ namespace Unosquare.Labs.EmbedIO.Constants
     {
         Regex
     }
+}
 
+namespace Unosquare.Labs.EmbedIO
+{
     public enum HttpVerbs
     {
         Any,

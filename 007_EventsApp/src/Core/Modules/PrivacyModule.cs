@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AppCore;
 using AppCore.Interfaces;
 using EventsApp.Core.Handler;
 using EventsWS.Models;
