@@ -3,6 +3,7 @@ using Xamarin.Forms;
 
 namespace EventsApp
 {
+    [Nostromo.ViewForAttribute(typeof(EventsApp.Core.HomeButtonCellViewModel))]
     public partial class HomeCellView : BaseViewCell
     {
         public HomeCellView()

@@ -4,6 +4,7 @@ namespace EventsApp
     using Xamarin.Forms.Xaml;
     
     
+    [Nostromo.ViewForAttribute(typeof(EventsApp.Core.LeadProjectListCellViewModel))]
     public partial class LeadProjectCellView : global::Xamarin.Forms.ViewCell
     {
         public LeadProjectCellView()
