@@ -1,4 +1,5 @@
 using EventsApp.Core;
+using EventsApp.Core.ViewModels;
 using Nostromo;
 using Xamarin.Forms.Xaml;
 
