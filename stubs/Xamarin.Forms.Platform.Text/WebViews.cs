@@ -9,7 +9,10 @@ namespace Xamarin.Forms.Platform.Text
     public static class WebViews
     {
         private const int MaxRedirects = 10;
-        private static readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        private static HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
+        /// <summary>Forgets the cookies the web views were given (a phone's browser cache clear).</summary>
+        public static void ClearCookies() => http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
 
         /// <summary>
         /// Acts as the view's renderer: loads its Source now and whenever it changes. The screen

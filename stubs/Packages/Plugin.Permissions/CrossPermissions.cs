@@ -56,7 +56,8 @@ namespace Plugin.Permissions.Abstractions
     {
         Camera,
         Location,
-        Storage
+        Storage,
+        Calendar
     }
 
     public enum PermissionStatus
