@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
+using AppCore;
 using EventsApp.Core;
 using EventsApp.Core.Interfaces;
 using EventsApp.Devices;
