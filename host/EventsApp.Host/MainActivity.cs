@@ -65,12 +65,11 @@ namespace EventsApp.Host
 
             // A tap on a shown notification brings its extras here, as its PendingIntent does to
             // the Android activity.
-            NotificationService.ContentIntent = extras => Platform.Invoke(() =>
+            NotificationService.ContentIntent = extras =>
             {
                 OnNewIntent(extras);
                 OnResume();
-                return Task.CompletedTask;
-            });
+            };
 
             app = await Platform.Invoke(() => new App(c, new[] { typeof(NotificationService).Assembly }));
             await Platform.Invoke(() =>
@@ -86,31 +85,49 @@ namespace EventsApp.Host
 
         public static void OnNewIntent(IDictionary<string, string> extras)
         {
-            foreach (var extra in extras)
+            lock (intentExtras)
             {
-                intentExtras[extra.Key] = extra.Value;
+                foreach (var extra in extras)
+                {
+                    intentExtras[extra.Key] = extra.Value;
+                }
             }
         }
 
         /// <summary>routeTo is removed once it has been used, so a later resume does not navigate to the same place again.</summary>
         private static void CheckNotificationNavigation()
         {
-            if (intentExtras.TryGetValue("routeTo", out var s) && !string.IsNullOrWhiteSpace(s))
+            string s;
+            lock (intentExtras)
             {
+                if (!intentExtras.TryGetValue("routeTo", out s) || string.IsNullOrWhiteSpace(s))
+                {
+                    return;
+                }
                 intentExtras.Remove("routeTo");
-                NavigationPages.SetNavigationWithRoute(s);
             }
+            NavigationPages.SetNavigationWithRoute(s);
         }
 
-        public static void OnPause()
+        /// <summary>The activity leaves the screen: the App sleeps (on the UI thread).</summary>
+        public static Task OnPause()
         {
-            app.SendSleep();
+            return Platform.Invoke(() =>
+            {
+                app.SendSleep();
+                return Task.CompletedTask;
+            });
         }
 
-        public static void OnResume()
+        /// <summary>The activity comes back: the App resumes, then follows a routeTo it was brought.</summary>
+        public static Task OnResume()
         {
-            app.SendResume();
-            CheckNotificationNavigation();
+            return Platform.Invoke(() =>
+            {
+                app.SendResume();
+                CheckNotificationNavigation();
+                return Task.CompletedTask;
+            });
         }
 
         public static void EnableNLogConsole()
