@@ -88,7 +88,7 @@ namespace EventsApp.Devices
                 RegisteredDeviceToken = obsDeviceToken.Value;
                 RegisteredTags = tags;
             }
-            Screen.Notice($"Push: device registered with tags: {string.Join(", ", tags)}");
+            Screen.Notice(tags.Length == 0 ? "Push: device registered without tags" : $"Push: device registered with tags: {string.Join(", ", tags)}");
         }
 
         public void SetDeviceToken(object token)
