@@ -93,11 +93,14 @@ namespace EventsApp.Core
                 await _content.Fetch(new[] { key });
             }
             var path = _content.GetLocalPath(key);
-            // A photo that could not be fetched, or is not a JPEG, is left out.
-            if (!File.Exists(path) || !PdfService.TryReadJpegSize(path, out var width, out var height, out _))
+            // A photo that could not be fetched, or is not an image, is left out.
+            var size = File.Exists(path) ? SkiaSharp.SKBitmap.DecodeBounds(path) : default;
+            if (size.Width <= 0)
             {
                 return;
             }
+            var width = size.Width;
+            var height = size.Height;
             var w = Math.Min(ImageWidth, width);
             var h = (int)Math.Round((double)w * height / width);
             newPageIfFull(h);
