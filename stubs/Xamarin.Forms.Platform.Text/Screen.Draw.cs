@@ -153,6 +153,10 @@ namespace Xamarin.Forms.Platform.Text
 
         static void DrawPage(Page page)
         {
+            if (page == null)
+            {
+                return;
+            }
             Watch(page);
             if (page is NavigationPage nav)
             {

@@ -142,10 +142,10 @@ namespace Xamarin.Forms.Platform.Text
         }
     }
 
-    /// <summary>The app's own file store, in a folder under the user's local data.</summary>
+    /// <summary>The app's own file store, in a folder under EVENTSAPP_DATA_DIR (default: the user's local data).</summary>
     internal class TextIsolatedStorage : IIsolatedStorageFile
     {
-        private static readonly string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EventsApp", "IsolatedStorage");
+        private static readonly string root = Path.Combine(Environment.GetEnvironmentVariable("EVENTSAPP_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EventsApp"), "IsolatedStorage");
 
         public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
 

@@ -17,11 +17,6 @@ namespace EventsApp.Tests
     /// <summary>A bootstrapper wired as the app wires it (002 defaults, token auth), storing under a fresh folder.</summary>
     static class TestApp
     {
-        static TestApp()
-        {
-            Environment.SetEnvironmentVariable("EVENTSAPP_DATA_DIR", Path.Combine(Path.GetTempPath(), "eventsapp-tests"));
-        }
-
         public static IAppCoreBootstrapper Bootstrap(string serverUrl, string storageSubPath = null)
         {
             return new DefaultAppCoreBootstrapper(serverUrl)
