@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using EventsApp.Core;
 using EventsApp.Host;
+using Nostromo;
+using Nostromo.Interfaces;
 using Xamarin.Forms.Platform.Text;
 using Xunit;
 
@@ -29,11 +32,15 @@ namespace EventsApp.Tests
         public ServerFixture Server { get; } = new ServerFixture();
         public App App { get; }
 
+        /// <summary>What the screen showed once the start was over: the login page.</summary>
+        public string StartScreen { get; }
+
         public AppFixture()
         {
             Globals.AppServerUrl = Server.Url + "/";
             App = MainActivity.OnCreate().GetAwaiter().GetResult();
             Screen.Start(App);
+            StartScreen = WaitFor("[button] LOGIN");
         }
 
         public string WaitFor(string text, int timeoutMs = 15000) => Screen.WaitFor(text, timeoutMs);
@@ -49,6 +56,50 @@ namespace EventsApp.Tests
 
         /// <summary>Types into the entry that follows the label showing the text.</summary>
         public void Type(string label, string value) => Screen.Execute($"type {Number(label) + 1} {value}");
+
+        /// <summary>
+        /// Brings the app to its home tabs with the user logged in: another user is logged out
+        /// first, as the burger menu's logout does; then the splash runs again and the login and
+        /// privacy pages are answered on the screen as a person would.
+        /// </summary>
+        public void Home(string user = "mario", string password = "mario123")
+        {
+            var context = App.MainContext;
+            Platform.Invoke(async () =>
+            {
+                if (context.UserIdentity?.UserName != user)
+                {
+                    context.ResolveModule<AppAuthModule>().Logout();
+                }
+                await ((IPageNavigator)App).SetNewRootAsync(Build.ViewModel(() => new SyncPageViewModel(context)));
+            }).GetAwaiter().GetResult();
+            var until = DateTime.UtcNow.AddSeconds(30);
+            var last = "";
+            while (DateTime.UtcNow < until)
+            {
+                var screen = Screen.Render();
+                if (screen != last)
+                {
+                    last = screen;
+                    if (screen.Contains("[tab*]"))
+                    {
+                        return;
+                    }
+                    if (screen.Contains("[button] LOGIN") && screen.Contains("[entry]  <>"))
+                    {
+                        Type("USERNAME", user);
+                        Type("PASSWORD", password);
+                        Tap("[button] LOGIN");
+                    }
+                    else if (screen.Contains("== PRIVACY POLICY ==") && screen.Contains("[button] Accept"))
+                    {
+                        Tap("[button] Accept");
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("the home tabs were not reached:\n" + last);
+        }
 
         public void Dispose()
         {

@@ -15,16 +15,9 @@ namespace EventsApp.Tests
         [Fact]
         public void TheStartReachesTheLoginAndASeededUserTheHomeTabs()
         {
-            app.WaitFor("[button] LOGIN");
-            app.Type("USERNAME", "mario");
-            app.Type("PASSWORD", "mario123");
-            app.Tap("[button] LOGIN");
-            app.WaitFor("We keep your name");
-            app.Tap("[button] Accept");
-            app.WaitFor("participants of the event");
-            app.Tap("[button] Accept");
-            app.WaitFor("[tab*]");
-            app.WaitFor("Room booking");
+            Assert.Contains("USERNAME", app.StartScreen);
+            app.Home("mario", "mario123");
+            Assert.Contains("Room booking", app.WaitFor("[tab*]"));
         }
     }
 }
