@@ -31,7 +31,8 @@ namespace AppCore
 
         /// <summary>
         /// Fills the object's public settable properties that are still null and whose type the
-        /// context can resolve with the modules of that type.
+        /// context can resolve with the modules of that type, the others with the app container's
+        /// services of their type (the device services), when it has one.
         /// </summary>
         public static void Populate(this IAppCoreContext context, object target)
         {
@@ -39,6 +40,8 @@ namespace AppCore
             {
                 if (property.CanWrite && property.GetIndexParameters().Length == 0 && property.GetValue(target) == null && context.CanResolve(property.PropertyType))
                     property.SetValue(target, context.ResolveModule(property.PropertyType));
+                else if (property.CanWrite && property.GetIndexParameters().Length == 0 && property.GetValue(target) == null && Nostromo.Container.Default?.ResolveOptional(property.PropertyType) is object service)
+                    property.SetValue(target, service);
             }
         }
     }

@@ -20,5 +20,11 @@ namespace Nostromo
         {
             return _container.Resolve<T>();
         }
+
+        /// <summary>The registered service of the type; null when there is none.</summary>
+        public object ResolveOptional(System.Type type)
+        {
+            return _container.ResolveOptional(type);
+        }
     }
 }
