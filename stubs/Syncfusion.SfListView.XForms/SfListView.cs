@@ -95,6 +95,13 @@ namespace Syncfusion.ListView.XForms
             Render();
         }
 
+        /// <summary>A tap on an item's row (the text screen draws the rows and taps through this).</summary>
+        public void SendItemTapped(object item)
+        {
+            SelectedItem = item;
+            ItemTapped?.Invoke(this, new ItemTappedEventArgs(item));
+        }
+
         void ItemsSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => Render();
 
         void Render()
@@ -108,14 +115,7 @@ namespace Syncfusion.ListView.XForms
                 var content = template?.CreateContent();
                 var row = (content as ViewCell)?.View ?? content as View ?? new Label { Text = item?.ToString() };
                 row.BindingContext = item;
-                row.GestureRecognizers.Add(new TapGestureRecognizer
-                {
-                    Command = new Command(() =>
-                    {
-                        SelectedItem = item;
-                        ItemTapped?.Invoke(this, new ItemTappedEventArgs(item));
-                    })
-                });
+                row.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => SendItemTapped(item)) });
                 rows.Children.Add(row);
             }
         }
