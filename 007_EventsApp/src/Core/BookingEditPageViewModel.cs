@@ -420,8 +420,8 @@ namespace EventsApp.Core
             // Requires edit mode, since _booking supplies the booking and room IDs.
             string bookingId = _booking.ID;
             string roomId = _booking.IdRoom;
-            var i = _toCombo.SelectedItem;
-            string bookingFromId = _toCombo.Source.ElementAt(i).Key;
+            var i = _fromCombo.SelectedItem;
+            string bookingFromId = _fromCombo.Source.ElementAt(i).Key;
 
             var confirm1 = await UserDialogs.Instance.ConfirmAsync(new ConfirmConfig { Message = Catalog.GetValue("Areyousuretodelete") });
             if (confirm1)
