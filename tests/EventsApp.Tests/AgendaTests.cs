@@ -215,9 +215,10 @@ namespace EventsApp.Tests
                 Screen.Execute($"type {app.Number("[picker] 16:30")} 17:00");
                 Tap("[button] Save");
                 app.WaitFor("Request update calendar");
-                Tap("[Cancel]");
+                Tap("[OK]");
                 Tap("16:00-17:00 | Mario Rossi");
                 Assert.Equal("1700", (string)Assert.Single(BookingsOf(mario, "u1"))["To"]["ID"]);
+                Assert.Contains("DTEND:" + DateTime.UtcNow.Date.AddDays(2).ToString("yyyyMMdd") + "T160000Z", CalendarEntry("SUMMARY:Internal meeting"));
 
                 Tap("[button] Delete");
                 Tap("[OK]");
@@ -225,6 +226,7 @@ namespace EventsApp.Tests
                 Tap("[OK]");
                 app.WaitFor("[tap] 16:00\n");
                 Assert.Empty(BookingsOf(mario, "u1"));
+                Assert.Null(CalendarEntry("SUMMARY:Internal meeting"));
             }
             finally
             {
