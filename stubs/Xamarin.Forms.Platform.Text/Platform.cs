@@ -38,6 +38,7 @@ namespace Xamarin.Forms.Platform.Text
                 Device.PlatformServices = new TextPlatformServices();
                 Device.SetIdiom(TargetIdiom.Phone);
                 DependencyService.Register<ISystemResourcesProvider, TextSystemResources>();
+                DependencyService.Register<IDeserializer, TextDeserializer>();
             }
         }
 

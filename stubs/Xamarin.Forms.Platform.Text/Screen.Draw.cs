@@ -264,7 +264,9 @@ namespace Xamarin.Forms.Platform.Text
                     {
                         WebViews.Attach(web);
                     }
-                    Add(indent, $"[web] {(web.Source as UrlWebViewSource)?.Url ?? (web.Source as HtmlWebViewSource)?.BaseUrl}");
+                    var url = (web.Source as UrlWebViewSource)?.Url ?? (web.Source as HtmlWebViewSource)?.BaseUrl;
+                    // `type N name=value&...` sends the page's form with those fields (as a GET of the page).
+                    Add(indent, $"[web] {url}", null, enabled && url != null ? t => _ = WebViews.NavigateAsync(web, url + (url.Contains('?') ? "&" : "?") + t) : (Action<string>)null);
                     return;
                 case ListView list:
                     DrawList(list, indent);

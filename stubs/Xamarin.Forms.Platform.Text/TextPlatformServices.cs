@@ -1,10 +1,13 @@
 // Stand-in for a Xamarin.Forms platform's services (no Linux platform is served): the UI thread
-// queue, real timers, named sizes and colours, hashes, HTTP streams and a file store.
+// queue, real timers, named sizes and colours, hashes, HTTP streams, a file store and the
+// Application.Properties file.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -160,7 +163,30 @@ namespace Xamarin.Forms.Platform.Text
         public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) =>
             Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
 
-        private static string Full(string path) => Path.Combine(root, path);
+        internal static string Full(string path) => Path.Combine(root, path);
+    }
+
+    /// <summary>Application.Properties, kept in a file of the app's store as a phone's platform keeps them.</summary>
+    internal class TextDeserializer : IDeserializer
+    {
+        private static readonly string path = TextIsolatedStorage.Full("PropertyStore.forms");
+        private static readonly DataContractSerializer serializer = new DataContractSerializer(typeof(Dictionary<string, object>));
+
+        public Task<IDictionary<string, object>> DeserializePropertiesAsync()
+        {
+            if (!File.Exists(path))
+                return Task.FromResult<IDictionary<string, object>>(null);
+            using (var stream = File.OpenRead(path))
+                return Task.FromResult((IDictionary<string, object>)serializer.ReadObject(stream));
+        }
+
+        public Task SerializePropertiesAsync(IDictionary<string, object> properties)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(path))
+                serializer.WriteObject(stream, new Dictionary<string, object>(properties));
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>The platform's resources: the Device.Styles text styles, sized by the named sizes.</summary>

@@ -53,7 +53,9 @@ namespace Xamarin.Forms.Platform.Text
                             var status = (int)response.StatusCode;
                             if (status >= 300 && status < 400 && response.Headers.Location != null)
                             {
-                                url = new Uri(uri, response.Headers.Location).ToString();
+                                // An absolute Location is followed as the server wrote it (Uri would add a '/' to eventsapp://signin?code=).
+                                var location = response.Headers.Location;
+                                url = location.IsAbsoluteUri ? location.OriginalString : new Uri(uri, location).ToString();
                                 continue;
                             }
                             if (!response.IsSuccessStatusCode)

@@ -39,6 +39,19 @@ namespace EventsApp.Views
         public Action OnStartLoad { get; set; }
         public Action OnFinishLoad { get; set; }
 
+        public HybridWebView()
+        {
+            // A page going to a registered URL (a sign-in callback) is stopped and handed to OpenUrl.
+            Navigating += (sender, e) =>
+            {
+                if (IsRegisteredUrl(e.Url))
+                {
+                    e.Cancel = true;
+                    OpenUrl(e.Url);
+                }
+            };
+        }
+
         static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
         {
             var view = (HybridWebView)bindable;

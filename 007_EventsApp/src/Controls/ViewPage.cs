@@ -71,6 +71,9 @@ namespace EventsApp
         async Task ShowBurgerMenu(BaseViewModel vm)
         {
             var menu = await vm.GetBurgerMenu();
+            // The menu navigates for the page that opened it, and closes before it does.
+            menu.Navigator = vm.Navigator;
+            ((BurgerMenuViewModel)menu).OnNavigate = () => Navigation.PopPopupAsync();
             var popup = Build.View<PopupPage>(menu);
             popup.BindingContext = menu;
             await Navigation.PushPopupAsync(popup);

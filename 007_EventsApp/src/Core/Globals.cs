@@ -21,6 +21,11 @@ namespace EventsApp.Core
         /// <summary>"guest", "registration", "registration+guest"; anything else is the legacy mode.</summary>
         public static string AccessMode { get; set; } = setting("EVENTSAPP_ACCESS_MODE");
         public static string APIVersion { get; set; } = setting("EVENTSAPP_API_VERSION", "1");
+        /// <summary>The sign-in services the web login providers open (default: the events server).</summary>
+        public static string IdentityUrl => setting("EVENTSAPP_IDENTITY_URL", AppServerUrl);
+        public static string MindsphereUrl => setting("EVENTSAPP_MINDSPHERE_URL", AppServerUrl);
+        /// <summary>Class name of the additional login provider the login page uses instead of the default one.</summary>
+        public static string LoginProvider { get; set; } = setting("EVENTSAPP_LOGIN_PROVIDER");
 
         public static string AppName { get; set; } = "EventsApp";
         public static string AppVersion { get; set; } = assemblyVersion;

@@ -69,7 +69,7 @@ namespace EventsApp.LoginProviders
             // The redirect_uri here must match the one sent to the token endpoint in
             // prepareOAUTHTokenUri, so both are built from the same AppTenant, AppInternalName and
             // Region.
-            return $"https://{AppTenant}.piam.{Region}.mindsphere.io/oauth/authorize?login_hint={userTenant}&response_type=code&client_id={ClientId}&redirect_uri=https://{AppTenant}-{AppInternalName}.{Region}.mindsphere.io/login";
+            return $"{Globals.MindsphereUrl}oauth/authorize?login_hint={userTenant}&response_type=code&client_id={ClientId}&redirect_uri=https://{AppTenant}-{AppInternalName}.{Region}.mindsphere.io/login";
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace EventsApp.LoginProviders
         public static string prepareOAUTHTokenUri()
         {
             // The token request repeats the login redirect_uri as a query parameter.
-            return $"https://{AppTenant}.piam.{Region}.mindsphere.io/oauth/token?redirect_uri=https://" +
+            return $"{Globals.MindsphereUrl}oauth/token?redirect_uri=https://" +
                 $"{AppTenant}-{AppInternalName}.{Region}.mindsphere.io/login";
         }
 
@@ -214,7 +214,7 @@ namespace EventsApp.LoginProviders
             paramsList.Add(new KeyValuePair<string, string>("refresh_token", accessTokenResponse["refresh_token"]?.ToString() ?? ""));
             paramsList.Add(new KeyValuePair<string, string>("expires_in", accessTokenResponse["expires_in"]?.ToString() ?? ""));
 
-            HttpRequestMessage msg = new HttpRequestMessage(HttpMethod.Post, "https://login.eventsapp.example/connect/transform?provider=sa4ms");
+            HttpRequestMessage msg = new HttpRequestMessage(HttpMethod.Post, Globals.IdentityUrl + "connect/transform?provider=sa4ms");
             msg.Content = new FormUrlEncodedContent(paramsList);
             HttpResponseMessage response = await client.SendAsync(msg);
 
@@ -253,7 +253,7 @@ namespace EventsApp.LoginProviders
             paramsList.Add(new KeyValuePair<string, string>("client_id", Globals.SAIDENTITY_ClientId));
             paramsList.Add(new KeyValuePair<string, string>("client_secret", Globals.SAIDENTITY_ClientSecret));
 
-            HttpRequestMessage msg = new HttpRequestMessage(HttpMethod.Post, "https://login.eventsapp.example/connect/token");
+            HttpRequestMessage msg = new HttpRequestMessage(HttpMethod.Post, Globals.IdentityUrl + "connect/token");
             msg.Content = new FormUrlEncodedContent(paramsList);
             HttpResponseMessage response = await client.SendAsync(msg);
 

@@ -92,7 +92,7 @@ namespace EventsApp.LoginProviders
 
         public static string prepareLoginUrl()
         {
-            return "https://identity.example/connect/authorize?client_id=" + Globals.SAIDENTITY_ClientId + "&scope=openid%20profile%20offline_access&response_type=code&redirect_uri=" + Globals.SAIDENTITY_RedirectUri + "&nonce=" + Guid.NewGuid().ToString("N");
+            return Globals.IdentityUrl + "connect/authorize?client_id=" + Globals.SAIDENTITY_ClientId + "&scope=openid%20profile%20offline_access&response_type=code&redirect_uri=" + Globals.SAIDENTITY_RedirectUri + "&nonce=" + Guid.NewGuid().ToString("N");
         }
 
         public static string prepareLoginRedirectRegEx()
@@ -146,7 +146,7 @@ namespace EventsApp.LoginProviders
         async Task<IUserIdentity> SAIdentityToUserIdentity(IAppCoreContext context, string code)
         {
 
-            string url = "https://identity.example/connect/token";
+            string url = Globals.IdentityUrl + "connect/token";
             var client = getClient(context);
 
             var values = new List<KeyValuePair<string, string>>();
@@ -195,7 +195,7 @@ namespace EventsApp.LoginProviders
             values.Add(new KeyValuePair<string, string>("grant_type", "refresh_token"));
             values.Add(new KeyValuePair<string, string>("client_id", Globals.SAIDENTITY_ClientId));
             values.Add(new KeyValuePair<string, string>("client_secret", Globals.SAIDENTITY_ClientSecret));
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://identity.example/connect/token")
+            var request = new HttpRequestMessage(HttpMethod.Post, Globals.IdentityUrl + "connect/token")
             {
                 Content = new FormUrlEncodedContent(values)
             };
@@ -228,7 +228,7 @@ namespace EventsApp.LoginProviders
         /// </summary>
         public bool CanHandleRefreshFor(string issuer)
         {
-            return issuer.StartsWith("https://identity.example");
+            return issuer.StartsWith(Globals.IdentityUrl);
         }
     }
 }

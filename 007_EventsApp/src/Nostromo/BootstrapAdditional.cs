@@ -1,3 +1,4 @@
+using System.Linq;
 using AppCore.Interfaces;
 using EventsApp.Core;
 using EventsApp.Core.Interfaces;
@@ -21,8 +22,16 @@ namespace Nostromo
             {
                 new SAIdentityLoginProvider(),
                 new SA4MSLoginProvider(Globals.SA4MS_AppTenant),
-                new WebBrowserRedirectionLoginProvider()
+                // The generic provider opens the identity service's sign-in (and sign-up) page and
+                // hands the code it gets back to /token/transform.
+                new WebBrowserRedirectionLoginProvider { Configuration =
+                {
+                    ["authenticationUrl"] = SAIdentityLoginProvider.prepareLoginUrl(), ["registrationUrl"] = SAIdentityLoginProvider.prepareLoginUrl(),
+                    ["callbackUrlAuthentication"] = SAIdentityLoginProvider.prepareLoginRedirectRegEx(), ["callbackUrlRegistration"] = SAIdentityLoginProvider.prepareLoginRedirectRegEx(),
+                    ["tokenParameterName"] = "code", ["providerName"] = "saidentity"
+                } }
             };
+            providers.DefaultProvider = providers.AdditionalProviders.FirstOrDefault(p => p.GetType().Name == Globals.LoginProvider) ?? providers.DefaultProvider;
         }
     }
 }
