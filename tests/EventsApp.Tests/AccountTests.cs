@@ -34,13 +34,14 @@ namespace EventsApp.Tests
             return app.WaitFor("[button] LOGIN");
         }
 
-        void Splash()
+        void Splash(bool logout = true)
         {
             Platform.Invoke(async () =>
             {
                 while (app.App.MainPage.Navigation.ModalStack.Count > 0)
                     await app.App.MainPage.Navigation.PopModalAsync();
-                Context.ResolveModule<AppAuthModule>().Logout();
+                if (logout)
+                    Context.ResolveModule<AppAuthModule>().Logout();
                 await ((IPageNavigator)app.App).SetNewRootAsync(Build.ViewModel(() => new SyncPageViewModel(Context)));
             }).GetAwaiter().GetResult();
         }
@@ -98,8 +99,10 @@ namespace EventsApp.Tests
             Login("mario", "mario123");
             AcceptPrivacy();
             Assert.Equal("u1", Context.UserIdentity.UserIdentifier);
-            var accepted = Context.ResolveModule<IPersistenceAppModule>().GetObject<List<string>>("privacyaccepted");
-            Assert.Equal(2, accepted.Count);
+            Assert.Equal(2, Context.ResolveModule<IPersistenceAppModule>().GetObject<List<string>>("privacyaccepted").Count);
+            // The next start finds both texts accepted and goes straight home.
+            Splash(logout: false);
+            Assert.DoesNotContain("PRIVACY", app.WaitFor("Room booking"));
         }
 
         [Fact]
@@ -113,7 +116,8 @@ namespace EventsApp.Tests
             app.WaitFor("We keep your name");
             app.Tap("[button] Decline");
             app.WaitFor("[button] LOGIN");
-            Assert.Null(Context.UserIdentity);
+            // The login page logs the user out as it appears.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Context.UserIdentity == null, 5000));
         }
 
         [Fact]
