@@ -78,7 +78,10 @@ namespace PeldeTia
                         png = data.ToArray();
                 }
             }
-            return ImageSource.FromStream(() => new MemoryStream(png));
+            var source = ImageSource.FromStream(() => new MemoryStream(png));
+            // The drawn text is the image's name, as a screen reader would read it.
+            AutomationProperties.SetName(source, text);
+            return source;
         }
 
         private static float Measure(SKTextRun run, SKPaint paint)

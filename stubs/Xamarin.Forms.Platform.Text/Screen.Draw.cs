@@ -169,14 +169,14 @@ namespace Xamarin.Forms.Platform.Text
             }
             foreach (var tool in page.ToolbarItems.Where(t => t.IsEnabled))
             {
-                Add("", $"[toolbar] {tool.Text}", () => ((IMenuItemController)tool).Activate());
+                Add("", $"[toolbar] {tool.Text ?? Icon(tool.IconImageSource)}", () => ((IMenuItemController)tool).Activate());
             }
             switch (page)
             {
                 case TabbedPage tabs:
                     foreach (var tab in tabs.Children)
                     {
-                        Add("", $"[tab{(tab == tabs.CurrentPage ? "*" : "")}] {tab.Title}", () => tabs.CurrentPage = tab);
+                        Add("", $"[tab{(tab == tabs.CurrentPage ? "*" : "")}] {tab.Title ?? Icon(tab.IconImageSource)}", () => tabs.CurrentPage = tab);
                     }
                     DrawPage(tabs.CurrentPage);
                     break;
@@ -193,6 +193,9 @@ namespace Xamarin.Forms.Platform.Text
                     break;
             }
         }
+
+        /// <summary>An icon shows as its name (the drawn text), where it has one.</summary>
+        static string Icon(ImageSource icon) => icon == null ? null : AutomationProperties.GetName(icon);
 
         static void DrawView(Element e, string indent, bool inRow)
         {

@@ -38,6 +38,7 @@ namespace EventsApp.Tests
         public AppFixture()
         {
             Globals.AppServerUrl = Server.Url + "/";
+            Globals.InternalServerPort = ServerFixture.FreePort();
             App = MainActivity.OnCreate().GetAwaiter().GetResult();
             Screen.Start(App);
             StartScreen = WaitFor("[button] LOGIN");

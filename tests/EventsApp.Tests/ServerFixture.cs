@@ -14,12 +14,18 @@ namespace EventsApp.Tests
 
         public ServerFixture()
         {
+            Url = $"http://127.0.0.1:{FreePort()}";
+            app = EventsServer.ServerHost.Start(Url);
+        }
+
+        /// <summary>A loopback port no one listens on now.</summary>
+        public static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            app = EventsServer.ServerHost.Start(Url);
+            return port;
         }
 
         public void Dispose() => app.DisposeAsync().AsTask().GetAwaiter().GetResult();

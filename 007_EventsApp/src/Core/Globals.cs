@@ -32,6 +32,8 @@ namespace EventsApp.Core
         public static int AvatarRequestSize { get; set; } = 200;
         /// <summary>Days a cached app page stays usable offline.</summary>
         public static int CacheOfflineTimeExpiration { get; set; } = 30;
+        /// <summary>First port the internal web server tries on 127.0.0.1.</summary>
+        public static int InternalServerPort { get; set; } = int.Parse(setting("EVENTSAPP_INTERNAL_PORT", "8080"));
 
         public static bool AndroidFullScreenSplash { get; set; }
         public static bool iOSFullScreenSplash { get; set; }

@@ -34,7 +34,7 @@ namespace EventsApp.Core.Modules
         /// Starting port; it is incremented each time binding fails with a socket error, so RootUri
         /// can change while the app runs.
         /// </summary>
-        static int s_port = 8080;
+        static int s_port = Globals.InternalServerPort;
 
         static string s_rootUri = "http://127.0.0.1:";
 
