@@ -94,6 +94,12 @@ namespace EventsApp
 				page.Title = null;
 
 				Children.Add(page);
+				// Tabs that come after this page got its parent are attached now, as OnParentSet
+				// attaches those already there.
+				if (Parent != null)
+				{
+					(button.PageViewModel as BaseViewModel)?.Attached();
+				}
 			}
 
 			if (buttons.Any())

@@ -3,6 +3,8 @@ using Nostromo;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -18,7 +20,10 @@ namespace EventsApp
             InitializeComponent();
             // Each new NativeFuncs dictionary from the view model is re-registered with the web
             // view through the setter below.
-            this.WhenAnyValue(x => x.WebPageViewModel.NativeFuncs).BindTo(this, x => x.NativeFuncs);
+            // The view model's functions answer at once; the web view awaits them, off the UI thread.
+            this.WhenAnyValue(x => x.WebPageViewModel.NativeFuncs)
+                .Select(funcs => funcs?.ToDictionary(f => f.Key, f => (Func<string, Task<object[]>>)(data => Task.Run(() => f.Value(data)))))
+                .BindTo(this, x => x.NativeFuncs);
             CanGoBack = false;
             webview.OnStartLoad = Webview_OnStartLoad;
             webview.OnFinishLoad = async () => await Webview_OnFinishLoad();

@@ -52,18 +52,11 @@ namespace Xamarin.Forms.Platform.Text
             }
         }
 
-        /// <summary>Colour names and hex values as XAML reads them; anything else is Color.Default.</summary>
-        public Color GetNamedColor(string name)
-        {
-            try
-            {
-                return (Color)new ColorTypeConverter().ConvertFromInvariantString(name);
-            }
-            catch (InvalidOperationException)
-            {
-                return Color.Default;
-            }
-        }
+        /// <summary>
+        /// The platform has no colours of its own: ColorTypeConverter reads the colour names and hex
+        /// values itself and asks here only for the rest.
+        /// </summary>
+        public Color GetNamedColor(string name) => Color.Default;
 
         /// <summary>
         /// Text views measure as lines of characters (0.6 em wide, 1.2 em high) wrapped to the

@@ -33,7 +33,8 @@ namespace AppCore.XamAnd.Implementations
             switch (storage)
             {
                 case StorageType.Documents: return "documents";
-                case StorageType.Cache: return "cache";
+                // The HTML pages find the cached contents under the private folder's "webcache".
+                case StorageType.Cache: return Path.Combine("private", "webcache");
                 case StorageType.AppInternalPrivateFolder: return "private";
                 case StorageType.File: return "files";
                 case StorageType.LocalCache: return "localcache";

@@ -9,7 +9,8 @@ namespace EventsApp.Converters
 {
     /// <summary>
     /// Colour named by a page payload: a theme colour name ("textColor", "PrimaryColor"…, from the
-    /// application resources), or a colour name or hex value ("white", "#FF0000").
+    /// application resources), or a colour name or hex value ("white", "#FF0000"); any other name
+    /// (e.g. "separatorBackgroundColor") leaves the default colour.
     /// </summary>
     public class ColorConverter : IValueConverter
     {
@@ -20,7 +21,14 @@ namespace EventsApp.Converters
                 return Color.Default;
             if (Enum.TryParse(text, true, out ColorTheme theme) && Application.Current.Resources.TryGetValue(theme.ToString(), out var color))
                 return color;
-            return new ColorTypeConverter().ConvertFromInvariantString(text);
+            try
+            {
+                return new ColorTypeConverter().ConvertFromInvariantString(text);
+            }
+            catch (InvalidOperationException)
+            {
+                return Color.Default;
+            }
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();

@@ -67,6 +67,12 @@ namespace Unosquare.Labs.EmbedIO
         }
     }
 
+    public static class ModuleMap
+    {
+        /// <summary>The handler path that matches every request path.</summary>
+        public const string AnyPath = "*";
+    }
+
     public abstract class WebModuleBase : IWebModule
     {
         readonly List<(string path, HttpVerbs verb, Func<IHttpContext, CancellationToken, Task<bool>> handler)> handlers =
@@ -74,7 +80,7 @@ namespace Unosquare.Labs.EmbedIO
 
         public abstract string Name { get; }
 
-        /// <summary>Adds a handler; a null path matches every path.</summary>
+        /// <summary>Adds a handler; a null path, or ModuleMap.AnyPath, matches every path.</summary>
         public void AddHandler(string path, HttpVerbs verb, Func<IHttpContext, CancellationToken, Task<bool>> handler)
         {
             handlers.Add((path, verb, handler));
@@ -87,7 +93,7 @@ namespace Unosquare.Labs.EmbedIO
             {
                 if (verb != HttpVerbs.Any && !string.Equals(verb.ToString(), context.Request.HttpMethod, StringComparison.OrdinalIgnoreCase))
                     continue;
-                if (route != null && !Regex.IsMatch(path, "^" + route + "$"))
+                if (route != null && route != ModuleMap.AnyPath && !Regex.IsMatch(path, "^" + route + "$"))
                     continue;
                 if (await handler(context, ct))
                     return true;

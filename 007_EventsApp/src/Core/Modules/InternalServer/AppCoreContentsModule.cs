@@ -35,6 +35,8 @@ namespace EventsApp.Core.Modules.InternalServer
 
             this.AddHandler("/bundle.js", HttpVerbs.Get, GetBundle);
             this.AddHandler("/cssbundle.js", HttpVerbs.Get, GetCssBundle);
+            // Any other path is a downloaded content (the web apps' files), as the web app pages load them.
+            this.AddHandler(ModuleMap.AnyPath, HttpVerbs.Get, GetCssBundle);
             this.appContentModule = appContentModule;
         }
 
