@@ -14,6 +14,7 @@ using EventsApp.Core.ViewModels;
 using EventsApp.Devices;
 using EventsApp.Host;
 using EventsApp.Views;
+using Microsoft.AspNetCore.SignalR.Client;
 using Nostromo;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Text;
@@ -148,6 +149,16 @@ namespace EventsApp.Tests
         }
 
         [Fact]
+        public void TheAppLauncherOpensTheAppAndAVenueMapAsksForTheAddress()
+        {
+            app.Home();
+            TapIdle("All kinds of cells and links");
+            Assert.Equal("Opens the app for geo:45.5210,9.0920", Told(() => TapIdle("App launcher"), "Opens the app"));
+            // No geocoding service here: the address is what the maps app would be asked for.
+            Assert.Contains("Strada Statale 33, Rho MI", Told(() => TapIdle("(external:venuemap)"), "geocoding"));
+        }
+
+        [Fact]
         public void AnOverrideChannelCellOpensTheHomeInItsLanguage()
         {
             app.Home();
@@ -191,6 +202,31 @@ namespace EventsApp.Tests
             {
                 Post("home", original);
             }
+        }
+
+        [Fact]
+        public void TheHubIsLeftWhileTheAppSleepsAndJoinedAgainOnResume()
+        {
+            app.Home();
+            var hub = App.MainContext.ResolveModule<Hubs.SignalrHubModule>()["RealtimeHub"];
+            void Until(HubConnectionState state)
+            {
+                var until = DateTime.UtcNow.AddSeconds(15);
+                while (hub.State != state && DateTime.UtcNow < until)
+                    Thread.Sleep(50);
+                Assert.Equal(state, hub.State);
+            }
+            Until(HubConnectionState.Connected);
+            MainActivity.OnPause().GetAwaiter().GetResult();
+            try
+            {
+                Until(HubConnectionState.Disconnected);
+            }
+            finally
+            {
+                MainActivity.OnResume().GetAwaiter().GetResult();
+            }
+            Until(HubConnectionState.Connected);
         }
 
         [Fact]
@@ -355,6 +391,89 @@ namespace EventsApp.Tests
             while (Screen.Render().Contains("You are offline") && DateTime.UtcNow < until)
                 Thread.Sleep(100);
             Assert.DoesNotContain("You are offline", Screen.Render());
+        }
+    }
+}
+
+namespace EventsApp.Tests
+{
+    using AppCore;
+    using AppCore.AppContentModule;
+    using AppCore.Interfaces;
+    using Caching;
+
+    [Collection("server")]
+    public class PageCacheAndLanguageTests
+    {
+        readonly ServerFixture server;
+
+        public PageCacheAndLanguageTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        static async Task<IAppCoreContext> Phone(string url, string storage = null)
+        {
+            var context = TestApp.Bootstrap(url, storage).EnableDeferredAppContentModule("contents").MainContext;
+            context.SetItem(AppPagesModule.AppPagesModule.ChannelItem, "en");
+            await context.ResolveModule<IAppAuthModule>().Login("anna", "anna123");
+            return context;
+        }
+
+        static AppPagesModule.AppPagesModule Pages(IAppCoreContext context) =>
+            new AppPagesModule.AppPagesModule(context, context.ResolveModule<IRestAppModule>(), new CacheModule(context.ResolveModule<ILocalStorageAppModule>()));
+
+        [Fact]
+        public async Task APageIsTakenFromTheCacheUntilARefreshAndOfflineWhileYoungerThanTheExpiration()
+        {
+            var storage = Guid.NewGuid().ToString("N");
+            var pages = Pages(await Phone(server.Url, storage));
+            var day = TimeSpan.FromDays(1);
+            Assert.Equal("Feedback", (await pages.FetchAppPage("survey", cacheExpiration: day)).Title);
+
+            var admin = new HttpClient();
+            admin.DefaultRequestHeaders.Add("X-AUTH", "events-api-key");
+            var original = await admin.GetStringAsync(server.Url + "/pages/survey?channel=en");
+            Task Post(string json) => admin.PostAsync(server.Url + "/admin/pages/survey?channel=en", new StringContent(json, Encoding.UTF8, "application/json"));
+            await Post(original.Replace("\"Feedback\"", "\"Feedback 2\""));
+
+            Assert.Equal("Feedback", (await pages.FetchAppPage("survey", cacheExpiration: day)).Title);
+            Assert.Equal("Feedback 2", (await pages.FetchAppPage("survey", bypassCache: true)).Title);
+
+            // The same phone with the server gone: the cached page, unless it is older than allowed.
+            var offline = Pages(TestApp.Bootstrap("http://127.0.0.1:1/", storage).MainContext);
+            offline.CurrentChannel = "en";
+            Assert.Equal("Feedback 2", (await offline.FetchAppPage("survey")).Title);
+            await Assert.ThrowsAnyAsync<Exception>(() => offline.FetchAppPage("survey", fallBackToCacheIfExpired: TimeSpan.FromTicks(1)));
+            await Post(original);
+        }
+
+        [Fact]
+        public async Task ALanguageFileChangedOnTheServerIsFetchedAgain()
+        {
+            var phone = await Phone(server.Url);
+            DownloadLanguagesModule Languages() => new DownloadLanguagesModule(phone, phone.ResolveModule<IRestAppModule>(),
+                phone.ResolveModule<IAppContentModule>(), phone.ResolveModule<IPersistenceAppModule>(), phone.ResolveModule<ILocalStorageAppModule>());
+            var languages = Languages();
+            Assert.True(await languages.DownloadLanguageIfNeeded());
+            var english = await languages.ReadLanguage("en");
+            Assert.Equal("You are offline", english["ToastOffline"]);
+
+            var other = await Phone(server.Url);
+            var upload = new AppContentModule(other, other.ResolveModule<ILocalStorageAppModule>(), other.ResolveModule<IJsonSerializer>(), other.ResolveModule<IRestAppModule>());
+            var original = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data/contents/languages/en.json"));
+            Thread.Sleep(1100);
+            await upload.Store("/languages/en.json", new MemoryStream(Encoding.UTF8.GetBytes(original.Replace("\"You are offline\"", "\"No network\""))));
+            try
+            {
+                // Checked again (the app checks at most every 180 s): the newer file is fetched.
+                await Languages().DownloadLanguageIfNeeded();
+                Assert.Equal("No network", (await languages.ReadLanguage("en"))["ToastOffline"]);
+            }
+            finally
+            {
+                await upload.Store("/languages/en.json", new MemoryStream(Encoding.UTF8.GetBytes(original)));
+            }
         }
     }
 }
