@@ -17,7 +17,7 @@ namespace EventsApp.Tests
         {
             Assert.Contains("USERNAME", app.StartScreen);
             app.Home("mario", "mario123");
-            app.WaitFor("Room booking");
+            Assert.Contains("[tab*]", app.WaitFor("Room booking"));
         }
     }
 }

@@ -21,8 +21,10 @@ namespace Nostromo
             return _container.Resolve<T>();
         }
 
-        /// <summary>The registered service of the type; null when there is none.</summary>
-        public object ResolveOptional(System.Type type)
+        /// <summary>
+        /// The registered dependency of that type, or null when none is registered.
+        /// </summary>
+        public object ResolveOrNull(System.Type type)
         {
             return _container.ResolveOptional(type);
         }
