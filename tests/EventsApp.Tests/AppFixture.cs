@@ -53,10 +53,28 @@ namespace EventsApp.Tests
             return int.Parse(Regex.Match(line, @"^\s*(\d+)\.").Groups[1].Value);
         }
 
-        public void Tap(string text) => Screen.Execute($"tap {Number(text)}");
+        public void Tap(string text) => Retry(() => Screen.Execute($"tap {Number(text)}"));
 
         /// <summary>Types into the entry that follows the label showing the text.</summary>
-        public void Type(string label, string value) => Screen.Execute($"type {Number(label) + 1} {value}");
+        public void Type(string label, string value) => Retry(() => Screen.Execute($"type {Number(label) + 1} {value}"));
+
+        /// <summary>An element shown but still covered (a dialog closing, a page loading) takes the command a moment later.</summary>
+        static void Retry(Action command)
+        {
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (true)
+            {
+                try
+                {
+                    command();
+                    return;
+                }
+                catch (ArgumentException) when (DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
 
         /// <summary>
         /// Brings the app to its home tabs with the user logged in: another user is logged out
