@@ -11,6 +11,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace EventsServer
 {
@@ -90,6 +92,16 @@ namespace EventsServer
 
         public static void Map(WebApplication app, Store store)
         {
+            var hub = app.Services.GetRequiredService<IHubContext<RealtimeHub>>();
+            // A user's heads changed: the survey's pages are announced to that user, whose open head list reloads.
+            IResult Announce(User u, string sid, IResult result)
+            {
+                lock (store.Pages)
+                    foreach (var id in store.Pages.SelectMany(ch => ch.Value.AsObject()).Where(p => (string)p.Value["Payload"]?["moduleId"] == sid.Split(',').Last()).Select(p => p.Key).Distinct().ToList())
+                        _ = hub.Clients.Group("user_" + u.Id).SendAsync("PageUpdated", id);
+                return result;
+            }
+
             // People
             app.MapGet("/person/group/{g}", (string g, string surveyid, HttpContext c) =>
             {
@@ -126,8 +138,8 @@ namespace EventsServer
                 Results.Json(HeadsOf(store, u, sid).Where(h => h.Status >= 0).OrderByDescending(h => h.CreationTs))));
             app.MapGet("/survey_answer/single/{sid}", (string sid, HttpContext c) => WithUser(store, c, u =>
                 HeadsOf(store, u, sid).Where(h => h.Status >= 0).OrderByDescending(h => h.CreationTs).FirstOrDefault() is SurveyHead h ? Results.Json(h) : NewHead(store, u, sid)));
-            app.MapGet("/survey_answer/new/{sid}", (string sid, HttpContext c) => WithUser(store, c, u => NewHead(store, u, sid)));
-            app.MapGet("/survey_answer/close/{sid}/{hid}", (string sid, string hid, HttpContext c) => WithUser(store, c, u => SetStatus(store, u, hid, 0)));
+            app.MapGet("/survey_answer/new/{sid}", (string sid, HttpContext c) => WithUser(store, c, u => Announce(u, sid, NewHead(store, u, sid))));
+            app.MapGet("/survey_answer/close/{sid}/{hid}", (string sid, string hid, HttpContext c) => WithUser(store, c, u => Announce(u, sid, SetStatus(store, u, hid, 0))));
             app.MapGet("/survey_answer/archive/{sid}/{hid}", (string sid, string hid, HttpContext c) => WithUser(store, c, u => SetStatus(store, u, hid, -1)));
             app.MapGet("/survey_answer/myanswer/{mod}/{hid?}", (string mod, string hid, string leadContactEventId, HttpContext c) => WithUser(store, c, u =>
                 Results.Json(store.SurveyAnswers.TryGetValue($"{u.Id}|{mod}|{hid}|{leadContactEventId}", out var a) ? a : new JsonArray())));
@@ -143,10 +155,14 @@ namespace EventsServer
                     {
                         var same = stored.FirstOrDefault(x => (string)x["QuestionId"] == (string)a["QuestionId"]);
                         if (same != null) stored.Remove(same);
-                        stored.Add(a.DeepClone());
+                        // The app sends Answer; RawAnswer is its JSON (a yes/no answer "true"/"false" as a bool, "" for none).
+                        var copy = a.DeepClone();
+                        if (copy["RawAnswer"] == null)
+                            copy["RawAnswer"] = (string)a["TypeQuestion"] == "sino" ? (string)a["Answer"] ?? "" : a["Answer"]?.ToJsonString();
+                        stored.Add(copy);
                     }
                 if (head != null) { head.LastUserUpdateDt = DateTime.UtcNow; head.LastUserUpdateTs = head.LastUpdateTs = Store.Ts(head.LastUserUpdateDt); }
-                return Results.Json(new { errors = new string[0], payload = stored.Count });
+                return Announce(u, mod, Results.Json(new { errors = new string[0], payload = stored.Count }));
             }));
             app.MapGet("/export/survey/{pageId}/pdf/{hid}", (string pageId, string hid, HttpContext c) => WithUser(store, c, u =>
             {
@@ -168,6 +184,8 @@ namespace EventsServer
                 var stored = new WorkLogItem { Id = Guid.NewGuid().ToString("N"), WorkLogId = id, AuthorId = u.Id, AuthorDisplayName = $"{u.Name} {u.Surname}".Trim(),
                     CreationTs = Store.Ts(DateTime.UtcNow), Payload = item.Payload };
                 store.WorkLog[stored.Id] = stored;
+                // The log is shared: whoever shows its page reloads it.
+                _ = hub.Clients.All.SendAsync("PageUpdated", id);
                 return Results.Json(stored);
             }));
             app.MapPut("/worklog/{id}/items", (string id, WorkLogItem item, HttpContext c) => WithUser(store, c, u =>
@@ -176,6 +194,7 @@ namespace EventsServer
                 if (old.AuthorId != u.Id) return Results.StatusCode(403);
                 if (item.Payload == null) return Results.BadRequest(new { errors = new[] { "Payload is needed" } });
                 old.Payload = item.Payload;
+                _ = hub.Clients.All.SendAsync("PageUpdated", id);
                 return Results.Json(old);
             }));
 

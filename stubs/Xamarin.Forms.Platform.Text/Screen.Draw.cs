@@ -22,6 +22,7 @@ namespace Xamarin.Forms.Platform.Text
         static readonly List<Dialog> _dialogs = new List<Dialog>();
         static readonly ConditionalWeakTable<object, object> _watched = new ConditionalWeakTable<object, object>();
         static readonly ConditionalWeakTable<Element, Dictionary<object, View>> _rows = new ConditionalWeakTable<Element, Dictionary<object, View>>();
+        static readonly ConditionalWeakTable<Cell, object> _shownCells = new ConditionalWeakTable<Cell, object>();
         static List<Item> _items = new List<Item>();
         static StringBuilder _text;
         static bool _live;
@@ -360,6 +361,12 @@ namespace Xamarin.Forms.Platform.Text
                 var cell = templated[i];
                 var index = i;
                 Watch(cell);
+                if (!_shownCells.TryGetValue(cell, out _))
+                {
+                    // A list shows its cells as they come on screen: they appear once.
+                    _shownCells.Add(cell, null);
+                    cell.SendAppearing();
+                }
                 Add(indent, "[row] " + Flatten(cell), cell.IsEnabled && list.IsEnabled ? () => list.NotifyRowTapped(index, cell) : (Action)null);
                 if (cell is ViewCell viewCell)
                 {

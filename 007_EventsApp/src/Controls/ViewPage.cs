@@ -84,6 +84,20 @@ namespace EventsApp
             ViewModel?.Appearing();
         }
 
+        /// <summary>
+        /// A page put on a stack attaches its view model (it hears page updates) until it leaves.
+        /// </summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (!(ViewModel is BaseViewModel vm))
+                return;
+            if (Parent != null)
+                vm.Attached();
+            else
+                vm.Detached();
+        }
+
         protected override void OnAppearing()
         {
             base.OnAppearing();
