@@ -71,6 +71,7 @@ namespace EventsApp
         async Task ShowBurgerMenu(BaseViewModel vm)
         {
             var menu = await vm.GetBurgerMenu();
+            menu.Navigator = vm.Navigator;
             var popup = Build.View<PopupPage>(menu);
             popup.BindingContext = menu;
             await Navigation.PushPopupAsync(popup);
