@@ -38,7 +38,7 @@ namespace EventsApp
 		protected override void OnBindingContextChanged()
 		{
 			base.OnBindingContextChanged();
-			ViewModel = BindingContext as ChatMessagesPageViewModel;
+			ViewModel = ChatViewModel = BindingContext as ChatMessagesPageViewModel;
 		}
 		public ChatMessagesPage()
 		{

@@ -143,7 +143,10 @@ namespace EventsServer
                     {
                         var same = stored.FirstOrDefault(x => (string)x["QuestionId"] == (string)a["QuestionId"]);
                         if (same != null) stored.Remove(same);
-                        stored.Add(a.DeepClone());
+                        var copy = a.DeepClone();
+                        // The app sends the live Answer; it is kept as RawAnswer, the JSON the app reads back.
+                        if (copy["RawAnswer"] == null && copy["Answer"] != null) copy["RawAnswer"] = copy["Answer"].ToJsonString();
+                        stored.Add(copy);
                     }
                 if (head != null) { head.LastUserUpdateDt = DateTime.UtcNow; head.LastUserUpdateTs = head.LastUpdateTs = Store.Ts(head.LastUserUpdateDt); }
                 return Results.Json(new { errors = new string[0], payload = stored.Count });
