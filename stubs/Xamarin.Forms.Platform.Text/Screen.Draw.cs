@@ -355,7 +355,7 @@ namespace Xamarin.Forms.Platform.Text
                 DrawView(header, indent, false);
             }
             var templated = list.TemplatedItems;
-            Watch(templated);
+            Watch(list.ItemsSource);
             for (int i = 0; i < templated.Count; i++)
             {
                 var cell = templated[i];

@@ -17,7 +17,7 @@ namespace EventsApp.Tests
         {
             Assert.Contains("USERNAME", app.StartScreen);
             app.Home("mario", "mario123");
-            Assert.Contains("Room booking", app.WaitFor("[tab*]"));
+            Assert.Contains("Room booking", app.WaitFor("Room booking"));
         }
     }
 }
