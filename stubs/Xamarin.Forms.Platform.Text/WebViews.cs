@@ -31,7 +31,8 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>
         /// Goes to the URL as a user's link would: Navigating (which may cancel) for the URL and for
         /// each redirect the server answers, then Navigated with Success, or Failure when the page
-        /// can't be had. http(s) pages are fetched; about: pages succeed; other schemes fail.
+        /// can't be had. http(s) pages on this machine are fetched (no page is fetched from another
+        /// host: this machine reaches none); about: pages succeed; other schemes fail.
         /// </summary>
         public static async Task<WebNavigationResult> NavigateAsync(WebView view, string url, bool fetch = true)
         {
@@ -44,7 +45,13 @@ namespace Xamarin.Forms.Platform.Text
                     return WebNavigationResult.Cancel;
 
                 var result = WebNavigationResult.Success;
-                if (fetch && Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == "http" || uri.Scheme == "https"))
+                var web = Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == "http" || uri.Scheme == "https");
+                if (fetch && web && !uri.IsLoopback)
+                {
+                    Screen.Notice($"Web page not fetched (not on this machine): {url}");
+                    result = WebNavigationResult.Failure;
+                }
+                else if (fetch && web)
                 {
                     try
                     {
