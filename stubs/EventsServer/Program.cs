@@ -135,6 +135,7 @@ namespace EventsServer
             Account.Map(app, store);
             Jobs.Map(app, store);
             Forms.Map(app, store);
+            Lead.Map(app, store);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

@@ -71,6 +71,7 @@ namespace EventsServer
                     Contents["/" + Path.GetRelativePath(root, f).Replace('\\', '/')] = new Content { Data = File.ReadAllBytes(f), LastModified = Second(File.GetLastWriteTimeUtc(f)) };
             SeedJobs(dataDir);
             SeedForms(dataDir);
+            SeedLead(dataDir);
         }
 
         internal static T Read<T>(string dir, string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dir, name)), json);
