@@ -1,5 +1,6 @@
 using AppCore.Interfaces;
 using System;
+using System.Reflection;
 
 namespace AppCore
 {
@@ -30,15 +31,20 @@ namespace AppCore
         }
 
         /// <summary>
-        /// Fills the object's public settable properties that are still null and whose type the
-        /// context can resolve with the modules of that type.
+        /// Fills the object's settable properties, public or not, that are still null and whose type the
+        /// context can resolve with the modules of that type, the others with the app's registered
+        /// dependencies of that type (device services such as IContactsManager), if any.
         /// </summary>
         public static void Populate(this IAppCoreContext context, object target)
         {
-            foreach (var property in target.GetType().GetProperties())
+            foreach (var property in target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                if (property.CanWrite && property.GetIndexParameters().Length == 0 && property.GetValue(target) == null && context.CanResolve(property.PropertyType))
+                if (!property.CanWrite || property.GetIndexParameters().Length != 0 || property.GetValue(target) != null)
+                    continue;
+                if (context.CanResolve(property.PropertyType))
                     property.SetValue(target, context.ResolveModule(property.PropertyType));
+                else if (property.PropertyType.IsInterface && Nostromo.Container.Default?.ResolveOrNull(property.PropertyType) is object dependency)
+                    property.SetValue(target, dependency);
             }
         }
     }

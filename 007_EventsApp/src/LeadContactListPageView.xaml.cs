@@ -24,9 +24,9 @@ namespace EventsApp
         void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
             list.SelectedItem = null;
-            // The card's command (OpenCardDetailCommand) takes the card's CorrelationId.
+            // The card's command runs OpenCardDetailCommand with the card's CorrelationId itself.
             if (e.Item is BusinessCardCellModel card)
-                card.ItemCommand?.Execute(card.CorrelationId);
+                card.ItemCommand?.Execute(null);
         }
 
         protected override void SetNavbarIcons()

@@ -20,5 +20,13 @@ namespace Nostromo
         {
             return _container.Resolve<T>();
         }
+
+        /// <summary>
+        /// The registered dependency of that type, or null when none is registered.
+        /// </summary>
+        public object ResolveOrNull(System.Type type)
+        {
+            return _container.ResolveOptional(type);
+        }
     }
 }

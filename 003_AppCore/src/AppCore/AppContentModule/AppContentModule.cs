@@ -245,7 +245,7 @@ namespace AppCore.AppContentModule
                     // content.
                     stream.Seek(0, SeekOrigin.Begin);
                     logger.Trace(() => "Store: post " + key);
-                    response = await _rest.PostFile(Context.EntryPoint + ContentsSubUrl + key.TrimStart('/'), Path.GetFileName(key), stream);
+                    response = await _rest.PostFile(ContentsEntryPoint() + key.TrimStart('/'), Path.GetFileName(key), stream);
                     if (!response.Success)
                     {
                         logger.ErrorException($"Store: post {key} failed  with status code: {response.StatusCode}", response.Exception);

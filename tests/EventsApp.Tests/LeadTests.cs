@@ -1,0 +1,341 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using AppPagesModule;
+using EventsApp.Core;
+using Nostromo.Interfaces;
+using Xamarin.Forms.Platform.Text;
+using Xunit;
+
+namespace EventsApp.Tests
+{
+    [Collection("app")]
+    public class LeadTests
+    {
+        const string Giulia = "c0a1b2c3d4e5f60718293a4b5c6d7e01", Paolo = "c0a1b2c3d4e5f60718293a4b5c6d7e02", StandB12 = "e0a1b2c3d4e5f60718293a4b5c6d7e01";
+        readonly AppFixture app;
+
+        public LeadTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        LeadGenerationModule Lead => App.MainContext.ResolveModule<LeadGenerationModule>();
+
+        T Run<T>(System.Threading.Tasks.Task<T> task) => task.GetAwaiter().GetResult();
+
+        /// <summary>The lead menu as the sales user anna, from the home tabs.</summary>
+        void OpenLead(string user = "anna", string password = "anna123")
+        {
+            app.Home(user, password);
+            Go("Lead generation", "Meetings and visits");
+        }
+
+        /// <summary>Taps until the screen shows what the tap leads to (a menu's rows do nothing while its page is busy).</summary>
+        string Go(string tap, string expect)
+        {
+            for (var i = 0; ; i++)
+            {
+                Tap(tap);
+                try
+                {
+                    return app.WaitFor(expect, 3000);
+                }
+                catch (TimeoutException) when (i < 4)
+                {
+                }
+            }
+        }
+
+        void OpenCard(string row)
+        {
+            OpenLead();
+            Go("[row] Contacts", "[search]");
+            Tap(row);
+            app.WaitFor("[[fa-plus]]");
+        }
+
+        /// <summary>Taps the first numbered element showing the text, once it is numbered (not under a loading dialog).</summary>
+        void Tap(string text) => Retry(() => "tap " + Numbered(text, l => l.First()));
+
+        void Back() => Retry(() => "back");
+
+        /// <summary>Runs the command again while a loading dialog comes or goes under it.</summary>
+        void Retry(Func<string> command)
+        {
+            for (var i = 0; ; i++, Thread.Sleep(200))
+            {
+                try
+                {
+                    Screen.Execute(command());
+                    return;
+                }
+                catch (Exception e) when (i < 50 && (e is ArgumentException || e is InvalidOperationException))
+                {
+                }
+            }
+        }
+
+        string Numbered(string text, Func<string[], string> pick)
+        {
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (true)
+            {
+                var lines = app.WaitFor(text).Split('\n').Where(l => l.Contains(text) && Regex.IsMatch(l, @"^\s*\d+\.")).ToArray();
+                if (lines.Length > 0) return pick(lines).Trim().Split('.')[0];
+                if (DateTime.UtcNow > until) throw new TimeoutException($"\"{text}\" not numbered on:\n{Screen.Render()}");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Types into the first element of that kind (e.g. "[editor]").</summary>
+        void TypeInto(string kind, string text) => Retry(() => $"type {Numbered(kind, l => l.First())} {text}");
+
+        /// <summary>Types into the entry after the label.</summary>
+        void TypeAfter(string label, string value) => Retry(() =>
+            $"type {app.WaitFor(label).Split('\n').SkipWhile(l => !l.Contains(label)).First(l => l.Contains("[entry]")).Trim().Split('.')[0]} {value}");
+
+        /// <summary>Taps the last numbered element showing the text (the radial menus' items come last).</summary>
+        void TapLast(string text) => Retry(() => "tap " + Numbered(text, l => l.Last()));
+
+        [Fact]
+        public void TheLeadPageOpensForItsGroupOrABusinessUnitElseTheAlert_WithNavToBusinessCardsTheContactList()
+        {
+            app.Home("mario", "mario123");
+            Go("Lead generation", "You have no access to lead generation");
+            Tap("[OK]");
+
+            // staff is not in the page's groups but in its business unit (SALES, named "sales").
+            OpenLead("staff", "staff123");
+            var pages = App.MainContext.ResolveModule<NavigationPages>();
+            Platform.Invoke(() => pages.NavigatePage("leadcards", (IPageNavigator)app.App)).GetAwaiter().GetResult();
+            Assert.Contains("== BUSINESS CARDS ==", app.WaitFor("Neri Giulia | Neri Costruzioni"));
+        }
+
+        [Fact]
+        public void TheContactListShowsTheServersCardsAndSearchesThem()
+        {
+            OpenLead();
+            Assert.Contains("Gallo Paolo | Gallo Energia", Go("[row] Contacts", "Neri Giulia"));
+            TypeInto("[search]", "costruzioni");
+            Assert.True(SpinWait.SpinUntil(() => !Screen.Render().Contains("Gallo Paolo"), 5000));
+            var screen = Screen.Render();
+            Assert.Contains("Neri Giulia", screen);
+            Assert.DoesNotContain("Gallo Paolo", screen);
+        }
+
+        [Fact]
+        public void ANewBusinessCardIsRecognizedSavedAndSavedToThePhonesContacts()
+        {
+            OpenLead();
+            Go("[row] Contacts", "[search]");
+            Tap("[toolbar] Business card");
+            app.WaitFor("SEND PHOTO");
+            Tap("[canvas] [[fal-camera]]");
+            app.WaitFor("(CachedImage)");
+            TapLast("[canvas] [[fal-camera]]");
+            Assert.True(SpinWait.SpinUntil(() => Regex.Matches(Screen.Render(), @"\(CachedImage\)").Count == 2, 10000));
+            Tap("[button] SEND PHOTO");
+            app.WaitFor("RESEND PHOTO");
+            TypeAfter("NAME *", "Marta");
+            TypeAfter("SURNAME *", "Viola");
+            TypeAfter("EMAIL", "marta.viola@example.com");
+            Retry(() => "tap 1");
+            app.WaitFor("Business card saved");
+            Tap("[OK]");
+
+            var card = Run(Lead.GetAllBusinessCard("lead")).Single(c => c.Email == "marta.viola@example.com");
+            Assert.Equal("u2", card.CreatedBy);
+            Assert.Equal($"temp/cards/{card.CorrelationId}_front.jpg", card.ImageFront);
+            Assert.Equal($"temp/cards/{card.CorrelationId}_back.jpg", card.ImageBack);
+
+            Tap("[[fa-ellipsis-h");
+            Tap("[[fal-arrow-to-bottom]]");
+            Tap("[OK]");
+            var vcf = Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "contacts", "Marta Viola.vcf");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(vcf), 5000));
+            Assert.Contains("EMAIL:marta.viola@example.com", File.ReadAllText(vcf));
+        }
+
+        [Fact]
+        public void ACardNeedsItsRequiredFields_AndASamePersonOffersTheStoredCard()
+        {
+            OpenLead();
+            Go("[row] Contacts", "[search]");
+            Tap("[toolbar] Business card");
+            app.WaitFor("SEND PHOTO");
+            Retry(() => "tap 1");
+            app.WaitFor("Check business mandatory fields: Name,Surname");
+            Tap("[OK]");
+
+            TypeAfter("NAME *", "G.");
+            TypeAfter("SURNAME *", "Neri");
+            TypeAfter("EMAIL", "GIULIA.NERI@example.com");
+            Retry(() => "tap 1");
+            app.WaitFor("Business card exists");
+            Tap("[Show business card]");
+            Assert.Contains("Neri Costruzioni", app.WaitFor("[row] COMPANY | Neri Costruzioni"));
+        }
+
+        [Fact]
+        public void AMeetingIsSavedToTheServerAndCalendar_ItsSurveyOpens_AndItIsDeleted()
+        {
+            OpenCard("Gallo Paolo");
+            Tap("[[fa-plus]]");
+            Tap("[button] E");
+            app.WaitFor("== NewContactEvent ==");
+            TypeInto("[editor]", "Demo of the heat pumps");
+            Retry(() => "tap 1");
+            app.WaitFor("Save success");
+            Tap("[OK]");
+            var saved = Run(Lead.GetLeadEvents("lead", Paolo)).Single(e => e.Reporting == "Demo of the heat pumps");
+            Assert.Equal(LeadContactEventType.Event, saved.EventType);
+
+            Tap("[[fa-ellipsis-h");
+            Tap("[[fal-clipboard-list]]");
+            app.WaitFor("== Your day ==");
+            Back();
+            app.WaitFor("ContactEvent ==");
+            Back();
+
+            Tap("[[fa-ellipsis-h");
+            Tap("[button] E/V");
+            Tap("Gallo Energia");
+            app.WaitFor("== EditContactEvent ==");
+            Retry(() => "tap 2");
+            Tap("[OK]");
+            app.WaitFor("DeleteSuccess");
+            Tap("[OK]");
+            app.WaitFor("Lead events list title");
+            Assert.Empty(Run(Lead.GetLeadEvents("lead", Paolo)));
+        }
+
+        [Fact]
+        public void AMeetingOverlappingAnotherAsksBeforeSaving()
+        {
+            OpenCard("Gallo Paolo");
+            var start = DateTime.Now.AddMinutes(-DateTime.Now.Minute);
+            var other = Run(Lead.SaveLeadContactEvent("lead", new LeadContactEvent { BusinessCardId = Giulia, PlaceName = "Bar", Address = "Milano",
+                StartDate = TimeToString.FromDateTime(start.AddMinutes(30)), EndDate = TimeToString.FromDateTime(start.AddMinutes(90)) }, false));
+            try
+            {
+                Tap("[[fa-plus]]");
+                Tap("[button] V");
+                app.WaitFor("== NewContactVisit ==");
+                Retry(() => "tap 1");
+                app.WaitFor("Error date overlap");
+                Tap("[Cancel]");
+                Assert.Empty(Run(Lead.GetLeadEvents("lead", Paolo)));
+            }
+            finally
+            {
+                Run(Lead.DeleteEventContact(other));
+            }
+        }
+
+        [Fact]
+        public void TheEventGalleryShowsTheGridAndDetail_AndAPhotoIsAdded()
+        {
+            OpenCard("Neri Giulia");
+            Tap("[[fa-ellipsis-h");
+            Tap("[button] E/V");
+            Tap("Stand B12");
+            Tap("[[fa-ellipsis-h");
+            Tap("[[fal-images]]");
+            app.WaitFor("(MediaItemTwoThumbView)");
+            Tap("[tap] [[fal-camera]]");
+            TapLast("[[fal-camera]]");
+            app.WaitFor("<Tags..>");
+            TypeInto("[entry]", "#booth");
+            Retry(() => "tap 1");
+            app.WaitFor("Photo saved");
+            Tap("[OK]");
+            app.WaitFor("(MediaItemOneThumbView)");
+            Tap("(CachedImage)");
+            Assert.Contains("#stand #fair", app.WaitFor("(ImageViewer)"));
+            var added = Run(Lead.GetLeadMediaGallery(StandB12)).Single(g => g.Tags?.Contains("#booth") == true);
+            Assert.Contains("gallery/" + StandB12 + "/", added.FileKey);
+            var stored = Run(new System.Net.Http.HttpClient().GetAsync(app.Server.Url + "/contents" + added.FileKey));
+            Assert.True(stored.IsSuccessStatusCode);
+        }
+
+        [Fact]
+        public void TheGalleryFiltersSearchTheContactsMediaByTag()
+        {
+            OpenCard("Neri Giulia");
+            Tap("[[fa-ellipsis-h");
+            Tap("[[fal-images]]");
+            TypeInto("[editor]", "site");
+            Tap("[button] Search");
+            var screen = app.WaitFor("(MediaItemOneThumbView)");
+            Assert.DoesNotContain("(MediaItemTwoThumbView)", screen);
+        }
+
+        [Fact]
+        public void AnOpportunityIsEditedOnItsProjectSheetAndItsPdfOpened()
+        {
+            OpenLead();
+            Go("[row] Opportunities", "[search]");
+            Tap("Anna Bianchi | Neri Costruzioni");
+            Tap("[Edit opportunity]");
+            Assert.Contains("☑ | Heating", app.WaitFor("What is of interest?"));
+            Tap("[button] Next opportunity");
+            Assert.Contains("☑ | Heat pump", app.WaitFor("Which heating?"));
+            Tap("[button] Next opportunity");
+            app.WaitFor("About 50k, spring");
+            TypeInto("[editor]", "About 70k, summer");
+            Tap("[button] Next opportunity");
+            Tap("[button] Save and exit");
+            app.WaitFor("Data saved send confirm");
+            Tap("[OK]");
+
+            var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.CorrelationId == "p0a1b2c3d4e5f60718293a4b5c6d7e01");
+            Assert.Equal("About 70k, summer", project.Answers["3_a"]);
+            var pdf = Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "*Giulia Neri*.pdf").Select(f => new FileInfo(f)).OrderBy(f => f.LastWriteTimeUtc).Last();
+            Assert.True(pdf.LastWriteTimeUtc > DateTime.UtcNow.AddMinutes(-1));
+        }
+
+        [Fact]
+        public void ANewOpportunityOfACardIsPostedAndThenDeleted()
+        {
+            OpenCard("Gallo Paolo");
+            Tap("[[fa-plus]]");
+            Tap("[button] O");
+            Tap("BIANCHI TRADING");
+            Tap("☐ | Cooling");
+            Tap("[button] Next opportunity");
+            Tap("[button] Next opportunity");
+            Tap("[button] Next opportunity");
+            Tap("[button] Save and exit");
+            app.WaitFor("Data saved send confirm");
+            Tap("[Cancel]");
+            var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
+            Assert.Equal(true, project.Answers["1_b"]);
+            Assert.Equal("BT", project.Company);
+
+            for (var i = 0; i < 5 && !Screen.Render().Contains("Meetings and visits"); i++, Thread.Sleep(500))
+                Back();
+            Go("[row] Opportunities", "[search]");
+            Tap("Gallo Energia | Paolo Gallo");
+            Tap("[Edit opportunity]");
+            app.WaitFor("What is of interest?");
+            Retry(() => "tap 2");
+            Tap("[OK]");
+            app.WaitFor("Delete opportunity");
+            Tap("[OK]");
+            Assert.DoesNotContain(Run(Lead.GetLeadProjects("lead")), p => p.Businesscard == Paolo);
+        }
+
+        [Fact]
+        public void TheMapPinsTheServersCardsAndAPinOpensItsCard()
+        {
+            OpenLead();
+            Go("[row] Map", "Pin:");
+            Tap("Pin: Giulia Neri");
+            Tap("[[fas-id-card]]");
+            app.WaitFor("[row] COMPANY | Neri Costruzioni");
+        }
+    }
+}
