@@ -274,7 +274,7 @@ namespace EventsApp.Tests
         }
 
         [Fact]
-        public void AnOpportunityIsEditedOnItsProjectSheetAndItsPdfOpened()
+        public void AnOpportunityIsEditedOnItsProjectSheetAndSaved()
         {
             OpenLead();
             Go("[row] Opportunities", "[search]");
@@ -293,8 +293,20 @@ namespace EventsApp.Tests
 
             var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.CorrelationId == "p0a1b2c3d4e5f60718293a4b5c6d7e01");
             Assert.Equal("About 70k, summer", project.Answers["3_a"]);
-            var pdf = Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "*Giulia Neri*.pdf").Select(f => new FileInfo(f)).OrderBy(f => f.LastWriteTimeUtc).Last();
-            Assert.True(pdf.LastWriteTimeUtc > DateTime.UtcNow.AddMinutes(-1));
+        }
+
+        [Fact]
+        public void AnOpportunitysPdfIsDrawnFromTheServersProjectAndOpened()
+        {
+            OpenLead();
+            Go("[row] Opportunities", "[search]");
+            var before = DateTime.UtcNow.AddSeconds(-1);
+            Tap("Anna Bianchi | Neri Costruzioni");
+            Tap("[Share opportunity pdf]");
+            FileInfo pdf = null;
+            Assert.True(SpinWait.SpinUntil(() => (pdf = new DirectoryInfo(Xamarin.Essentials.FileSystem.AppDataDirectory).GetFiles("*_Neri Costruzioni_Giulia Neri_*.pdf")
+                .FirstOrDefault(f => f.LastWriteTimeUtc >= before)) != null, 10000));
+            Assert.StartsWith("%PDF", File.ReadAllText(pdf.FullName));
         }
 
         [Fact]
