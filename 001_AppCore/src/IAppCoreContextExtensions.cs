@@ -1,5 +1,6 @@
 using AppCore.Interfaces;
 using System;
+using System.Reflection;
 
 namespace AppCore
 {
@@ -30,13 +31,13 @@ namespace AppCore
         }
 
         /// <summary>
-        /// Fills the object's public settable properties that are still null and whose type the
+        /// Fills the object's settable properties, public or not, that are still null and whose type the
         /// context can resolve with the modules of that type, the others with the app's registered
         /// dependencies of that type (device services such as IContactsManager), if any.
         /// </summary>
         public static void Populate(this IAppCoreContext context, object target)
         {
-            foreach (var property in target.GetType().GetProperties())
+            foreach (var property in target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (!property.CanWrite || property.GetIndexParameters().Length != 0 || property.GetValue(target) != null)
                     continue;
