@@ -40,7 +40,19 @@ namespace EventsApp
             base.OnBindingContextChanged();
             // ViewModel is derived from BindingContext, so its change is raised here.
             OnPropertyChanged(nameof(ViewModel));
+            // The view model's alerts are shown by its page.
+            if (ViewModel is BaseViewModel model)
+                model.DisplayAlertCommand = ReactiveCommand.CreateFromTask<string[], bool>(showAlert);
             SetNavbarIcons();
+        }
+
+        /// <summary>The view model's alert: title, message, cancel and, when given, accept (its answer).</summary>
+        async Task<bool> showAlert(string[] texts)
+        {
+            if (texts.Length > 3)
+                return await DisplayAlert(texts[0], texts[1], texts[3], texts[2]);
+            await DisplayAlert(texts[0], texts[1], texts[2]);
+            return false;
         }
 
         /// <summary>
