@@ -299,6 +299,7 @@ namespace EventsApp.Tests
             var local = App.MainContext.ResolveModule<AppCore.Interfaces.IAppContentModule>().GetLocalPath("/images/header.png");
             Assert.Contains($"href=\"{InternalServerModule.RootUri}/appstyle.css\"", page.HtmlContent);
             Assert.Contains($"<img src=\"{Path.GetRelativePath(page.ContentsPath, local)}\"", page.HtmlContent);
+            Assert.True(File.Exists(local));
         }
 
         [Fact]

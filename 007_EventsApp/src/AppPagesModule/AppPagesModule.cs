@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AppCore;
@@ -73,7 +75,9 @@ namespace AppPagesModule
                     var response = await _rest.Get($"/pages/{Uri.EscapeDataString(pageId)}?channel={Uri.EscapeDataString(channel)}");
                     if (!response.Success)
                         throw new InvalidOperationException($"Pagina {pageId} non disponibile ({response.StatusCode})", response.Exception);
-                    return response.ContentAs<AppPage>();
+                    var page = response.ContentAs<AppPage>();
+                    await FetchContents(page);
+                    return page;
                 }
             });
 
@@ -84,6 +88,18 @@ namespace AppPagesModule
             return refetch
                 ? await operation.TryGet(fallBackToCacheIfExpired)
                 : await operation.CacheOrGet(cacheExpiration, fallBackToCacheIfExpired);
+        }
+
+        /// <summary>
+        /// An HTML page names its files as "contents:{key}"; they are fetched with the page, so
+        /// HtmlWebPageViewModel finds them local.
+        /// </summary>
+        private async Task FetchContents(AppPage page)
+        {
+            var keys = Regex.Matches(page?.Payload?["contents"]?.ToString() ?? "", "contents:(?<url>[^\"^']*)")
+                .Select(m => m.Groups["url"].Value).Distinct().ToArray();
+            if (keys.Length > 0)
+                await Context.ResolveModule<IAppContentModule>().Fetch(keys);
         }
 
         /// <summary>

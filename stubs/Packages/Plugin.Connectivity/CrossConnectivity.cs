@@ -1,9 +1,12 @@
-// Stand-in for Plugin.Connectivity (package Xam.Plugin.Connectivity): connected while a network
-// interface other than loopback is up, and EVENTSAPP_OFFLINE is not "1"/"true" (a setting to try
-// the app offline); the state is checked every 2 seconds and a change raises ConnectivityChanged.
+// Stand-in for Plugin.Connectivity (package Xam.Plugin.Connectivity): connected while the app's
+// server (EVENTSAPP_SERVER_URL, the network the app has here) takes a TCP connection, or without
+// that setting while a network interface other than loopback is up, and EVENTSAPP_OFFLINE is not
+// "1"/"true" (a setting to try the app offline); the state is checked every 2 seconds and a change
+// raises ConnectivityChanged.
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using Plugin.Connectivity.Abstractions;
 
@@ -34,8 +37,25 @@ namespace Plugin.Connectivity
                 var offline = Environment.GetEnvironmentVariable("EVENTSAPP_OFFLINE");
                 if (offline == "1" || string.Equals(offline, "true", StringComparison.OrdinalIgnoreCase))
                     return false;
+                if (Uri.TryCreate(Environment.GetEnvironmentVariable("EVENTSAPP_SERVER_URL"), UriKind.Absolute, out var server))
+                    return Answers(server);
                 return NetworkInterface.GetAllNetworkInterfaces().Any(n =>
                     n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+            }
+        }
+
+        static bool Answers(Uri server)
+        {
+            using (var client = new TcpClient())
+            {
+                try
+                {
+                    return client.ConnectAsync(server.Host, server.Port).Wait(TimeSpan.FromSeconds(1));
+                }
+                catch (AggregateException)
+                {
+                    return false;
+                }
             }
         }
 
