@@ -22,6 +22,7 @@ namespace Xamarin.Forms.Platform.Text
         static readonly List<Dialog> _dialogs = new List<Dialog>();
         static readonly ConditionalWeakTable<object, object> _watched = new ConditionalWeakTable<object, object>();
         static readonly ConditionalWeakTable<Element, Dictionary<object, View>> _rows = new ConditionalWeakTable<Element, Dictionary<object, View>>();
+        static readonly ConditionalWeakTable<ListView, Dictionary<object, Cell>> _cells = new ConditionalWeakTable<ListView, Dictionary<object, Cell>>();
         static readonly ConditionalWeakTable<Cell, object> _shownCells = new ConditionalWeakTable<Cell, object>();
         static List<Item> _items = new List<Item>();
         static StringBuilder _text;
@@ -207,6 +208,11 @@ namespace Xamarin.Forms.Platform.Text
             var seen = !Watch(e);
             var view = e as View;
             var enabled = view?.IsEnabled != false;
+            if (view != null && view.Width < 0 && e.GetType().Name == "HorizontalCollectionView")
+            {
+                // The carousel makes its item views for its size, as the phone's renderer gave it one.
+                view.Layout(new Rectangle(0, 0, 360, view.HeightRequest > 0 ? view.HeightRequest : 120));
+            }
             var tap = view?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
             if (tap != null && !(e is Button))
             {
@@ -365,6 +371,16 @@ namespace Xamarin.Forms.Platform.Text
             for (int i = 0; i < templated.Count; i++)
             {
                 var cell = templated[i];
+                // A list that recycles its cells makes a new one on each ask; a phone keeps the one on
+                // screen. The carousel cell fills its carousel later, so the first one made is kept.
+                if (cell.GetType().Name == "MultiButtonCellView" && cell.BindingContext != null)
+                {
+                    var kept = _cells.GetOrCreateValue(list);
+                    if (!kept.TryAdd(cell.BindingContext, cell))
+                    {
+                        cell = kept[cell.BindingContext];
+                    }
+                }
                 var index = i;
                 Watch(cell);
                 if (!_shownCells.TryGetValue(cell, out _))

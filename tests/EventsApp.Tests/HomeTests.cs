@@ -149,6 +149,15 @@ namespace EventsApp.Tests
         }
 
         [Fact]
+        public void ACarouselButtonFollowsItsRoute()
+        {
+            app.Home();
+            TapIdle("All kinds of cells and links");
+            TapIdle("[tap] Gallery");
+            app.WaitFor("== GALLERY ==");
+        }
+
+        [Fact]
         public void TheAppLauncherOpensTheAppAndAVenueMapAsksForTheAddress()
         {
             app.Home();
