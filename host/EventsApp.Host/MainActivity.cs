@@ -70,6 +70,19 @@ namespace EventsApp.Host
                 OnNewIntent(extras);
                 OnResume();
             };
+            // What a person does on the phone, from the text screen: leave the app, come back to
+            // it, tap the notification shown last.
+            Screen.Phone["leave"] = () =>
+            {
+                OnPause().GetAwaiter().GetResult();
+                Screen.Notice("The app is in the background");
+            };
+            Screen.Phone["return"] = () =>
+            {
+                OnResume().GetAwaiter().GetResult();
+                Screen.Notice("The app is back");
+            };
+            Screen.Phone["notification"] = () => Nostromo.Container.Default.Resolve<NotificationService>().OpenNotification();
 
             app = await Platform.Invoke(() => new App(c, new[] { typeof(NotificationService).Assembly }));
             await Platform.Invoke(() =>

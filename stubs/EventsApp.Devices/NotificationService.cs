@@ -1,14 +1,17 @@
 // Stand-in for Droid/NotificationService.cs (registration with the Azure notification hub) and for
-// the Firebase services of EduApp/Droid (a new token; a push message received): the hub's
-// registration (device token and tags) is kept here and shown on the text screen; Receive(data)
-// is a push message arriving, filtered and shown as the Android receiver does, and OpenNotification()
-// is the person's tap on it, which brings its extras (routeTo) to the activity (ContentIntent, set by
-// the host to MainActivity's OnNewIntent and OnResume).
+// the Firebase services of EduApp/Droid (a new token; a push message received): the device token
+// and its tags are registered with the events server, which stands in for the hub, and shown on the
+// text screen; the pushes for the token are fetched from it every two seconds and handed to
+// Receive(data), which filters and shows them as the Android receiver does; OpenNotification()
+// is the person's tap on the one shown last, which brings its extras (routeTo) to the activity
+// (ContentIntent, set by the host to MainActivity's OnNewIntent and OnResume).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Text;
 using System.Threading.Tasks;
 using AppCore.Interfaces;
 using AppCore.XamAnd.Implementations;
@@ -27,6 +30,7 @@ namespace EventsApp.Devices
         IPersistenceAppModule Persistence => _persistence ?? (_persistence = App.MainContext.ResolveModule<IPersistenceAppModule>());
         BehaviorSubject<string> obsDeviceToken { get; set; }
         readonly object hub = new object();
+        static readonly HttpClient http = new HttpClient();
 
         public const String UserIdKeyPersistance = "notificationFilterUserId";
         public const String UserGroupsKeyPersistance = "notificationFilterUserGroup";
@@ -47,8 +51,8 @@ namespace EventsApp.Devices
 
         public NotificationService()
         {
-            // No Firebase token here until SetDeviceToken gives one.
-            obsDeviceToken = new BehaviorSubject<string>("");
+            // The token Firebase would give this device: a new one each start.
+            obsDeviceToken = new BehaviorSubject<string>(Guid.NewGuid().ToString("N"));
 
             obsDeviceToken
                 .DistinctUntilChanged()
@@ -58,6 +62,7 @@ namespace EventsApp.Devices
                     (dToken, userId, channel) => Tuple.Create(dToken, userId, channel))
                 .Sample(TimeSpan.FromMilliseconds(2000))
                 .Subscribe(t => registerDevice(t.Item1, t.Item2, t.Item3));
+            Task.Run(fetchPushes);
         }
 
         private void registerDevice(string dToken, IUserIdentity userId, string channel)
@@ -83,9 +88,14 @@ namespace EventsApp.Devices
         public void RegisterForRemoteNotificationsWithTags(params string[] tags)
         {
             _tags = tags;
+            var token = obsDeviceToken.Value;
+            if (!hubCall(HttpMethod.Put, token, tags))
+            {
+                return;
+            }
             lock (hub)
             {
-                RegisteredDeviceToken = obsDeviceToken.Value;
+                RegisteredDeviceToken = token;
                 RegisteredTags = tags;
             }
             Screen.Notice(tags.Length == 0 ? "Push: device registered without tags" : $"Push: device registered with tags: {string.Join(", ", tags)}");
@@ -98,10 +108,57 @@ namespace EventsApp.Devices
 
         public void UnRegisterForRemote()
         {
+            string token;
             lock (hub)
             {
+                token = RegisteredDeviceToken;
                 RegisteredDeviceToken = null;
                 RegisteredTags = null;
+            }
+            if (token != null)
+            {
+                hubCall(HttpMethod.Delete, token, null);
+            }
+        }
+
+        /// <summary>A call to the hub's registration of the token (with the tags to register); false, and shown, when it fails.</summary>
+        static bool hubCall(HttpMethod method, string token, string[] tags)
+        {
+            var request = new HttpRequestMessage(method, $"{Globals.AppServerUrl}push/devices/{Uri.EscapeDataString(token)}");
+            if (tags != null)
+            {
+                request.Content = new StringContent(JsonConvert.SerializeObject(tags), Encoding.UTF8, "application/json");
+            }
+            try
+            {
+                http.SendAsync(request).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                return true;
+            }
+            catch (Exception exc)
+            {
+                Screen.Notice($"Push: the notification hub failed: {exc.GetBaseException().Message}");
+                return false;
+            }
+        }
+
+        /// <summary>Firebase's delivery: the pushes queued for this device's token are taken every two seconds and received.</summary>
+        async Task fetchPushes()
+        {
+            while (true)
+            {
+                await Task.Delay(2000);
+                try
+                {
+                    var json = await http.GetStringAsync($"{Globals.AppServerUrl}push/devices/{Uri.EscapeDataString(obsDeviceToken.Value)}/messages");
+                    foreach (var data in JsonConvert.DeserializeObject<Dictionary<string, string>[]>(json))
+                    {
+                        Receive(data);
+                    }
+                }
+                catch (HttpRequestException)
+                {
+                    // The server is away: its pushes wait for the next try.
+                }
             }
         }
 

@@ -44,6 +44,8 @@ namespace EventsServer
         /// <summary>The addressee; null for everyone. Channel null: every channel.</summary>
         public string UserId { get; set; }
         public string Channel { get; set; }
+        /// <summary>The group claims (g_…) it is for, one of them enough; null for every group.</summary>
+        public string[] Groups { get; set; }
         public string Title { get; set; }
         public string ShortTitle { get; set; }
         public string Section { get; set; }
@@ -254,6 +256,7 @@ namespace EventsServer
                 lock (store.Notifications) store.Notifications.Add(n);
                 var to = n.UserId == null ? hub.Clients.All : hub.Clients.Group("user_" + n.UserId);
                 await to.SendAsync("Notification", n.For(n.UserId));
+                Push.Send(store, n);
                 return Results.Json(n.For(n.UserId));
             });
         }
@@ -298,7 +301,8 @@ namespace EventsServer
         }
 
         static IEnumerable<Notification> NotificationsOf(Store store, User u, string channel) =>
-            store.Notifications.Where(n => (n.UserId == null || n.UserId == u.Id) && (n.Channel == null || string.Equals(n.Channel, channel, StringComparison.OrdinalIgnoreCase)));
+            store.Notifications.Where(n => (n.UserId == null || n.UserId == u.Id) && (n.Channel == null || string.Equals(n.Channel, channel, StringComparison.OrdinalIgnoreCase))
+                && (n.Groups?.Any() != true || n.Groups.Any(u.Claims.Contains)));
 
         public static bool IsAdmin(Store store, HttpContext c)
         {

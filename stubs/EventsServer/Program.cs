@@ -136,6 +136,7 @@ namespace EventsServer
             Jobs.Map(app, store);
             Forms.Map(app, store);
             Lead.Map(app, store);
+            Push.Map(app, store);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

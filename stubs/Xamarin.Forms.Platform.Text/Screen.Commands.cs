@@ -139,6 +139,11 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>Runs a command (`tap N`, `type N TEXT`, `back`) against the screen as it is now.</summary>
         public static void Execute(string command)
         {
+            if (Phone.TryGetValue(command.Trim(), out var phone))
+            {
+                phone();
+                return;
+            }
             OnUi(() =>
             {
                 if (_app != null)

@@ -77,9 +77,11 @@ namespace EventsApp.Tests
         string Get(string path) => http.GetStringAsync(app.Server.Url + path).GetAwaiter().GetResult();
 
         /// <summary>Replaces a page on the server as its admin does (the server then sends PageUpdated).</summary>
-        void Post(string id, string json)
+        void Post(string id, string json) => Admin($"pages/{id}?channel=en", json);
+
+        void Admin(string path, string json)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, $"{app.Server.Url}/admin/pages/{id}?channel=en")
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{app.Server.Url}/admin/{path}")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json")
             };
@@ -274,17 +276,27 @@ namespace EventsApp.Tests
         public void APushReceivedInTheBackgroundOpensItsRouteWhenTapped()
         {
             app.Home();
-            var push = (NotificationService)Nostromo.Container.Default.Resolve<INotificationService>();
-            MainActivity.OnPause().GetAwaiter().GetResult();
+            var push = Nostromo.Container.Default.Resolve<NotificationService>();
+            Assert.True(SpinWait.SpinUntil(() => push.RegisteredTags?.Contains("user_u1") == true, 10000));
+            Screen.Execute("leave");
+            string shown;
             try
             {
-                Assert.True(push.Receive(new Dictionary<string, string> { ["title"] = "Gallery", ["message"] = "New photos", ["routeTo"] = "gallery" }));
+                // Anna's push, sent first, would be shown first had it reached this device.
+                shown = Told(() =>
+                {
+                    Admin("notifications", "{\"UserId\":\"u2\",\"Title\":\"For Anna\",\"ShortTitle\":\"Anna\",\"RouteTo\":\"agenda\"}");
+                    Admin("notifications", "{\"UserId\":\"u1\",\"Title\":\"New photos\",\"ShortTitle\":\"Gallery\",\"RouteTo\":\"gallery\"}");
+                }, "Notification");
             }
-            finally
+            catch
             {
-                push.OpenNotification();
+                Screen.Execute("return");
+                throw;
             }
+            Screen.Execute("notification");
             app.WaitFor("== GALLERY ==");
+            Assert.Equal("Notification [default] Gallery: New photos", shown);
         }
 
         [Fact]
