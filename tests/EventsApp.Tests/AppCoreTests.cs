@@ -56,6 +56,7 @@ namespace EventsApp.Tests
 
             Assert.Throws<InvalidOperationException>(() => main.ResolveModule<AppCoreTests>());
             Assert.Throws<InvalidOperationException>(() => b.Register(typeof(string), typeof(string)));
+            Assert.Throws<InvalidOperationException>(() => b.Register(typeof(Counter), typeof(string)));
         }
 
         [Fact]

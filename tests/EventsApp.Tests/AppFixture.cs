@@ -32,16 +32,13 @@ namespace EventsApp.Tests
         public ServerFixture Server { get; } = new ServerFixture();
         public App App { get; }
 
-        /// <summary>What the screen showed once the start was over: the login page.</summary>
-        public string StartScreen { get; }
-
         public AppFixture()
         {
             Globals.AppServerUrl = Server.Url + "/";
             Globals.InternalServerPort = ServerFixture.FreePort();
             App = MainActivity.OnCreate().GetAwaiter().GetResult();
             Screen.Start(App);
-            StartScreen = WaitFor("[button] LOGIN");
+            WaitFor("[button] LOGIN");
         }
 
         public string WaitFor(string text, int timeoutMs = 15000) => Screen.WaitFor(text, timeoutMs);

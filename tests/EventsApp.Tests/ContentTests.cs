@@ -41,6 +41,17 @@ namespace EventsApp.Tests
         }
     }
 
+    /// <summary>Answers with a body that sends a few bytes and then stalls.</summary>
+    class StalledBody : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var pipe = new System.IO.Pipelines.Pipe();
+            pipe.Writer.WriteAsync(Encoding.UTF8.GetBytes("part"));
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StreamContent(pipe.Reader.AsStream()) });
+        }
+    }
+
     [Collection("server")]
     public class ContentTests
     {
@@ -94,6 +105,7 @@ namespace EventsApp.Tests
             var deferred = ctx.ResolveModule<DeferredAppContentModule>();
 
             Assert.True((await deferred.Store("/tests/offline.txt", new MemoryStream(Encoding.UTF8.GetBytes("later")))).Success);
+            await deferred.WaitForDeferredSyncTerminated();
             Assert.Equal(1, await deferred.CountPending());
             Assert.Equal("later", text(await deferred.Open("/tests/offline.txt")));
             Assert.Contains(await deferred.List("^/tests/offline.txt$"), d => d.FileKey == "/tests/offline.txt");
@@ -146,8 +158,13 @@ namespace EventsApp.Tests
             var missing = ds.PushDownload(server.Url + "/contents/nothing/here.json", "none.json");
             Assert.False(await missing.Task);
             Assert.Equal(DownloadService.DownloadJobStatus.Failed, missing.Status);
-            Assert.False(storage.Exists(StorageType.Cache, "dl/none.json"));
-            Assert.False(storage.Exists(StorageType.Cache, "dl/none.json.tmp"));
+
+            var stalled = downloads(ctx, "dl", () => new StalledBody());
+            stalled.ResponseTimeout = TimeSpan.FromMilliseconds(300);
+            var broken = stalled.PushDownload(url, "lang.json");
+            Assert.False(await broken.Task);
+            Assert.True(broken.Timeout);
+            Assert.Equal(new[] { "lang.json" }, Directory.GetFiles(storage.GetAbsoluteFullPath(StorageType.Cache, "dl")).Select(Path.GetFileName));
         }
     }
 }

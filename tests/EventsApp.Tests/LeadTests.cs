@@ -306,7 +306,9 @@ namespace EventsApp.Tests
             FileInfo pdf = null;
             Assert.True(SpinWait.SpinUntil(() => (pdf = new DirectoryInfo(Xamarin.Essentials.FileSystem.AppDataDirectory).GetFiles("*_Neri Costruzioni_Giulia Neri_*.pdf")
                 .FirstOrDefault(f => f.LastWriteTimeUtc >= before)) != null, 10000));
-            Assert.StartsWith("%PDF", File.ReadAllText(pdf.FullName));
+            // The seed's answer "About 50k, spring", or the one the edit test saved.
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(pdf.FullName))
+                Assert.Matches("About \\d+k", string.Concat(document.GetPages().Select(p => p.Text)));
         }
 
         [Fact]
