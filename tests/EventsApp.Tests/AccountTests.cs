@@ -109,7 +109,7 @@ namespace EventsApp.Tests
         public void AWrongPasswordAndADeclinedPrivacyStayAtTheLogin()
         {
             Login("mario", "wrong");
-            app.WaitFor("Check login data");
+            app.WaitFor("Check your user name and password");
             app.Tap("[OK]");
             app.Type("PASSWORD", "mario123");
             app.Tap("[button] LOGIN");

@@ -185,7 +185,7 @@ namespace EventsApp.Tests
                 Assert.Contains("[picker] 15:30", page);
                 app.Type("[row] Customer", "Globex");
                 Tap("[button] Save");
-                app.WaitFor("Request add calendar");
+                app.WaitFor("Add it to your calendar?");
                 Tap("[OK]");
                 app.WaitFor("15:00-15:30 | Mario Rossi");
                 var booking = Assert.Single(BookingsOf(mario, "u1"));
@@ -214,7 +214,7 @@ namespace EventsApp.Tests
                 app.WaitFor("== Booked ==");
                 Screen.Execute($"type {app.Number("[picker] 16:30")} 17:00");
                 Tap("[button] Save");
-                app.WaitFor("Request update calendar");
+                app.WaitFor("Update it in your calendar?");
                 Tap("[OK]");
                 Tap("16:00-17:00 | Mario Rossi");
                 Assert.Equal("1700", (string)Assert.Single(BookingsOf(mario, "u1"))["To"]["ID"]);
@@ -222,7 +222,7 @@ namespace EventsApp.Tests
 
                 Tap("[button] Delete");
                 Tap("[OK]");
-                app.WaitFor("Delete success");
+                app.WaitFor("Deleted");
                 Tap("[OK]");
                 app.WaitFor("[tap] 16:00\n");
                 Assert.Empty(BookingsOf(mario, "u1"));

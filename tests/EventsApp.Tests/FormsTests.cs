@@ -98,7 +98,7 @@ namespace EventsApp.Tests
             TypeAfter("Would you come back?", "[editor]", "Well organised");
             TapAfter("Rate the event", "4");
             TapAfter("Did you attend a workshop?", "Yes");
-            app.Tap("Next opportunity");
+            app.Tap("[button] Next");
             TapAfter("Which topics", "Robotics");
             TypeAfter("Which topics", "[editor]", "More demos");
             app.Tap("Save and exit");
@@ -108,7 +108,7 @@ namespace EventsApp.Tests
             var screen = app.WaitFor("The keynote");
             Assert.Contains("☑ | Yes | ☐ | No | Well organised", screen);
             app.Tap("Close survey");
-            app.WaitFor("Survey save correct");
+            app.WaitFor("Survey saved");
             Press("[OK]");
 
             // A closed head opens read-only, with its PDF from the server.
@@ -143,13 +143,13 @@ namespace EventsApp.Tests
             // Limit 1: the single head opens directly; closing needs the mandatory answers.
             Go("[row] Quick survey", "One answer per person.");
             app.Tap("Close survey");
-            app.WaitFor("Error missing mandatory question");
+            app.WaitFor("Answer the required questions");
             Press("[OK]");
             TapAfter("Would you come back?", "No");
             TapAfter("Rate the event", "2");
             TapAfter("Did you attend a workshop?", "No");
             app.Tap("Close survey");
-            app.WaitFor("Survey save correct");
+            app.WaitFor("Survey saved");
             Press("[OK]");
             Go("[row] Quick survey", "You have already completed this survey");
             Press("[OK]");
@@ -185,7 +185,7 @@ namespace EventsApp.Tests
             app.Tap("[[fa-plus]]");
             ShowCamera("BADGE-9999");
             Press("[toolbar] Scan");
-            app.WaitFor("Error barcode not found");
+            app.WaitFor("No person found for this badge");
             Press("[OK]");
             ShowCamera("BADGE-0101");
             Press("[toolbar] Scan");
@@ -201,7 +201,7 @@ namespace EventsApp.Tests
             app.Home("anna", "anna123");
             ShowCamera("sa:callback/entrance");
             Open("//qrcode");
-            app.WaitFor("Accredited ok");
+            app.WaitFor("Check-in done");
             ShowCamera("sa:callback/entrance");
             Open("//qrcode");
             app.WaitFor("Already checked in today at Main entrance");

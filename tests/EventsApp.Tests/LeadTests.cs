@@ -167,14 +167,14 @@ namespace EventsApp.Tests
             Tap("[toolbar] Business card");
             app.WaitFor("SEND PHOTO");
             Retry(() => "tap 1");
-            app.WaitFor("Check business mandatory fields: Name,Surname");
+            app.WaitFor("Fill in the required fields: Name,Surname");
             Tap("[OK]");
 
             TypeAfter("NAME *", "G.");
             TypeAfter("SURNAME *", "Neri");
             TypeAfter("EMAIL", "GIULIA.NERI@example.com");
             Retry(() => "tap 1");
-            app.WaitFor("Business card exists");
+            app.WaitFor("A business card of this person is stored already");
             Tap("[Show business card]");
             Assert.Contains("Neri Costruzioni", app.WaitFor("[row] COMPANY | Neri Costruzioni"));
         }
@@ -185,10 +185,10 @@ namespace EventsApp.Tests
             OpenCard("Gallo Paolo");
             Tap("[[fa-plus]]");
             Tap("[button] E");
-            app.WaitFor("== NewContactEvent ==");
+            app.WaitFor("== New meeting ==");
             TypeInto("[editor]", "Demo of the heat pumps");
             Retry(() => "tap 1");
-            app.WaitFor("Save success");
+            app.WaitFor("Saved");
             Tap("[OK]");
             var saved = Run(Lead.GetLeadEvents("lead", Paolo)).Single(e => e.Reporting == "Demo of the heat pumps");
             Assert.Equal(LeadContactEventType.Event, saved.EventType);
@@ -197,18 +197,18 @@ namespace EventsApp.Tests
             Tap("[[fal-clipboard-list]]");
             app.WaitFor("== Your day ==");
             Back();
-            app.WaitFor("ContactEvent ==");
+            app.WaitFor("== Meeting ==");
             Back();
 
             Tap("[[fa-ellipsis-h");
             Tap("[button] E/V");
             Tap("Gallo Energia");
-            app.WaitFor("== EditContactEvent ==");
+            app.WaitFor("== Meeting ==");
             Retry(() => "tap 2");
             Tap("[OK]");
-            app.WaitFor("DeleteSuccess");
+            app.WaitFor("Meeting deleted");
             Tap("[OK]");
-            app.WaitFor("Lead events list title");
+            app.WaitFor("Contact's meetings and visits");
             Assert.Empty(Run(Lead.GetLeadEvents("lead", Paolo)));
         }
 
@@ -223,9 +223,9 @@ namespace EventsApp.Tests
             {
                 Tap("[[fa-plus]]");
                 Tap("[button] V");
-                app.WaitFor("== NewContactVisit ==");
+                app.WaitFor("== New visit ==");
                 Retry(() => "tap 1");
-                app.WaitFor("Error date overlap");
+                app.WaitFor("It overlaps another meeting or visit");
                 Tap("[Cancel]");
                 Assert.Empty(Run(Lead.GetLeadEvents("lead", Paolo)));
             }
@@ -281,14 +281,14 @@ namespace EventsApp.Tests
             Tap("Anna Bianchi | Neri Costruzioni");
             Tap("[Edit opportunity]");
             Assert.Contains("☑ | Heating", app.WaitFor("What is of interest?"));
-            Tap("[button] Next opportunity");
+            Tap("[button] Next");
             Assert.Contains("☑ | Heat pump", app.WaitFor("Which heating?"));
-            Tap("[button] Next opportunity");
+            Tap("[button] Next");
             app.WaitFor("About 50k, spring");
             TypeInto("[editor]", "About 70k, summer");
-            Tap("[button] Next opportunity");
+            Tap("[button] Next");
             Tap("[button] Save and exit");
-            app.WaitFor("Data saved send confirm");
+            app.WaitFor("Data saved. Open the PDF to send it?");
             Tap("[OK]");
 
             var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.CorrelationId == "p0a1b2c3d4e5f60718293a4b5c6d7e01");
@@ -317,11 +317,11 @@ namespace EventsApp.Tests
             Tap("[button] O");
             Tap("BIANCHI TRADING");
             Tap("☐ | Cooling");
-            Tap("[button] Next opportunity");
-            Tap("[button] Next opportunity");
-            Tap("[button] Next opportunity");
+            Tap("[button] Next");
+            Tap("[button] Next");
+            Tap("[button] Next");
             Tap("[button] Save and exit");
-            app.WaitFor("Data saved send confirm");
+            app.WaitFor("Data saved. Open the PDF to send it?");
             Tap("[Cancel]");
             var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
             Assert.Equal(true, project.Answers["1_b"]);
@@ -335,7 +335,7 @@ namespace EventsApp.Tests
             app.WaitFor("What is of interest?");
             Retry(() => "tap 2");
             Tap("[OK]");
-            app.WaitFor("Delete opportunity");
+            app.WaitFor("Opportunity deleted");
             Tap("[OK]");
             Assert.DoesNotContain(Run(Lead.GetLeadProjects("lead")), p => p.Businesscard == Paolo);
         }

@@ -205,8 +205,8 @@ namespace EventsApp.Tests
             try
             {
                 app.Home("mario", "mario123");
-                open("[row] Chat", "<WriteMessage>");
-                Screen.Execute($"type {app.Number("<WriteMessage>")} Where is hall B?");
+                open("[row] Chat", "<Write a message>");
+                Screen.Execute($"type {app.Number("<Write a message>")} Where is hall B?");
                 tapLast("[tap] (Image)");
                 var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal("Where is hall B?", message.GetProperty("Text").GetString());
