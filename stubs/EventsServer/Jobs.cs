@@ -315,12 +315,12 @@ namespace EventsServer
             return ids.Length == 2 && ids.Contains(u.Id) && ids.All(store.Users.ContainsKey);
         }
 
-        /// <summary>A seed list page's cells get "lastUpdate" = when the page they lead to last changed (the "new" badge).</summary>
+        /// <summary>A seed list page's cells get "lastUpdate" = when the page they lead to last changed (the "new" badge), else when their own page did.</summary>
         public static void Stamp(Store store, JsonNode page)
         {
             foreach (var cell in page["Payload"]?["cells"] as JsonArray ?? new JsonArray())
-                if (cell is JsonObject o && o["lastUpdate"] == null && (string)o["routeTo"] is string r && store.PageTimes.TryGetValue(r.TrimStart('!'), out var t))
-                    o["lastUpdate"] = t;
+                if (cell is JsonObject o && o["lastUpdate"] == null)
+                    o["lastUpdate"] = store.PageTimes.TryGetValue(((string)o["routeTo"] ?? "").TrimStart('!'), out var t) ? t : store.PageTimes.GetValueOrDefault((string)page["CorrelationId"]);
         }
     }
 }

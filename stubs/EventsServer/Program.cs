@@ -59,7 +59,7 @@ namespace EventsServer
         /// <summary>Builds and starts the server on url (e.g. http://127.0.0.1:5080).</summary>
         public static WebApplication Start(string url, string dataDir = null)
         {
-            var store = new Store(dataDir ?? Path.Combine(AppContext.BaseDirectory, "data"));
+            var store = new Store(dataDir ?? Path.Combine(AppContext.BaseDirectory, "data"), url);
             var builder = WebApplication.CreateBuilder();
             builder.WebHost.UseUrls(url);
             builder.Services.AddSingleton(store);

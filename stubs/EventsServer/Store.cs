@@ -55,15 +55,18 @@ namespace EventsServer
             Console.WriteLine($"[mail to {to}] {text}");
         }
 
-        public Store(string dataDir)
+        /// <summary>The server's default address, which the seed's links name; they follow the address it is started on.</summary>
+        const string SeedUrl = "http://127.0.0.1:5080";
+
+        public Store(string dataDir, string url = SeedUrl)
         {
             foreach (var u in Read<User[]>(dataDir, "users.json"))
                 Users[u.Id] = u;
             Settings = Read<Dictionary<string, string>>(dataDir, "settings.json");
             foreach (var k in Settings.Keys.ToList())
                 Settings[k] = Environment.GetEnvironmentVariable(k) ?? Settings[k];
-            Pages = Read<JsonObject>(dataDir, "pages.json");
-            Config = Read<JsonObject>(dataDir, "config.json");
+            Pages = Read<JsonObject>(dataDir, "pages.json", url);
+            Config = Read<JsonObject>(dataDir, "config.json", url);
             Privacy = Read<JsonObject>(dataDir, "privacy.json");
             var root = Path.Combine(dataDir, "contents");
             if (Directory.Exists(root))
@@ -74,7 +77,7 @@ namespace EventsServer
             SeedLead(dataDir);
         }
 
-        internal static T Read<T>(string dir, string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dir, name)), json);
+        internal static T Read<T>(string dir, string name, string url = SeedUrl) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dir, name)).Replace(SeedUrl, url.TrimEnd('/')), json);
 
         public static DateTime Second(DateTime d) => new DateTime(d.Ticks - d.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 
