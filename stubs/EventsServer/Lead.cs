@@ -1,7 +1,9 @@
 // Stand-in for the events server (README, "Stand-ins"): lead generation. Business units, business
-// cards (recognition of their photos without OCR: the photos are kept as contents and the card
-// gets only their keys), meetings and visits, the lead media gallery, project sheets and projects.
-// Seeded from data/lead.json (days are offsets from today, times are local) and kept in memory.
+// cards (recognition of their photos: the photos are kept as contents, and a vCard or MECARD QR
+// code printed on the card, read with ZXing.Net, fills the card's fields; a card saved without
+// coordinates gets those of its address), meetings and visits, the lead media gallery, project
+// sheets and projects. Seeded from data/lead.json (days are offsets from today, times are local)
+// and kept in memory.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,8 +11,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using SkiaSharp;
+using ZXing;
 
 namespace EventsServer
 {
@@ -101,6 +106,53 @@ namespace EventsServer
             return copy;
         }
 
+        static readonly Dictionary<string, string> cardFields = new Dictionary<string, string> { ["TITLE"] = "Title", ["ORG"] = "Company", ["EMAIL"] = "Email", ["URL"] = "Website" };
+
+        /// <summary>The text of the QR code (or other code) on a photo, or null.</summary>
+        static string ReadCode(byte[] photo)
+        {
+            using (var decoded = SKBitmap.Decode(photo))
+            using (var bitmap = decoded?.Copy(SKColorType.Bgra8888))
+            {
+                if (bitmap == null) return null;
+                var reader = new BarcodeReaderGeneric();
+                reader.Options.TryHarder = true;
+                return reader.Decode(new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32))?.Text;
+            }
+        }
+
+        /// <summary>
+        /// The card fields of a vCard ("N:Viola;Marta", "TEL;TYPE=CELL:...", "ADR:;;street;city;region;code;country")
+        /// or MECARD ("MECARD:N:Viola,Marta;TEL:...;;") text; of several phones, mobiles, e-mails or sites the first is kept.
+        /// </summary>
+        static void ReadCard(string text, JsonObject card)
+        {
+            var mecard = text?.StartsWith("MECARD:", StringComparison.OrdinalIgnoreCase) == true;
+            if (!mecard && text?.StartsWith("BEGIN:VCARD", StringComparison.OrdinalIgnoreCase) != true) return;
+            foreach (var field in mecard ? Regex.Split(text.Substring(7), @"(?<!\\);") : text.Split('\n'))
+            {
+                var colon = field.IndexOf(':');
+                if (colon < 1) continue;
+                var key = field.Substring(0, colon).ToUpperInvariant();
+                string Unescape(string v) => Regex.Replace(v.Trim(), @"\\(.)", "$1");
+                var value = Unescape(field.Substring(colon + 1));
+                var parts = Regex.Split(field.Substring(colon + 1), mecard ? @"(?<!\\)," : @"(?<!\\);").Select(Unescape).ToArray();
+                var name = key.Split(';')[0];
+                if (name == "N")
+                {
+                    card["Surname"] = parts[0];
+                    card["Name"] = parts.ElementAtOrDefault(1);
+                }
+                else if (name == "ADR")
+                {
+                    card["Address"] = string.Join(", ", (mecard || parts.Length < 3 ? parts : parts.Skip(2).Take(4)).Where(p => p != ""));
+                    card["Country"] = mecard ? null : parts.ElementAtOrDefault(6);
+                }
+                else if ((name == "TEL" ? (key.Contains("CELL") ? "Mobile" : "Phone") : cardFields.GetValueOrDefault(name)) is string f && card[f] == null)
+                    card[f] = mecard ? value : parts[0];
+            }
+        }
+
         public static void Map(WebApplication app, Store store)
         {
             IResult As(HttpContext c, Func<User, IResult> f) => ServerHost.Caller(store, c) is User u ? f(u) : Results.Unauthorized();
@@ -124,6 +176,7 @@ namespace EventsServer
                 if (string.IsNullOrEmpty(id) || store.Cards.ContainsKey(id)) return Results.BadRequest(new { Errors = new[] { "a new card needs a new CorrelationId" } });
                 card["CreatedBy"] = u.Id;
                 card["CreatedOn"] = DateTime.UtcNow;
+                store.Locate(card);
                 store.Cards[id] = (moduleId, card);
                 return Results.Json(card);
             }));
@@ -133,6 +186,7 @@ namespace EventsServer
                 card["CorrelationId"] = id;
                 card["CreatedBy"] = old.Card["CreatedBy"]?.DeepClone();
                 card["CreatedOn"] = old.Card["CreatedOn"]?.DeepClone();
+                store.Locate(card);
                 store.Cards[id] = (moduleId, card);
                 return Results.Json(card);
             }));
@@ -151,6 +205,7 @@ namespace EventsServer
                     var key = $"temp/cards/{id}_{side}.jpg";
                     store.Contents["/" + key] = new Content { Data = ms.ToArray(), LastModified = Store.Second(DateTime.UtcNow) };
                     card[side == "front" ? "ImageFront" : "ImageBack"] = key;
+                    ReadCard(ReadCode(ms.ToArray()), card);
                 }
                 return Results.Json(card);
             }).DisableAntiforgery();

@@ -136,6 +136,7 @@ namespace EventsServer
             Jobs.Map(app, store);
             Forms.Map(app, store);
             Lead.Map(app, store);
+            Geocoder.Map(app, store);
 
             app.StartAsync().GetAwaiter().GetResult();
             return app;

@@ -68,6 +68,7 @@ namespace EventsServer
             Pages = Read<JsonObject>(dataDir, "pages.json", url);
             Config = Read<JsonObject>(dataDir, "config.json", url);
             Privacy = Read<JsonObject>(dataDir, "privacy.json");
+            Gazetteer = new Dictionary<string, double[]>(Read<Dictionary<string, double[]>>(dataDir, "gazetteer.json"), StringComparer.OrdinalIgnoreCase);
             var root = Path.Combine(dataDir, "contents");
             if (Directory.Exists(root))
                 foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))

@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Forms.Maps (package Xamarin.Forms.Maps): a map that lists the region it
-// shows and its pins; a tap on a pin raises the pin's MarkerClicked and, unless the handler hides
-// it, shows the pin's info line on the screen.
+// shows and its pins with their positions; a tap on a pin raises the pin's MarkerClicked and,
+// unless the handler hides it, shows the pin's info line on the screen.
 using System;
 using System.Collections.ObjectModel;
 using Xamarin.Forms.Platform.Text;
@@ -107,7 +107,7 @@ namespace Xamarin.Forms.Maps
             pinRows.Children.Clear();
             foreach (var pin in Pins)
             {
-                var row = new Label { Text = $"Pin: {pin.Label}" };
+                var row = new Label { Text = $"Pin: {pin.Label} ({pin.Position.Latitude}, {pin.Position.Longitude})" };
                 row.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(pin.Click) });
                 pinRows.Children.Add(row);
             }

@@ -38,6 +38,7 @@ namespace EventsApp.Tests
         public AppFixture()
         {
             Globals.AppServerUrl = Server.Url + "/";
+            Environment.SetEnvironmentVariable("EVENTSAPP_SERVER_URL", Globals.AppServerUrl);
             Globals.InternalServerPort = ServerFixture.FreePort();
             App = MainActivity.OnCreate().GetAwaiter().GetResult();
             Screen.Start(App);

@@ -74,16 +74,16 @@ namespace EventsApp.Tests
         /// <summary>Opens a route as the app's links do.</summary>
         void Open(string route) => _ = Platform.Invoke(() => App.MainContext.ResolveModule<NavigationPages>().NavigatePage(route, (IPageNavigator)app.App));
 
-        /// <summary>Puts a QR code of the text before the camera (the scanner stand-in reads EVENTSAPP_SCAN_FILE).</summary>
-        static void ShowCamera(string text)
+        /// <summary>Puts a QR code of the text before the camera (the scanner stand-in reads EVENTSAPP_SCAN_FILE, the photo one EVENTSAPP_PHOTO_FILE).</summary>
+        internal static void ShowCamera(string text, string setting = "EVENTSAPP_SCAN_FILE")
         {
-            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new EncodingOptions { Width = 300, Height = 300, Margin = 2 } }.Write(text);
+            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new EncodingOptions { Width = 600, Height = 600, Margin = 2 } }.Write(text);
             using var bitmap = new SKBitmap(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             Marshal.Copy(pixels.Pixels, 0, bitmap.GetPixels(), pixels.Pixels.Length);
             var file = Path.Combine(Path.GetTempPath(), $"eventsapp-scan-{Environment.ProcessId}-{Guid.NewGuid():N}.png");
             using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
                 File.WriteAllBytes(file, data.ToArray());
-            Environment.SetEnvironmentVariable("EVENTSAPP_SCAN_FILE", file);
+            Environment.SetEnvironmentVariable(setting, file);
         }
 
         [Fact]

@@ -158,13 +158,13 @@ namespace EventsApp.Tests
         }
 
         [Fact]
-        public void TheAppLauncherOpensTheAppAndAVenueMapAsksForTheAddress()
+        public void TheAppLauncherOpensTheAppAndAVenueMapGivesDirectionsToTheAddress()
         {
             app.Home();
             TapIdle("All kinds of cells and links");
             Assert.Equal("Opens the app for geo:45.5210,9.0920", Told(() => TapIdle("App launcher"), "Opens the app"));
-            // No geocoding service here: the address is what the maps app would be asked for.
-            Assert.Contains("Strada Statale 33, Rho MI", Told(() => TapIdle("(external:venuemap)"), "geocoding"));
+            // The events server geocodes the address; the maps app is asked for directions to the place found.
+            Assert.Equal("Maps app: 45.521, 9.092 (45.521, 9.092), driving directions", Told(() => TapIdle("(external:venuemap)"), "Maps app"));
         }
 
         [Fact]

@@ -127,26 +127,26 @@ namespace EventsApp.Tests
         }
 
         [Fact]
-        public void ANewBusinessCardIsRecognizedSavedAndSavedToThePhonesContacts()
+        public void ANewBusinessCardIsRecognizedFromItsCodeSavedAndSavedToThePhonesContacts()
         {
             OpenLead();
             Go("[row] Contacts", "[search]");
             Tap("[toolbar] Business card");
             app.WaitFor("SEND PHOTO");
+            FormsTests.ShowCamera("BEGIN:VCARD\nVERSION:3.0\nN:Viola;Marta\nORG:Viola Arredi\nTEL;TYPE=CELL:+39 340 1234567\nEMAIL:marta.viola@example.com\nEND:VCARD", "EVENTSAPP_PHOTO_FILE");
             Tap("[canvas] [[fal-camera]]");
             app.WaitFor("(CachedImage)");
             TapLast("[canvas] [[fal-camera]]");
             Assert.True(SpinWait.SpinUntil(() => Regex.Matches(Screen.Render(), @"\(CachedImage\)").Count == 2, 10000));
+            Environment.SetEnvironmentVariable("EVENTSAPP_PHOTO_FILE", null);
             Tap("[button] SEND PHOTO");
-            app.WaitFor("RESEND PHOTO");
-            TypeAfter("NAME *", "Marta");
-            TypeAfter("SURNAME *", "Viola");
-            TypeAfter("EMAIL", "marta.viola@example.com");
+            app.WaitFor("[entry] Viola Arredi");
             Retry(() => "tap 1");
             app.WaitFor("Business card saved");
             Tap("[OK]");
 
             var card = Run(Lead.GetAllBusinessCard("lead")).Single(c => c.Email == "marta.viola@example.com");
+            Assert.Equal(("Marta", "Viola", "+39 340 1234567"), (card.Name, card.Surname, card.Mobile));
             Assert.Equal("u2", card.CreatedBy);
             Assert.Equal($"temp/cards/{card.CorrelationId}_front.jpg", card.ImageFront);
             Assert.Equal($"temp/cards/{card.CorrelationId}_back.jpg", card.ImageBack);
@@ -157,6 +157,22 @@ namespace EventsApp.Tests
             var vcf = Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "contacts", "Marta Viola.vcf");
             Assert.True(SpinWait.SpinUntil(() => File.Exists(vcf), 5000));
             Assert.Contains("EMAIL:marta.viola@example.com", File.ReadAllText(vcf));
+        }
+
+        [Fact]
+        public void ACardSavedWithAnAddressIsPinnedThereOnTheLeadMap()
+        {
+            OpenLead();
+            Go("[row] Contacts", "[search]");
+            Tap("[toolbar] Business card");
+            TypeAfter("NAME *", "Carla");
+            TypeAfter("SURNAME *", "Verdi");
+            TypeAfter("ADDRESS", "Via Madonna 5, Rho");
+            Retry(() => "tap 1");
+            app.WaitFor("Business card saved");
+            Tap("[OK]");
+            OpenLead();
+            Go("[row] Map", "Pin: Carla Verdi (45.5313, 9.0402)");
         }
 
         [Fact]

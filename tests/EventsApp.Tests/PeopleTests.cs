@@ -251,7 +251,7 @@ namespace EventsApp.Tests
         {
             app.Home("mario", "mario123");
             open("[row] Venues", "Railway station | Shuttle every 20 minutes");
-            told(() => app.Tap("[canvas] [[fal-map-marked-alt]]"), "Strada Statale 33, Rho MI");
+            told(() => app.Tap("[canvas] [[fal-map-marked-alt]]"), "Maps app: 45.521, 9.092 (45.521, 9.092), driving directions");
 
             app.Tap("[toolbar] Map");
             app.Tap("Pin: Room A");

@@ -1,14 +1,17 @@
 // Stand-in for Xamarin.Essentials (package Xamarin.Essentials; its netstandard build throws on every
 // device call): the members the app calls. The display density is the setting
 // EVENTSAPP_DISPLAY_DENSITY (default 1); the app's folders lie under EVENTSAPP_DATA_DIR (default
-// the user's local application data folder, EventsApp); what would open another app (maps, a
-// link, a share) is recorded and shown on the screen.
+// the user's local application data folder, EventsApp); addresses are geocoded by the events server
+// (EVENTSAPP_SERVER_URL); what would open another app (maps, a link, a share) is recorded and shown
+// on the screen.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Text;
 
@@ -140,22 +143,29 @@ namespace Xamarin.Essentials
     }
 
     /// <summary>
-    /// No geocoding service is reachable here: an address written as coordinates ("45.46, 9.19")
-    /// gives its location, any other gives none; a location's placemark is named by its coordinates.
+    /// An address written as coordinates ("45.46, 9.19") gives its location; any other is looked up
+    /// at the events server's /geocoding (EVENTSAPP_SERVER_URL, default http://127.0.0.1:5080/),
+    /// which knows the places of its gazetteer; a location's placemark is named by its coordinates.
     /// </summary>
     public static class Geocoding
     {
-        public static Task<IEnumerable<Location>> GetLocationsAsync(string address)
+        public static async Task<IEnumerable<Location>> GetLocationsAsync(string address)
         {
             var parts = (address ?? "").Split(',');
             if (parts.Length == 2
                 && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
                 && double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
             {
-                return Task.FromResult<IEnumerable<Location>>(new[] { new Location(latitude, longitude) });
+                return new[] { new Location(latitude, longitude) };
             }
-            Screen.Notice($"No geocoding service here for \"{address}\"");
-            return Task.FromResult(Enumerable.Empty<Location>());
+            var server = new Uri(Environment.GetEnvironmentVariable("EVENTSAPP_SERVER_URL") ?? "http://127.0.0.1:5080/");
+            using (var client = new HttpClient())
+            {
+                var found = JArray.Parse(await client.GetStringAsync(new Uri(server, "geocoding?address=" + Uri.EscapeDataString(address ?? ""))));
+                if (found.Count == 0)
+                    Screen.Notice($"Geocoding: no place found for \"{address}\"");
+                return found.Select(l => new Location((double)l["Latitude"], (double)l["Longitude"])).ToList();
+            }
         }
 
         public static Task<IEnumerable<Placemark>> GetPlacemarksAsync(double latitude, double longitude)
