@@ -205,8 +205,8 @@ namespace EventsApp.Tests
             try
             {
                 app.Home("mario", "mario123");
-                open("[row] Chat", "<WriteMessage>");
-                Screen.Execute($"type {app.Number("<WriteMessage>")} Where is hall B?");
+                open("[row] Chat", "<Write a message>");
+                Screen.Execute($"type {app.Number("<Write a message>")} Where is hall B?");
                 tapLast("[tap] (Image)");
                 var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal("Where is hall B?", message.GetProperty("Text").GetString());
@@ -251,7 +251,7 @@ namespace EventsApp.Tests
         {
             app.Home("mario", "mario123");
             open("[row] Venues", "Railway station | Shuttle every 20 minutes");
-            told(() => app.Tap("[canvas] [[fal-map-marked-alt]]"), "Strada Statale 33, Rho MI");
+            told(() => app.Tap("[canvas] [[fal-map-marked-alt]]"), "Maps app: 45.521, 9.092 (45.521, 9.092), driving directions");
 
             app.Tap("[toolbar] Map");
             app.Tap("Pin: Room A");
