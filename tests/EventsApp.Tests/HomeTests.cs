@@ -374,7 +374,7 @@ namespace EventsApp.Tests
             return result;
         }
 
-        static T Find<T>(Element e) where T : Element
+        internal static T Find<T>(Element e) where T : Element
         {
             if (e is T found)
                 return found;

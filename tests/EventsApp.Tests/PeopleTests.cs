@@ -230,20 +230,21 @@ namespace EventsApp.Tests
         }
 
         [Fact]
-        public async Task AMessageIsSentInARoomOfTheUserAndFailsInAnotherUsersRoom()
+        public async Task AMessageIsSentInARoomOfTheUserAndFailsInAnotherUsersRoom_ItsCellShowsWhich()
         {
             app.Home("mario", "mario123");
-            async Task<EventsApp.Core.ChatState> send(string room)
+            async Task<string> send(string room)
             {
                 var chat = await Platform.Invoke(() => Nostromo.Build.ViewModel(() => new EventsApp.Core.ChatMessagesPageViewModel(App.MainContext, "", "chat", room)));
                 await Platform.Invoke(() => { chat.MessageText = "hello"; chat.SendMessageCommand.Execute(null); return true; });
                 var until = DateTime.UtcNow.AddSeconds(10);
                 while (chat.Items.Single().State == EventsApp.Core.ChatState.Sending && DateTime.UtcNow < until)
                     await Task.Delay(50);
-                return chat.Items.Single().State;
+                // The status icon of the message's cell, as the chat list shows it.
+                return await Platform.Invoke(() => (HomeTests.Find<Xamarin.Forms.Image>(new SenderChatCell { BindingContext = chat.Items.Single() }).Source as Xamarin.Forms.FileImageSource)?.File);
             }
-            Assert.Equal(EventsApp.Core.ChatState.Sent, await send("u1_staff"));
-            Assert.Equal(EventsApp.Core.ChatState.Failed, await send("u2_staff"));
+            Assert.Equal("chat_inviato", await send("u1_staff"));
+            Assert.Equal("chat_errore", await send("u2_staff"));
         }
 
         [Fact]

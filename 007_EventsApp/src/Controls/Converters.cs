@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Reflection;
-using AppPagesModule;
+using EventsApp.Core;
 using EventsApp.Core.Interfaces;
 using Xamarin.Forms;
 
@@ -106,11 +106,11 @@ namespace EventsApp.Converters
         {
             switch (value)
             {
-                case MessageStatus.Failed: return ImageSource.FromFile("chat_errore");
-                case MessageStatus.Sending: return ImageSource.FromFile("chat_invio");
-                case MessageStatus.Sent: return ImageSource.FromFile("chat_inviato");
-                case MessageStatus.Received: return ImageSource.FromFile("chat_ricevuto");
-                case MessageStatus.Read: return ImageSource.FromFile("chat_letto");
+                case ChatState.Failed: return ImageSource.FromFile("chat_errore");
+                case ChatState.Sending: return ImageSource.FromFile("chat_invio");
+                case ChatState.Sent: return ImageSource.FromFile("chat_inviato");
+                case ChatState.Received: return ImageSource.FromFile("chat_ricevuto");
+                case ChatState.Read: return ImageSource.FromFile("chat_letto");
                 default: return null;
             }
         }
