@@ -178,6 +178,19 @@ namespace EventsApp.Tests
         }
 
         [Fact]
+        public void TheNewWorkLogItemsCrossLeavesAfterTheAccept()
+        {
+            app.Home("mario", "mario123");
+            Go("[row] Work log", "Badge printer");
+            app.Tap("[[fa-plus]]");
+            app.Tap("[row] Martin Pierre");
+            app.WaitFor("Subject (*)");
+            app.Tap("{{fal-times}}");
+            Press("[Accept]");
+            app.WaitFor("[[fa-plus]]");
+        }
+
+        [Fact]
         public void ScanAVisitorBadgeIntoAWorkLogField()
         {
             app.Home("mario", "mario123");

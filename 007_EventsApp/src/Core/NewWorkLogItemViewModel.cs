@@ -99,7 +99,7 @@ namespace EventsApp.Core
 
         public async Task Exit()
         {
-            var answer = await DisplayAlert(Catalog.GetValue("ExitWithoutSave"), "");
+            var answer = await DisplayAlert("", Catalog.GetValue("ExitWithoutSave"), "", "");
             if (answer)
                 await Navigator.PopModalAsync();
         }
