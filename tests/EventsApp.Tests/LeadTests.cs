@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using AppCore.Interfaces;
 using AppPagesModule;
 using EventsApp.Core;
 using Nostromo.Interfaces;
@@ -312,18 +313,7 @@ namespace EventsApp.Tests
         [Fact]
         public void ANewOpportunityOfACardIsPostedAndThenDeleted()
         {
-            OpenCard("Gallo Paolo");
-            Tap("[[fa-plus]]");
-            Tap("[button] O");
-            Tap("BIANCHI TRADING");
-            Tap("☐ | Cooling");
-            Tap("[button] Next opportunity");
-            Tap("[button] Next opportunity");
-            Tap("[button] Next opportunity");
-            Tap("[button] Save and exit");
-            app.WaitFor("Data saved send confirm");
-            Tap("[Cancel]");
-            var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
+            var project = SaveNewOpportunity("☐ | Cooling", "[button] Next opportunity", "[button] Next opportunity", "[button] Next opportunity");
             Assert.Equal(true, project.Answers["1_b"]);
             Assert.Equal("BT", project.Company);
 
@@ -338,6 +328,44 @@ namespace EventsApp.Tests
             app.WaitFor("Delete opportunity");
             Tap("[OK]");
             Assert.DoesNotContain(Run(Lead.GetLeadProjects("lead")), p => p.Businesscard == Paolo);
+        }
+
+        /// <summary>A new opportunity of Paolo's card, answered with the taps and saved; as the server keeps it.</summary>
+        ProjectModel SaveNewOpportunity(params string[] taps)
+        {
+            OpenCard("Gallo Paolo");
+            Tap("[[fa-plus]]");
+            Tap("[button] O");
+            Tap("BIANCHI TRADING");
+            foreach (var tap in taps)
+                Tap(tap);
+            Tap("[button] Save and exit");
+            app.WaitFor("Data saved send confirm");
+            Tap("[Cancel]");
+            return Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
+        }
+
+        [Fact]
+        public void AnOpportunityAnsweredAfterPrevIsSavedAndItsPdfMadeAgain()
+        {
+            var project = SaveNewOpportunity("[button] Next opportunity", "[button] Prev opportunity",
+                "☐ | Cooling", "[button] Next opportunity", "[button] Next opportunity", "[button] Next opportunity");
+            try
+            {
+                Assert.Null(project.Answers["2_a"]);
+                for (var i = 0; i < 5 && !Screen.Render().Contains("Meetings and visits"); i++, Thread.Sleep(500))
+                    Back();
+                Go("[row] Opportunities", "[search]");
+                Func<int> pdfs = () => Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "*_Gallo Energia_Paolo Gallo_*.pdf").Length;
+                var saved = pdfs();
+                Tap("Gallo Energia | Paolo Gallo");
+                Tap("[Share opportunity pdf]");
+                Assert.True(SpinWait.SpinUntil(() => pdfs() > saved, 10000));
+            }
+            finally
+            {
+                Run(App.MainContext.ResolveModule<IRestAppModule>().Delete("/project/" + project.CorrelationId));
+            }
         }
 
         [Fact]

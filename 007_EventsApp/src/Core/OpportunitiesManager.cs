@@ -404,9 +404,9 @@ namespace EventsApp.Core
                         break;
 
                     case "text":
-                        // Text answers must not be null, otherwise ToString throws. Empty text is
-                        // left out of the PDF.
-                        var text = _answers.FirstOrDefault(k => k.Key.Equals(chapter.Guid)).Value.ToString();
+                        // A missing text answer (cleared by going back) reads as empty. Empty text
+                        // is left out of the PDF.
+                        var text = _answers.FirstOrDefault(k => k.Key.Equals(chapter.Guid)).Value?.ToString();
                         if (!string.IsNullOrEmpty(text))
                         {
                             chapterModel.Value = text;
@@ -416,8 +416,8 @@ namespace EventsApp.Core
 
                     case "check":
                         // Only ticked checkboxes appear in the PDF, as a titled cell with no
-                        // value.
-                        var check = bool.Parse(_answers.FirstOrDefault(k => k.Key.Equals(chapter.Guid)).Value.ToString());
+                        // value; a missing answer (cleared by going back) reads as not ticked.
+                        var check = bool.Parse(_answers.FirstOrDefault(k => k.Key.Equals(chapter.Guid)).Value?.ToString() ?? bool.FalseString);
                         if (check)
                         {
                             chapterList.Add(JObject.FromObject(chapterModel, camelCaseSerializer));
