@@ -265,9 +265,14 @@ namespace Xamarin.Forms.Platform.Text
                 Back();
                 return;
             }
+            if (verb == "up" && parts.Length == 1)
+            {
+                Up();
+                return;
+            }
             if ((verb != "tap" || parts.Length != 2) && (verb != "type" || parts.Length < 2))
             {
-                throw new ArgumentException("commands: tap N | type N TEXT | back | quit");
+                throw new ArgumentException("commands: tap N | type N TEXT | back | up | quit");
             }
             if (!int.TryParse(parts[1], out var n) || n < 1 || n > _items.Count)
             {
@@ -316,6 +321,33 @@ namespace Xamarin.Forms.Platform.Text
             {
                 Notice("back: nothing left to go back to (the app would close)");
             }
+        }
+
+        /// <summary>
+        /// `up`: the navigation bar's back arrow, where the bar shows one; as on a phone, it pops the
+        /// page without asking the page (a page may swallow the hardware back, not the arrow).
+        /// </summary>
+        static void Up()
+        {
+            if (OpenDialogs().Any(d => d.Blocking) || Popups?.Invoke()?.Count > 0)
+            {
+                throw new InvalidOperationException("up: the navigation bar is covered");
+            }
+            var page = Application.Current?.MainPage;
+            page = page?.Navigation.ModalStack.Count > 0 ? page.Navigation.ModalStack.Last() : page;
+            NavigationPage bar = null;
+            for (; page != null; page = page is FlyoutPage flyout ? flyout.Detail : (page as IPageContainer<Page>)?.CurrentPage)
+            {
+                if (page is NavigationPage nav && nav.Navigation.NavigationStack.Count > 1)
+                {
+                    bar = nav;
+                }
+            }
+            if (bar == null || !NavigationPage.GetHasNavigationBar(bar.CurrentPage) || !NavigationPage.GetHasBackButton(bar.CurrentPage))
+            {
+                throw new ArgumentException("up: the navigation bar shows no back arrow here");
+            }
+            bar.PopAsync();
         }
 
         /// <summary>A tap on a picker opens its choices as a dialog.</summary>
