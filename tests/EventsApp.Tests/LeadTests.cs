@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using AppCore.Interfaces;
 using AppPagesModule;
 using EventsApp.Core;
 using Nostromo.Interfaces;
@@ -330,18 +331,7 @@ namespace EventsApp.Tests
         [Fact]
         public void ANewOpportunityOfACardIsPostedAndThenDeleted()
         {
-            OpenCard("Gallo Paolo");
-            Tap("[[fa-plus]]");
-            Tap("[button] O");
-            Tap("BIANCHI TRADING");
-            Tap("☐ | Cooling");
-            Tap("[button] Next");
-            Tap("[button] Next");
-            Tap("[button] Next");
-            Tap("[button] Save and exit");
-            app.WaitFor("Data saved. Open the PDF to send it?");
-            Tap("[Cancel]");
-            var project = Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
+            var project = SaveNewOpportunity("☐ | Cooling", "[button] Next", "[button] Next", "[button] Next");
             Assert.Equal(true, project.Answers["1_b"]);
             Assert.Equal("BT", project.Company);
 
@@ -356,6 +346,44 @@ namespace EventsApp.Tests
             app.WaitFor("Opportunity deleted");
             Tap("[OK]");
             Assert.DoesNotContain(Run(Lead.GetLeadProjects("lead")), p => p.Businesscard == Paolo);
+        }
+
+        /// <summary>A new opportunity of Paolo's card, answered with the taps and saved; as the server keeps it.</summary>
+        ProjectModel SaveNewOpportunity(params string[] taps)
+        {
+            OpenCard("Gallo Paolo");
+            Tap("[[fa-plus]]");
+            Tap("[button] O");
+            Tap("BIANCHI TRADING");
+            foreach (var tap in taps)
+                Tap(tap);
+            Tap("[button] Save and exit");
+            app.WaitFor("Data saved. Open the PDF to send it?");
+            Tap("[Cancel]");
+            return Run(Lead.GetLeadProjects("lead")).Single(p => p.Businesscard == Paolo);
+        }
+
+        [Fact]
+        public void AnOpportunityAnsweredAfterPrevIsSavedAndItsPdfMadeAgain()
+        {
+            var project = SaveNewOpportunity("[button] Next", "[button] Previous",
+                "☐ | Cooling", "[button] Next", "[button] Next", "[button] Next");
+            try
+            {
+                Assert.Null(project.Answers["2_a"]);
+                for (var i = 0; i < 5 && !Screen.Render().Contains("Meetings and visits"); i++, Thread.Sleep(500))
+                    Back();
+                Go("[row] Opportunities", "[search]");
+                Func<int> pdfs = () => Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "*_Gallo Energia_Paolo Gallo_*.pdf").Length;
+                var saved = pdfs();
+                Tap("Gallo Energia | Paolo Gallo");
+                Tap("[Share opportunity pdf]");
+                Assert.True(SpinWait.SpinUntil(() => pdfs() > saved, 10000));
+            }
+            finally
+            {
+                Run(App.MainContext.ResolveModule<IRestAppModule>().Delete("/project/" + project.CorrelationId));
+            }
         }
 
         [Fact]
