@@ -203,9 +203,10 @@ namespace EventsServer
                     var ms = new MemoryStream();
                     await f.CopyToAsync(ms);
                     var key = $"temp/cards/{id}_{side}.jpg";
-                    store.Contents["/" + key] = new Content { Data = ms.ToArray(), LastModified = Store.Second(DateTime.UtcNow) };
+                    var photo = ms.ToArray();
+                    store.Contents["/" + key] = new Content { Data = photo, LastModified = Store.Second(DateTime.UtcNow) };
                     card[side == "front" ? "ImageFront" : "ImageBack"] = key;
-                    ReadCard(ReadCode(ms.ToArray()), card);
+                    ReadCard(ReadCode(photo), card);
                 }
                 return Results.Json(card);
             }).DisableAntiforgery();
