@@ -186,6 +186,7 @@ namespace EventsServer
                 card["CorrelationId"] = id;
                 card["CreatedBy"] = old.Card["CreatedBy"]?.DeepClone();
                 card["CreatedOn"] = old.Card["CreatedOn"]?.DeepClone();
+                if ((string)card["Address"] != (string)old.Card["Address"]) (card["Latitude"], card["Longitude"]) = (0d, 0d);
                 store.Locate(card);
                 store.Cards[id] = (moduleId, card);
                 return Results.Json(card);

@@ -161,7 +161,7 @@ namespace EventsApp.Tests
         }
 
         [Fact]
-        public void ACardSavedWithAnAddressIsPinnedThereOnTheLeadMap()
+        public void ACardSavedWithAnAddressIsPinnedThereOnTheLeadMap_AndMovesWithANewAddress()
         {
             OpenLead();
             Go("[row] Contacts", "[search]");
@@ -174,6 +174,15 @@ namespace EventsApp.Tests
             Tap("[OK]");
             OpenLead();
             Go("[row] Map", "Pin: Carla Verdi (45.5313, 9.0402)");
+
+            // Edited to another city, the card moves there.
+            OpenCard("Verdi Carla");
+            TypeAfter("ADDRESS", "Via Dante 1, Milano");
+            Retry(() => "tap 1");
+            app.WaitFor("Business card saved");
+            Tap("[OK]");
+            OpenLead();
+            Go("[row] Map", "Pin: Carla Verdi (45.4642, 9.19)");
         }
 
         [Fact]
