@@ -54,6 +54,8 @@ namespace EventsServer
         public HashSet<string> ReadBy { get; set; } = new HashSet<string>();
 
         public object For(string userId) => new { NotificationId, Title, ShortTitle, Section, RouteTo, SentDate, IsRead = ReadBy.Contains(userId) };
+        /// <summary>Whether one holding these claims (a user's, or a device's tags) is in one of its groups; anyone when it names none.</summary>
+        public bool ForGroups(string[] held) => Groups?.Any() != true || Groups.Any(held.Contains);
     }
 
     public class ChatMessage
@@ -302,7 +304,7 @@ namespace EventsServer
 
         static IEnumerable<Notification> NotificationsOf(Store store, User u, string channel) =>
             store.Notifications.Where(n => (n.UserId == null || n.UserId == u.Id) && (n.Channel == null || string.Equals(n.Channel, channel, StringComparison.OrdinalIgnoreCase))
-                && (n.Groups?.Any() != true || n.Groups.Any(u.Claims.Contains)));
+                && n.ForGroups(u.Claims));
 
         public static bool IsAdmin(Store store, HttpContext c)
         {

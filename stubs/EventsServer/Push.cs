@@ -54,7 +54,7 @@ namespace EventsServer
                 ["group"] = n.Groups?.Any() == true ? JsonSerializer.Serialize(n.Groups) : "" };
             if (n.RouteTo != null) data["routeTo"] = n.RouteTo;
             foreach (var device in store.PushDevices)
-                if ((user == "" || device.Value.Contains(user)) && (channel == "" || device.Value.Contains(channel)) && (n.Groups?.Any() != true || n.Groups.Any(device.Value.Contains)))
+                if ((user == "" || device.Value.Contains(user)) && (channel == "" || device.Value.Contains(channel)) && n.ForGroups(device.Value))
                     store.Pushes.GetOrAdd(device.Key, _ => new ConcurrentQueue<Dictionary<string, string>>()).Enqueue(data);
         }
     }
