@@ -1,9 +1,9 @@
 // Stand-in for the events server (README, "Stand-ins"): lead generation. Business units, business
 // cards (recognition of their photos: the photos are kept as contents, and a vCard or MECARD QR
 // code printed on the card, read with ZXing.Net, fills the card's fields; a card saved without
-// coordinates gets those of its address), meetings and visits, the lead media gallery, project
-// sheets and projects. Seeded from data/lead.json (days are offsets from today, times are local)
-// and kept in memory.
+// coordinates, or with a changed address, gets those of its address), meetings and visits, the
+// lead media gallery, project sheets and projects. Seeded from data/lead.json (days are offsets
+// from today, times are local) and kept in memory.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
