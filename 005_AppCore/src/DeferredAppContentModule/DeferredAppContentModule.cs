@@ -20,7 +20,7 @@ namespace AppCore.DeferredAppContentModule
 
 		// process control
 		private static bool inSync = false;
-		private TaskCompletionSource<DateTime> _tcs = null;
+		private static TaskCompletionSource<DateTime> _tcs = null;
 
 		public DeferredAppContentModule(IAppCoreContext context,
 						ILocalStorageAppModule ls,
@@ -34,7 +34,7 @@ namespace AppCore.DeferredAppContentModule
 		}
 
 		private DeferredAppContentModule(IAppContentModule internalAppContentModule) :
-			this(internalAppContentModule.Context,
+			this(internalAppContentModule, internalAppContentModule.Context,
 				internalAppContentModule.Context.ResolveModule<ILocalStorageAppModule>(),
 				internalAppContentModule.Context.ResolveModule<ILocalMachineAppModule>(),
 				internalAppContentModule.Context.ResolveModule<IJsonSerializer>(),
@@ -237,10 +237,10 @@ namespace AppCore.DeferredAppContentModule
 			using (var deferredStream = await storage.OpenWrite(StorageType.Documents, deferredPath))
 			{
 				await stream.CopyToAsync(deferredStream);
-				// The key is queued only after the full copy, so a sync never sees a queued key
-				// whose local file is incomplete.
-				await AddKeyToDeferredQueue(key);
 			}
+			// The key is queued only after the full copy, so a sync never sees a queued key
+			// whose local file is incomplete.
+			await AddKeyToDeferredQueue(key);
 		}
 
 		private async Task WithLock(Func<Task> doAction)
@@ -274,10 +274,10 @@ namespace AppCore.DeferredAppContentModule
 			TaskCompletionSource<DateTime> tcs = null;
 			await WithLock(() =>
 			{
-				// A completion source is created only while a sync runs and none exists yet.
+				// While a sync runs, every waiter shares one completion source, created if none exists yet.
 				// Otherwise tcs stays null and the method returns without waiting.
-				if (inSync && _tcs == null)
-					_tcs = tcs = new TaskCompletionSource<DateTime>();
+				if (inSync)
+					tcs = _tcs ?? (_tcs = new TaskCompletionSource<DateTime>());
 			});
 
 			if (tcs != null)
