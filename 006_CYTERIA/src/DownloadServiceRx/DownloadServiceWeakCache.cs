@@ -25,14 +25,14 @@ namespace CYTERIA.DownloadServiceRx
         Reference = new WeakReference(obj, true)
       };
       // Ids start at 1 and grow by one per Put; ids are never reused, even after Remove.
-      entry.Id = ++_refcount;
+      entry.Id = Interlocked.Increment(ref _refcount);
       Put(entry);
       return entry.Id;
     }
 
     private void Put(WeakItem cacheEntry)
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(5));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         cache[cacheEntry.Id] = cacheEntry;
@@ -45,7 +45,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public void Remove(int id)
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(30));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         if (cache.ContainsKey(id))
@@ -61,7 +61,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public void Remove(T obj)
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(30));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         // Only live entries are compared; dead ones stay in the dictionary until Clean runs.
@@ -78,7 +78,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public int Count()
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(30));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         // Includes entries whose targets have been collected, so it can exceed CountAlive.
@@ -92,7 +92,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public int CountAlive()
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(30));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         return cache.Count(x => x.Value.Reference.IsAlive);
@@ -105,7 +105,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public void Empty()
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(5));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         // Live disposables are gathered before Clear and disposed after it, so a Dispose that
@@ -128,7 +128,7 @@ namespace CYTERIA.DownloadServiceRx
 
     public void Clean()
     {
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(5));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         // clean by reference
@@ -147,7 +147,7 @@ namespace CYTERIA.DownloadServiceRx
     public void ForEachAlive(Action<int, T> action)
     {
       List<Tuple<int, T>> copy;
-      System.Threading.Monitor.TryEnter(lck, TimeSpan.FromSeconds(5));
+      System.Threading.Monitor.Enter(lck);
       try
       {
         // Takes a snapshot of live targets. The tuples hold strong references, so the targets stay
