@@ -119,7 +119,7 @@ namespace EventsApp.Core
 			DynControls = new DynamicListSource(dataList);
 		}
 
-		public override Task Appearing()
+		public override async Task Appearing()
 		{
 			using (var load = UserDialogs.Instance.Loading())
 			{
@@ -129,13 +129,13 @@ namespace EventsApp.Core
 				// holds day cells rather than event cells.
 				if (!(_page.Payload["grouped"]?.Value<bool>() ?? false))
 				{
-					// This blocks the calling thread until the fetch returns. Task.Run keeps the
-					// awaited work off the captured context while the result is waited on.
-					_booking = Task.Run(() => AgendaModule.FetchBookingEvents(Context.UserIdentity.UserIdentifier)).Result;
+					// The fetch is awaited so the calling thread stays free. Task.Run keeps the
+					// work off the captured context while the result is awaited.
+					_booking = await Task.Run(() => AgendaModule.FetchBookingEvents(Context.UserIdentity.UserIdentifier));
 					UpdateDataList();
 				}
 
-				return base.Appearing();
+				await base.Appearing();
 			}
 		}
 
