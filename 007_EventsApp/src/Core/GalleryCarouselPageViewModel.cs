@@ -220,6 +220,22 @@ namespace EventsApp.Core
 			/// </summary>
 			private static ConcurrentDictionary<string, DateTime> s_fetching = new ConcurrentDictionary<string, DateTime>();
 
+			private static readonly Subject<string> s_fetched = new Subject<string>();
+
+			private void ApplyFetched(string key)
+			{
+				visitingWaiter?.Dispose();
+				visitingWaiter = null;
+				if (_content.IsFetched(key) && ImageKey == key)
+				{
+					ImagePath = _content.GetLocalPath(key);
+				}
+				else
+				{
+					fetching = false;
+				}
+			}
+
 			private bool fetching;
 
 			private string imagePath;
@@ -228,7 +244,8 @@ namespace EventsApp.Core
 				get
 				{
 					// Reading ImagePath from the view starts the download lazily; the fetching
-					// flag stops repeated reads from queuing more work, and it is never reset.
+					// flag stops repeated reads from queuing more work, and it is reset only when
+					// another item's fetch of the same key fails.
 					if (string.IsNullOrEmpty(imagePath) && !fetching)
 					{
 						fetching = true;
@@ -255,8 +272,10 @@ namespace EventsApp.Core
 
 			private void FetchImageAsync(string fileKey)
 			{
+				bool added = false;
 				DateTime registered = s_fetching.GetOrAdd(fileKey, fk =>
 				{
+					added = true;
 					// The factory only queues the download and returns the time; the download
 					// itself runs later on the UI scheduler, where ImagePath may be set.
 					Globals.UIMainScheduler.PostAtFrontAsync(async ct =>
@@ -268,6 +287,7 @@ namespace EventsApp.Core
 						// The key is removed whether or not the fetch worked, so a later read can
 						// try again.
 						s_fetching.TryRemove(fk, out removedValue);
+						s_fetched.OnNext(fk);
 						if (fetched)
 						{
 							visitingWaiter?.Dispose();
@@ -282,6 +302,23 @@ namespace EventsApp.Core
 					});
 					return DateTime.Now;
 				});
+
+				if (!added)
+				{
+					visitingWaiter?.Dispose();
+					visitingWaiter = s_fetched
+						.Where(k => k == fileKey)
+						.Take(1)
+						.Subscribe(k => ApplyFetched(k));
+					if (!s_fetching.ContainsKey(fileKey))
+					{
+						Globals.UIMainScheduler.PostAtFrontAsync(async ct =>
+						{
+							await Task.Yield();
+							ApplyFetched(fileKey);
+						});
+					}
+				}
 
 				TimeSpan elapsed = DateTime.Now - registered;
 				// A registration older than five minutes is treated as stuck: it is dropped and
