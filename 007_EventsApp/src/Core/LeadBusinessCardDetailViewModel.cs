@@ -268,7 +268,7 @@ namespace EventsApp.Core
         /// </summary>
         void RefreshScanTitle()
         {
-            _sendPhoto.Title = !string.IsNullOrEmpty(_card.ImageFront) || !string.IsNullOrEmpty(_card.ImageBack) ? Catalog.GetValue("ResendPhoto") : Catalog.GetValue("SendPhoto");
+            _sendPhoto.Title = !string.IsNullOrEmpty(_card?.ImageFront) || !string.IsNullOrEmpty(_card?.ImageBack) ? Catalog.GetValue("ResendPhoto") : Catalog.GetValue("SendPhoto");
         }
 
         public override async Task Disappearing()
@@ -368,6 +368,9 @@ namespace EventsApp.Core
                         // before saving.
                         _correlationId = _recognizedCard.CorrelationId;
                         _recognizedCard.CorrelationId = null;
+                        // Set only when the call succeeded, so SaveChanges still uploads the
+                        // local photos otherwise.
+                        recognized = true;
                     }
                     catch (Exception)
                     {
@@ -376,9 +379,6 @@ namespace EventsApp.Core
                         localLoader.Dispose();
                     }
                 }
-                // Set even when the call failed, so SaveChanges will not upload the local photos
-                // in that case.
-                recognized = true;
                 if (_recognizedCard != null)
                 {
                     _fieldsDict["name"].Text = _recognizedCard.Name;
