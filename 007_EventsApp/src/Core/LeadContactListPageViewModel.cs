@@ -95,16 +95,16 @@ namespace EventsApp.Core
         {
             using (UserDialogs.Instance.Loading())
             {
-                // Card data is fetched off the UI thread; SearchText and Source are also updated
-                // from that worker thread.
+                // Card data is fetched off the UI thread; SearchText and Source are updated
+                // after returning to the caller's thread.
                 await Task.Run(() =>
                 {
                     // The query is kept lazy, so later sorts and filters re-enumerate it.
                     _allItems  = LeadModule.GetBusinessCardData(OpenCardDetailCommand, _moduleId).OrderByDescending(i => i.CreatedOn);
-                    // A reload clears the search so all cards show.
-                    SearchText = "";
-                    TextChanged("");
                 });
+                // A reload clears the search so all cards show.
+                SearchText = "";
+                TextChanged("");
             }
         }
 
@@ -116,6 +116,10 @@ namespace EventsApp.Core
                 // concatenate as empty.
                 var filteredData = _allItems.Where(b => (b.FullName + b.Email + (b.Company ?? "")).ToLower().Contains(t.ToLower()));
                 Source.ReplaceRange(filteredData);
+            }
+            else
+            {
+                Source.Clear();
             }
         }
 
