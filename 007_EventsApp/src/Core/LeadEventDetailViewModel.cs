@@ -156,7 +156,8 @@ namespace EventsApp.Core
 							eventContact.BusinessCardId = _contact.CorrelationId;
 							eventContact.StartDate = TimeToString.FromDateTime(start);
 							eventContact.EndDate = TimeToString.FromDateTime(start.AddHours(1));
-							eventContact.Address = _contact.Address;
+							eventContact.Address = _contact.Address ?? string.Empty;
+							eventContact.Reporting = string.Empty;
 							eventContact.EventType = _eventType;
 						}
 
