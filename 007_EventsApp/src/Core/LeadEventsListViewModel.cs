@@ -106,16 +106,24 @@ namespace EventsApp.Core
 		async Task NavToDetail(LeadContactEvent contactEvent)
 		{
 			var loader = UserDialogs.Instance.Loading("");
-			var card = await LeadModule.GetBusinessCard(_moduleId, contactEvent.BusinessCardId);
-			// The survey page key depends on the event type; it is null when the payload has no
-			// such key.
-			string survey = _payload.GetValue(contactEvent.EventType == LeadContactEventType.Event ? "surveyEvent" : "surveyVisit")?.ToString();
+			try
+			{
+				var card = await LeadModule.GetBusinessCard(_moduleId, contactEvent.BusinessCardId);
+				// The survey page key depends on the event type; it is null when the payload has no
+				// such key.
+				string survey = _payload.GetValue(contactEvent.EventType == LeadContactEventType.Event ? "surveyEvent" : "surveyVisit")?.ToString();
 
-			loader.Dispose();
+				loader.Dispose();
+				loader = null;
 
-			// The detail page is opened in edit mode, and it takes the type from the record itself
-			// rather than from the argument.
-			await Navigator.PushAsync(Build.ViewModel(() => new LeadEventDetailViewModel(Context, card, _moduleId, contactEvent, true, LeadContactEventType.Event, survey)));
+				// The detail page is opened in edit mode, and it takes the type from the record itself
+				// rather than from the argument.
+				await Navigator.PushAsync(Build.ViewModel(() => new LeadEventDetailViewModel(Context, card, _moduleId, contactEvent, true, LeadContactEventType.Event, survey)));
+			}
+			finally
+			{
+				loader?.Dispose();
+			}
 		}
 
 		public enum FilterEnum
