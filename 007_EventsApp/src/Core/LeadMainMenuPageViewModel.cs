@@ -104,27 +104,33 @@ namespace EventsApp.Core
 
 				var load = UserDialogs.Instance.Loading("");
 				BaseViewModel page = null;
-				switch (routeTo)
+				try
 				{
-					case "contactlist":
-						page = Build.ViewModel(() => new LeadContactListPageViewModel(Context, _page.Title, _page.Payload));
-						break;
-					case "projects":
-                        page = Build.ViewModel(() => new LeadProjectListViewModel(Context, _page.Title, _moduleId));
-						break;
-					case "map":
-						page = await GoToMap();
-						break;
-					case "events":
-						page = Build.ViewModel(() => new LeadEventsListViewModel(Context, _page.Title, _moduleId, _page.Payload, null));
-						break;
-					default:
-						await Pages.NavigatePage(routeTo, Navigator);
-						break;
+					switch (routeTo)
+					{
+						case "contactlist":
+							page = Build.ViewModel(() => new LeadContactListPageViewModel(Context, _page.Title, _page.Payload));
+							break;
+						case "projects":
+                            page = Build.ViewModel(() => new LeadProjectListViewModel(Context, _page.Title, _moduleId));
+							break;
+						case "map":
+							page = await GoToMap();
+							break;
+						case "events":
+							page = Build.ViewModel(() => new LeadEventsListViewModel(Context, _page.Title, _moduleId, _page.Payload, null));
+							break;
+						default:
+							await Pages.NavigatePage(routeTo, Navigator);
+							break;
+					}
 				}
-				// The loading dialog is closed before pushing so it does not stay over the new
-				// page.
-				load.Dispose();
+				finally
+				{
+					// The loading dialog is closed before pushing so it does not stay over the new
+					// page.
+					load.Dispose();
+				}
 				if (page != null)
 				{
 					await Navigator.PushAsync(page);
