@@ -9,6 +9,7 @@ namespace EventsApp.Core
     using ReactiveUI;
     using System;
     using System.Collections.Generic;
+    using System.Reactive;
     using System.Reactive.Linq;
     using System.Linq;
     using System.Threading.Tasks;
@@ -237,18 +238,7 @@ namespace EventsApp.Core
 
             // Failures are logged with the cell GUID and not rethrown, so a failed tap leaves the
             // list usable.
-            result.ThrownExceptions.Subscribe(x =>
-            {
-                logger.ErrorException(
-                    "error navigating to cell: {0}",
-                    x,
-                    new object[]
-                    {
-                        buttonId
-                    });
-            });
-
-            return result;
+            return LogTapErrors(result, buttonId);
 
         }
 
@@ -375,9 +365,9 @@ namespace EventsApp.Core
             var imagesList = item["cells"]?.Value<JArray>() ?? null;
 
             // The aspect ratio comes from the first button only and is height/width, e.g. 200/300
-            // ≈ 0.667. An empty "cells" array makes First null and throws.
-            var height = (imagesList?.First["imageHeight"]?.Value<int>() ?? 0);
-            var width = (imagesList?.First["imageWidth"]?.Value<int>() ?? 0);
+            // ≈ 0.667. An empty "cells" array leaves the ratio at 0.
+            var height = (imagesList?.First?["imageHeight"]?.Value<int>() ?? 0);
+            var width = (imagesList?.First?["imageWidth"]?.Value<int>() ?? 0);
             double aspectRatio = 0;
             if (width > 0 && height > 0)
             {
@@ -420,11 +410,11 @@ namespace EventsApp.Core
                         FontSize = fontSize,
                         HAlignment = item2["horizontalAlignment"]?.Value<string>() ?? "Start",
                         VAlignment = item2["verticalAlignment"]?.Value<string>() ?? "Start",
-                        TapCommand = ReactiveCommand.CreateFromTask(()=>{
+                        TapCommand = this.LogTapErrors(ReactiveCommand.CreateFromTask(()=>{
                             // The route and GUID are read from the JSON on each tap. No override
                             // channel is passed.
                             return this.NavigateTo(item2["routeTo"]?.Value<string>(), item2["cellGUID"]?.Value<string>(), null);
-                        })
+                        }), item2["cellGUID"]?.Value<string>())
                     });
                 }
 
@@ -443,6 +433,21 @@ namespace EventsApp.Core
             }
 
             return newTimer;
+        }
+
+        private ReactiveCommand<Unit, Unit> LogTapErrors(ReactiveCommand<Unit, Unit> command, string buttonId)
+        {
+            command.ThrownExceptions.Subscribe(x =>
+            {
+                logger.ErrorException(
+                    "error navigating to cell: {0}",
+                    x,
+                    new object[]
+                    {
+                        buttonId
+                    });
+            });
+            return command;
         }
 
 
