@@ -120,10 +120,19 @@ namespace EventsApp.Core
                 var loader = UserDialogs.Instance.Loading("");
                 // A null result leaves the user on the login page with no alert; the loader is
                 // disposed either way.
-                var res = await AppAuth.Login(guest, guestPwd);
-                if (res != null)
+                try
                 {
-                    await NavigateToHomeAsGuest(loader);
+                    var res = await AppAuth.Login(guest, guestPwd);
+                    if (res != null)
+                    {
+                        await NavigateToHomeAsGuest(loader);
+                    }
+                }
+                catch(Exception)
+                {
+                    loader?.Dispose();
+                    loader = null;
+                    await UserDialogs.Instance.AlertAsync(Catalog.GetValue("CheckConnection"));
                 }
                 loader?.Dispose();
                 loader = null;
