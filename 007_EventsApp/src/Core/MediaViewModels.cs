@@ -76,7 +76,7 @@ namespace EventsApp.Core
 				this.RaiseAndSetIfChanged(ref visiting, value);
 
 				// The sampler is created lazily, only while no thumbnail is known, and is disposed
-				// once a fetch succeeds.
+				// once a fetch succeeds or the cell stops being visible.
 				if (_thumbUrl == null && visitingWaiter == null)
 				{
 					// Samples visibility every 250 ms and reacts only to changes in whether the
@@ -89,6 +89,11 @@ namespace EventsApp.Core
 						if (visiting && string.IsNullOrEmpty(_thumbUrl))
 						{
 							this.FetchImageAsync(_item.ThumbKey);
+						}
+						else if (!visiting)
+						{
+							visitingWaiter?.Dispose();
+							visitingWaiter = null;
 						}
 					});
 				}
