@@ -55,8 +55,8 @@ namespace EventsApp.Core.Modules.InternalServer
 
         private Task<Boolean> GetBundle(IHttpContext context, CancellationToken ct)
         {
-            // sendBuffer false makes this handler answer with headers and length only.
-            return HandleGet(context, ct, false);
+            // sendBuffer true makes this handler write the file body.
+            return HandleGet(context, ct, true);
         }
 
         private Task<Boolean> GetCssBundle(IHttpContext context, CancellationToken ct)
