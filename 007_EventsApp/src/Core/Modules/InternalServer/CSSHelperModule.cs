@@ -153,7 +153,8 @@ namespace EventsApp.Core.Modules.InternalServer
                     if (!String.IsNullOrWhiteSpace(extension) && this.MimeTypes.Value.ContainsKey(extension))
                     {
                         context.Response.ContentType = this.MimeTypes.Value[extension];
-                        fontMimetypesCache[fontKey] = context.Response.ContentType;
+                        lock (fontMimetypesCache)
+                            fontMimetypesCache[fontKey] = context.Response.ContentType;
                     }
 
                     using (buffer)
@@ -161,7 +162,8 @@ namespace EventsApp.Core.Modules.InternalServer
                         this.RamCache.Add(buffer, fontKey, DateTime.Now);
                         // Throws if the extension had no MIME type, since nothing was stored under
                         // this key then.
-                        return fontMimetypesCache[fontKey];
+                        lock (fontMimetypesCache)
+                            return fontMimetypesCache[fontKey];
                     }
                 });
 
