@@ -564,7 +564,8 @@ namespace EventsApp.Core
 						var innerRoute = route.Replace("internal:", "");
 
 						var innerVw = await GetPageViewModel(innerRoute, onFetchFunc, navigator, buttonTitle);
-						await navigator.PushAsync(innerVw);
+						if (innerVw != null && !(innerVw is UnhandledViewModel))
+							await navigator.PushAsync(innerVw);
 
 					}
 					else
