@@ -180,7 +180,7 @@ namespace EventsApp.Core
 
                 // The picker holds the answer index; the answer title is stored, not the index.
                 if (cell.Type == "singlechoice" && !String.IsNullOrEmpty(cell.Data.ToString()))
-                    data = (cell.DataSupport as IEnumerable<string>).ElementAt((int)cell.Data);
+                    data = (int)cell.Data >= 0 ? (cell.DataSupport as IEnumerable<string>).ElementAt((int)cell.Data) : "";
 
                 if (cell.Type == "searchuser")
                     data = new Dictionary<string, string> { { cell.Key, cell.Data?.ToString() }, { cell.Key + "_id", cell.DataSupport?.ToString() } };
@@ -263,8 +263,9 @@ namespace EventsApp.Core
                             break;
 
                         case "number":
-                            // A missing number converts "-" and throws a FormatException.
-                            cell.Data = Convert.ToInt32(dataValue ?? "-", cui);
+                            // A missing number leaves the cell empty.
+                            if (dataValue != null)
+                                cell.Data = Convert.ToInt32(dataValue, cui);
                             break;
 
                         case "singlechoice":
@@ -281,8 +282,8 @@ namespace EventsApp.Core
                                 break;
 
                             Dictionary<string, string> data = JsonConvert.DeserializeObject<Dictionary<string, string>>(dataString);
-                            string dataName = data[field.Key]?.ToString();
-                            string dataId = data[field.Key + "_id"]?.ToString();
+                            data.TryGetValue(field.Key, out string dataName);
+                            data.TryGetValue(field.Key + "_id", out string dataId);
                             if (!String.IsNullOrWhiteSpace(dataName))
                             {
                                 cell.Data = dataName;
