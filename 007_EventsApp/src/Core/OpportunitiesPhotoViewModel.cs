@@ -190,7 +190,8 @@ namespace EventsApp.Core
 				var guid = Guid.NewGuid().ToString();
 				// The image is stored under a new guid before the slot points at it, so the slot
 				// shows a path that has content.
-				await StoreContent(guid, fotoStream);
+				if (!await StoreContent(guid, fotoStream))
+					return;
 				switch (photoIndex)
 				{
 					case "1":
