@@ -295,11 +295,11 @@ namespace EventsApp.Core
 
         public void FilterByAnswers()
         {
-            var filter = string.Join(" ", CurrentAnswers.Where(ca => ca.IsSelected).Select(ca => ca.Text))
-                .ToLower().Trim();
+            var filter = CurrentAnswers.Where(ca => ca.IsSelected).Select(ca => ca.Text.ToLower().Trim())
+                .ToList();
 
             var filteredByAnswers = _allItems.Where(p => p.Person.SurveyAnswers?.Any(sa => sa.Question.ToLower().Equals(currentQuestion.ToLower())) == true
-                    && p.Person.SurveyAnswers.FirstOrDefault(sa => sa.Question.ToLower().Equals(currentQuestion.ToLower())).Answer.Replace(";", "").ToLower().Trim().Contains(filter));
+                    && filter.All(f => p.Person.SurveyAnswers.FirstOrDefault(sa => sa.Question.ToLower().Equals(currentQuestion.ToLower())).Answer.Replace(";", "").ToLower().Contains(f)));
 
             filteredByAnswers = filteredByAnswers.Where(p => (p.FullName + (p.Person.Company ?? "")).ToLower().Contains(SearchText.ToLower()));
 
