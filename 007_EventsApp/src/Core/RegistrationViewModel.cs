@@ -102,10 +102,9 @@ namespace EventsApp.Core
                         }
                         controls.Add(_fieldsDict[nameBtn]);
 
-                        // Compares the raw entry, so the complexity hint and the repeat field are
-                        // added only for "password" without '*'; "password*" shows just the
-                        // password box.
-                        if (btn.CompareTo("password") == 0)
+                        // Compares the name without '*', so the complexity hint and the repeat
+                        // field are added for both "password" and "password*".
+                        if (nameBtn.CompareTo("password") == 0)
                         {
                             controls.Add(new LabelCellViewModel()
                             {
@@ -223,12 +222,12 @@ namespace EventsApp.Core
         }
 
         /// <summary>
-        /// Match and complexity are checked only when the entry is exactly "password"; any other
-        /// configuration returns true without checking.
+        /// Match and complexity are checked only when the entry is "password" or "password*"; any
+        /// other configuration returns true without checking.
         /// </summary>
         private async Task<bool> checkPassword()
         {
-            if (_btnsToShow.Contains("password"))
+            if (_btnsToShow.Contains("password") || _btnsToShow.Contains("password*"))
             {
                 bool result = false;
                 // Case-sensitive, exact comparison; differing leading or trailing spaces count as
