@@ -236,8 +236,8 @@ namespace EventsApp.Core
 				lock(schedulationLocker)
 				{
 					// Example: 7 queued jobs and ConcurrentTasks 3 start 3 workers. runningTasks
-					// is raised without checking workers already running.
-					var canRunTasks = Math.Min(_runnerQueue.Count, ConcurrentTasks);
+					// counts workers already running against the limit.
+					var canRunTasks = Math.Min(_runnerQueue.Count, ConcurrentTasks - this.runningTasks);
             		for (int i = 0; i < canRunTasks; i++)
 					{
 						this.runningTasks++;
@@ -315,6 +315,7 @@ namespace EventsApp.Core
 					// the worker exits on suspension.
 					this.runningTasks--;
 				}
+				spamSchedulatorProcess();
 			}
 		}
     }
