@@ -547,7 +547,7 @@ namespace EventsApp.Core
             if (connectivity == AppCore.Interfaces.ConnectivityStatus.NotConnected)
             {
                 if (await UserDialogs.Instance.ConfirmAsync(_catalog.GetValue("SurveySaveNoConnection"), _catalog.GetValue("SurveySaveNoConnectionTitle"), _catalog.GetValue("SurveySaveRiprova"), _catalog.GetValue("SurveySaveEsci")))
-                    await SaveAndSendAnswers();
+                    await SaveAndSendAnswers(closeSurveyHead);
             }
             else
             {
@@ -627,9 +627,9 @@ namespace EventsApp.Core
 
         internal async Task ShareSurveyReportPdf()
         {
-            // This url dereferences surveyHead before CanExportPdf is checked. Because
+            // This url is built before CanExportPdf is checked, so a missing head gives an empty id. Because
             // CanExportPdf requires status 0, export is only meaningful when a head exists.
-            var url = $"export/survey/{ _page.CorrelationId }/pdf/{surveyHead.Id}";
+            var url = $"export/survey/{ _page.CorrelationId }/pdf/{surveyHead?.Id}";
 
             if (CanExportPdf)
             {
