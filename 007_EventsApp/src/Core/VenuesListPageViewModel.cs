@@ -74,7 +74,7 @@ namespace EventsApp.Core
                 venues = _page.Payload["venues"]?.Value<JArray>().ToObject<List<VenueModel>>(new JsonSerializer()
                 {
                     Culture = CultureInfo.InvariantCulture
-                });
+                }) ?? new List<VenueModel>();
 
                 // Any parse error is swallowed and the list stays empty; the filter below still
                 // runs and clears the view.
