@@ -142,8 +142,11 @@ namespace EventsApp.Core
                     string dataStr = dataValue.ToString();
                     if (!String.IsNullOrWhiteSpace(dataStr))
                     {
-                        Dictionary<string, string> data = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(dataStr);
-                        string dataId = data[f.Key]?.ToString();
+                        Dictionary<string, string> data = null;
+                        try { data = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(dataStr); }
+                        catch (Newtonsoft.Json.JsonException) { }
+                        string dataId = null;
+                        data?.TryGetValue(f.Key, out dataId);
                         if (!String.IsNullOrWhiteSpace(dataId))
                             dataString = dataId;
                     }
