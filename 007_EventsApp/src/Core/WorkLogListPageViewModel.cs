@@ -145,7 +145,7 @@ namespace EventsApp.Core
                     return "";
                 }
 
-                return data?[field.Key] ?? "";
+                return data != null && data.TryGetValue(field.Key, out var value) ? value ?? "" : "";
             }
 
 
