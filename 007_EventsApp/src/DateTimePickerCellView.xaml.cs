@@ -26,7 +26,11 @@ namespace EventsApp
         {
             // Both prompts open preset to the current moment.
             var date = await UserDialogs.Instance.DatePromptAsync(new DatePromptConfig() { SelectedDate = DateTime.Now });
+            if (!date.Ok)
+                return;
             var time = await UserDialogs.Instance.TimePromptAsync(new TimePromptConfig() { SelectedTime = DateTime.Now.TimeOfDay});
+            if (!time.Ok)
+                return;
             (ViewModel as DateTimePickerCellViewModel).SelectedDate = date.SelectedDate; 
             (ViewModel as DateTimePickerCellViewModel).SelectedTime = time.SelectedTime;
         }

@@ -61,10 +61,13 @@ namespace Acr.UserDialogs
 
     public class DatePromptResult
     {
-        public DatePromptResult(DateTime selectedDate)
+        public DatePromptResult(bool ok, DateTime selectedDate)
         {
+            Ok = ok;
             SelectedDate = selectedDate;
         }
+
+        public bool Ok { get; }
 
         public DateTime SelectedDate { get; }
     }
@@ -76,10 +79,13 @@ namespace Acr.UserDialogs
 
     public class TimePromptResult
     {
-        public TimePromptResult(TimeSpan selectedTime)
+        public TimePromptResult(bool ok, TimeSpan selectedTime)
         {
+            Ok = ok;
             SelectedTime = selectedTime;
         }
+
+        public bool Ok { get; }
 
         public TimeSpan SelectedTime { get; }
     }

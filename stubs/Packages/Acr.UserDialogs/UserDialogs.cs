@@ -99,14 +99,14 @@ namespace Acr.UserDialogs
         {
             var answer = new TaskCompletionSource<DatePromptResult>();
             var date = config.SelectedDate;
-            var dialog = new Dialog { Title = "Date (type yyyy-MM-dd)", Value = $"{date:yyyy-MM-dd}", Back = () => answer.TrySetResult(new DatePromptResult(config.SelectedDate)) };
+            var dialog = new Dialog { Title = "Date (type yyyy-MM-dd)", Value = $"{date:yyyy-MM-dd}", Back = () => answer.TrySetResult(new DatePromptResult(false, config.SelectedDate)) };
             dialog.Input = text =>
             {
                 date = DateTime.Parse(text);
                 dialog.Value = $"{date:yyyy-MM-dd}";
             };
             Screen.Show(dialog
-                .Button("OK", () => answer.TrySetResult(new DatePromptResult(date)))
+                .Button("OK", () => answer.TrySetResult(new DatePromptResult(true, date)))
                 .Button("Cancel", dialog.Back));
             return answer.Task;
         }
@@ -115,14 +115,14 @@ namespace Acr.UserDialogs
         {
             var answer = new TaskCompletionSource<TimePromptResult>();
             var time = config.SelectedTime;
-            var dialog = new Dialog { Title = "Time (type HH:mm)", Value = $"{time:hh\\:mm}", Back = () => answer.TrySetResult(new TimePromptResult(config.SelectedTime)) };
+            var dialog = new Dialog { Title = "Time (type HH:mm)", Value = $"{time:hh\\:mm}", Back = () => answer.TrySetResult(new TimePromptResult(false, config.SelectedTime)) };
             dialog.Input = text =>
             {
                 time = TimeSpan.Parse(text);
                 dialog.Value = $"{time:hh\\:mm}";
             };
             Screen.Show(dialog
-                .Button("OK", () => answer.TrySetResult(new TimePromptResult(time)))
+                .Button("OK", () => answer.TrySetResult(new TimePromptResult(true, time)))
                 .Button("Cancel", dialog.Back));
             return answer.Task;
         }
