@@ -9,7 +9,7 @@ using System.IO;
 
 namespace EventsApp.Droid
 {
-    [ContentProvider(new string[] { "@PACKAGE_NAME@." + ContentPath }, GrantUriPermissions = true, Exported = true)]
+    [ContentProvider(new string[] { "@PACKAGE_NAME@." + ContentPath }, GrantUriPermissions = true, Exported = false)]
     public class CacheFileContentProvider : ContentProvider
     {
         private const string ContentPath = "filecontentprovider";
