@@ -63,8 +63,11 @@ namespace EventsApp.Droid
                     // Create a new event
                     ContentValues eventValues = new ContentValues();
 
-                    // the calendar ID is hard-wired
-                    eventValues.Put(CalendarContract.Events.InterfaceConsts.CalendarId, 1);
+                    // the first calendar the app may write to is used
+                    long calendarId = GetWritableCalendarId(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.ContentResolver);
+                    if (calendarId < 0)
+                        return false;
+                    eventValues.Put(CalendarContract.Events.InterfaceConsts.CalendarId, calendarId);
                     eventValues.Put(CalendarContract.Events.InterfaceConsts.Title, evento.Title);
                     eventValues.Put(CalendarContract.Events.InterfaceConsts.EventLocation, evento.Location);
                     eventValues.Put(CalendarContract.Events.InterfaceConsts.Description, evento.Description);
@@ -76,6 +79,9 @@ namespace EventsApp.Droid
                     var calendarEvent = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.ContentResolver.Insert(CalendarContract.Events.ContentUri, eventValues);
 
                     System.Console.WriteLine("Uri for new event: {0}", calendarEvent);
+
+                    if (calendarEvent == null)
+                        return false;
 
                     long eventID = Int64.Parse(calendarEvent.LastPathSegment);
                     // many to many table holds alarms
@@ -139,6 +145,19 @@ namespace EventsApp.Droid
             return res;
 
         }
+        private long GetWritableCalendarId(ContentResolver resolver)
+        {
+            string[] projection = { CalendarContract.Calendars.InterfaceConsts.Id };
+            string selection = CalendarContract.Calendars.InterfaceConsts.CalendarAccessLevel + " >= ?";
+            string[] selectionArgs = { ((int)CalendarAccess.AccessContributor).ToString() };
+            using (var cursor = resolver.Query(CalendarContract.Calendars.ContentUri, projection, selection, selectionArgs, null))
+            {
+                if (cursor != null && cursor.MoveToFirst())
+                    return cursor.GetLong(0);
+            }
+            return -1;
+        }
+
         private long GetDateTimeMS(int yr, int month, int day, int hr, int min)
         {
             var cal = Calendar.GetInstance(Java.Util.TimeZone.Default);
