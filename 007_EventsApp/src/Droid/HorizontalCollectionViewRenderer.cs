@@ -211,7 +211,7 @@ namespace EventsApp.Droid
       {
         try
         {
-          Point sp = new Point(this.ScrollX, this.ScrollY);
+          Point sp = new Point(_scrollView.ScrollX, _scrollView.ScrollY);
           var scrollX = sp.X;
           var scrollY = sp.Y;
 
