@@ -50,6 +50,10 @@ namespace EventsApp.Droid
             if (app != null)
             {
                 base.OnCreate(savedInstanceState);
+                Rg.Plugins.Popup.Popup.Init(this, savedInstanceState);
+                Xamarin.Essentials.Platform.Init(this, savedInstanceState);
+                Xamarin.Forms.Forms.Init(this, savedInstanceState);
+                FormsMaps.Init(this, savedInstanceState);
                 // Each activity instance needs its own subscription because the previous one was
                 // disposed in OnDestroy.
                 disp = App.StatusBarColor.Subscribe(x =>
