@@ -84,13 +84,12 @@ namespace EventsApp.Droid
     public const String DeviceTokenKey = "deviceTokenKey";
 
     /// <summary>
-    /// Always unregisters first. With a token and a signed-in user it registers with user, channel
+    /// Each registration unregisters first. With a token and a signed-in user it registers with user, channel
     /// and group tags; with only a token it registers with no tags; with no token it only
     /// unregisters.
     /// </summary>
     private object registerDevice(string dToken, IUserIdentity userId, string channel)
     {
-      UnRegisterForRemote();
 
       if (dToken != null && userId != null && channel != null && !string.IsNullOrEmpty(userId.UserIdentifier))
       {
@@ -112,6 +111,10 @@ namespace EventsApp.Droid
       else if (dToken != null)
       {
         RegisterForRemoteNotificationsWithTags(new string[] { });
+      }
+      else
+      {
+        UnRegisterForRemote();
       }
       return null;
     }
