@@ -34,9 +34,8 @@ namespace EventsApp.Droid
     {
         public Activity GetActivity()
         {
-            // Casts the application context to an activity; the cast throws if that context is not
-            // an activity.
-            var activity = (Activity)Application.Context;
+            // Casts the Forms context, the activity passed to Forms.Init, to an activity.
+            var activity = (Activity)Xamarin.Forms.Forms.Context;
             return activity;
         }
     }
