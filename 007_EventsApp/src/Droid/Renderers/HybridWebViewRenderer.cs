@@ -312,7 +312,7 @@ namespace EventsApp.Droid.Renderers
                     }
                     if (data?.Data == null && mCapturedImageURI != null)
                     {
-                        var cameraImageResults = new[] { mCapturedImageURI };
+                        var cameraImageResults = resultCode == Android.App.Result.Ok ? new[] { mCapturedImageURI } : null;
                         mUploadMessage.OnReceiveValue(cameraImageResults);
                     }
                     mUploadMessage = null;
@@ -372,9 +372,9 @@ namespace EventsApp.Droid.Renderers
                 chooserIntent.PutExtra(Intent.ExtraInitialIntents, new Android.OS.IParcelable[] { takePictureIntent });
                 mUploadMessage = filePathCallback;
                 activity.StartActivity(chooserIntent, FILECHOOSER_RESULTCODE, OnActivityResult);
-
+                return true;
             }
-            return true;
+            return false;
         }
         public override void OnProgressChanged(Android.Webkit.WebView view, int newProgress)
         {
