@@ -199,6 +199,10 @@ namespace EventsApp.Droid
 					return;
 				}
 				_currentPath = url;
+				if (mp != null) {
+					mp.Release();
+					mp = null;
+				}
 				mp = new MediaPlayer();
 
 				mp.SetOnErrorListener(this);
@@ -214,7 +218,11 @@ namespace EventsApp.Droid
 						setFileUri(url);
 					}catch(Exception){
 					}
-					mp.Prepare();
+					try{
+						mp.Prepare();
+					}catch(Exception x){
+						System.Console.WriteLine(x.Message);
+					}
 				});
 			}
 			catch (Exception)
