@@ -86,7 +86,7 @@ namespace EventsApp
 
     public static class TimeToString
     {
-        public static string FromDateTime(DateTime dt) => dt.ToString("yyyy/MM/dd HH:mm");
+        public static string FromDateTime(DateTime dt) => dt.ToString("yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Invariant culture makes "/" a literal separator, so "2020/03/05 14:30" parses the same
