@@ -60,7 +60,7 @@ namespace EventsApp
             }
         }
 
-        public static readonly BindableProperty DataSourceProperty = BindableProperty.Create("DataSource", typeof(IEnumerable<Object>), typeof(HorizontalCollectionView), null, BindingMode.OneWay);
+        public static readonly BindableProperty DataSourceProperty = BindableProperty.Create("DataSource", typeof(IEnumerable<Object>), typeof(HorizontalCollectionView), null, BindingMode.OneWay, propertyChanged: (b, o, n) => { var v = (HorizontalCollectionView)b; v.dataSource = (IEnumerable)n; v.UpdateLayoutAndViewPort(); });
 
         public static readonly BindableProperty PagingEnabledProperty = BindableProperty.Create("PagingEnabled", typeof(bool), typeof(HorizontalCollectionView), false, BindingMode.OneWay);
 
@@ -115,9 +115,10 @@ namespace EventsApp
         public virtual void Reload(bool dirty = false)
         {
             lastReload = DateTime.Now;
-            // Only clears the rectangles and the measured size; views are rebound on their next
-            // viewport pass, because their last update time is now older than lastReload.
+            // Clears the rectangles and the measured size, then measures again; views are rebound on
+            // their next viewport pass, because their last update time is now older than lastReload.
             invalidateLayout();
+            SetMeasuredSize();
             reloading = true;
         }
 
