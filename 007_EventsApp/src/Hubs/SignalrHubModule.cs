@@ -249,7 +249,7 @@ namespace Hubs
                     }
 
                     // If the state is neither started nor connected (for example mid-reconnect),
-                    // the loop repeats immediately without delay.
+                    // the loop waits before checking again.
                     if (connection.State == HubConnectionState.Connected)
                     {
                         // notify our clients
@@ -257,6 +257,8 @@ namespace Hubs
 
                         return true;
                     }
+
+                    await Task.Delay(5000, token);
                 }
                 catch when (token.IsCancellationRequested)
                 {
