@@ -82,6 +82,7 @@ namespace EventsApp
 		void SetTabChildren(IEnumerable<FooterButtonModel> buttons)
 		{
 			ViewModelTitles.Clear();
+			Children.Clear();
 			foreach (var button in buttons)
 			{
 				button.PageViewModel.Navigator = MainPageVM.Navigator;
