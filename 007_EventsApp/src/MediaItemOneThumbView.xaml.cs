@@ -24,9 +24,9 @@ namespace EventsApp
 
             if (oldItems != null)
             {
-                // A rebind to a group still holding every tracked item keeps its counts, so
+                // A rebind to a group holding exactly the tracked items keeps its counts, so
                 // recycling the cell never counts an item twice.
-                if (item != null && oldItems.All(i => item.Items.Contains(i)))
+                if (item != null && oldItems.Length == item.Items.Length && oldItems.All(i => item.Items.Contains(i)))
                 {
                     return;
                 }
@@ -35,6 +35,7 @@ namespace EventsApp
                     i.Visiting--;
                     if (i.Visiting == 0) Console.WriteLine("unvisited");
                 }
+                oldItems = null;
             }
 
             if (item != null)
