@@ -18,10 +18,19 @@ namespace EventsApp
 			var item = BindingContext as MediaGroupItemsViewModel;
 			if (oldItems != null)
 			{
-				// Same items, or a superset, means nothing left this row, so the counts stay; a
-				// reused row rebinding would otherwise drop and re-add them.
+				// Same items, or a superset, means nothing left this row, so existing counts stay and
+				// only added items are counted; a reused row rebinding would otherwise drop and re-add them.
 				if (item != null && oldItems.All(i => item.Items.Contains(i)))
 				{
+					foreach (var i in item.Items.Where(x => !oldItems.Contains(x)))
+					{
+						i.Visiting++;
+						if (i.Visiting == 1)
+						{
+							Console.WriteLine("visited");
+						}
+					}
+					oldItems = item.Items;
 					return;
 				}
 				foreach (var i in oldItems)
@@ -33,6 +42,7 @@ namespace EventsApp
 						Console.WriteLine("unvisited");
 					}
 				}
+				oldItems = null;
 			}
 			if (item != null)
 			{
