@@ -270,6 +270,7 @@ namespace EventsApp
 			base.OnBindingContextChanged ();
             OnPropertyChanged(nameof(MultiButtonVM));
             CurrentPage = 0;
+            StopAnimation = false;
             Device.BeginInvokeOnMainThread(() => {
                 collectionView.ScrollToAsync(0,0,false);
             });
