@@ -39,6 +39,7 @@ namespace EventsApp
             // Fewer items than a page are laid out as if a full page were present, so cells keep
             // their page-fraction width.
             if (count < numForPage) count = numForPage;
+            if (count % numForPage != 0) count += numForPage - count % numForPage;
 
             var actualSize = new Size(contentSize.Width / (count / (double)numForPage), contentSize.Height);
 
