@@ -48,7 +48,7 @@ namespace EventsApp
             // model's Answers.
             OnPropertyChanged(nameof(TypedViewModel));
 
-            var obs = (ViewModel as QuestionMultipleCellViewModel).Answers;
+            var obs = (ViewModel as QuestionMultipleCellViewModel)?.Answers;
             this.SetViews(obs);
         }
 
@@ -65,7 +65,7 @@ namespace EventsApp
 
             var grid = new List<View>();
 
-            foreach (SurveyAnswerViewModel model in items)
+            foreach (SurveyAnswerViewModel model in items ?? new List<SurveyAnswerViewModel>())
             {
                 var view = new AnswerView { MinimumHeightRequest = 30, Title = model.Title, IsSelected = model.IsSelected };
                 view.BindingContext = model;
