@@ -4,6 +4,7 @@ using EventsApp.Core.Interfaces;
 using Nostromo;
 using DependencyAttribute = Nostromo.DependencyAttribute;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -54,9 +55,10 @@ namespace EventsApp.SL
                 // unchanged.
                 if (!link.StartsWith("http") && link.StartsWith("www")) link = $"http://{link}";
 
+                var uri = new Uri(link);
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    Device.OpenUri(new Uri(link));
+                    Device.OpenUri(uri);
                 });
             }
             catch (Exception ex)
@@ -80,12 +82,11 @@ namespace EventsApp.SL
         {
             // Commas become dots so "45,5" parses as 45.5 whatever the culture; a failed parse
             // leaves 0, so bad input opens the map at 0,0.
-            double.TryParse(lat.Replace(',', '.'), out double dLat);
-            double.TryParse(lon.Replace(',', '.'), out double dLong);
+            double.TryParse(lat.Replace(',', '.'), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double dLat);
+            double.TryParse(lon.Replace(',', '.'), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double dLong);
             Location location = new Location(dLat, dLong);
-            // Blocks the calling thread until the map request finishes; called from the main
-            // thread this can hang if OpenAsync needs that thread.
-            Task.Run(async () => await Map.OpenAsync(location)).Wait();
+            // The map request is started on the main thread without blocking the caller.
+            Device.BeginInvokeOnMainThread(async () => await Map.OpenAsync(location));
         }
 
         private async Task NavigateTo(string address)
