@@ -122,12 +122,14 @@ namespace EventsApp
                 {
                     // Blocks the calling thread until the Italian file is read, and replaces the
                     // shared Italian dictionary on every empty entry. DLM is only assigned by
-                    // DownloadLanguage, so this path needs SetLanguage or DownloadLanguage to have
-                    // run first.
-                    it_Translations = Task.Run(async () =>
+                    // DownloadLanguage; without it the Italian dictionary already loaded is used.
+                    if (DLM != null)
                     {
-                        return await DLM.ReadLanguage("it");
-                    }).Result;
+                        it_Translations = Task.Run(async () =>
+                        {
+                            return await DLM.ReadLanguage("it");
+                        }).Result;
+                    }
 
                     // If the Italian file lacks the key too, translatedString ends up null and the
                     // result is only the developer label.
