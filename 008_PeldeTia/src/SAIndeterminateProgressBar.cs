@@ -89,6 +89,7 @@ namespace PeldeTia
         {
             // Lets touches reach the views beneath the bar.
             InputTransparent = true;
+            OnPropertyChanged(nameof(Color));
         }
 
         protected override bool IsAnimatingState(int state)
