@@ -254,6 +254,10 @@ namespace EventsApp.Tests
                 app.WaitFor("It overlaps another meeting or visit");
                 Tap("[Cancel]");
                 Assert.Empty(Run(Lead.GetLeadEvents("lead", Paolo)));
+                // Nothing was typed into the new visit, so back leaves it without asking.
+                Back();
+                app.WaitFor("[[fa-plus]]");
+                Assert.DoesNotContain("== New visit ==", Screen.Render());
             }
             finally
             {
