@@ -2,7 +2,7 @@ using AppCore.Interfaces;
 
 namespace AppCore
 {
-    // Joins the build when EventsApp.Core.LeadGenerationModule exists (lead issue).
+    // The EnableAppLead call of App.xaml.cs: registers the lead generation module.
     public static class AppLeadModuleInitializer
     {
         public static IAppCoreBootstrapper EnableAppLead(this IAppCoreBootstrapper bootstrapper)
