@@ -96,16 +96,16 @@ namespace EventsApp.Droid
         // Group tags are the claims beginning with "g_", compared without regard to case, and are
         // sent unchanged.
         var userGroups = userId.GetClaims().Where(c => c.StartsWith("g_", StringComparison.InvariantCultureIgnoreCase)).ToArray();
-        var twitterUserIdTag = $"user_{userId.UserIdentifier}";
-        var twitterUserLanguageTag = $"channel_{channel}";
+        var userIdTag = $"user_{userId.UserIdentifier}";
+        var languageTag = $"channel_{channel}";
         // The tags are persisted before registration, so they are stored even when registration
         // fails.
-        Persistence.Set(NotificationService.LanguageKeyPersistance, twitterUserLanguageTag);
-        Persistence.Set(NotificationService.UserIdKeyPersistance, twitterUserIdTag);
+        Persistence.Set(NotificationService.LanguageKeyPersistance, languageTag);
+        Persistence.Set(NotificationService.UserIdKeyPersistance, userIdTag);
         Persistence.Set(NotificationService.UserGroupsKeyPersistance, JsonConvert.SerializeObject(userGroups));
         // Tag order is user, then channel, then groups. For example "user_42", "channel_en",
         // "g_staff".
-        var tags = (new[] { twitterUserIdTag, twitterUserLanguageTag }).Concat(userGroups).ToArray();
+        var tags = (new[] { userIdTag, languageTag }).Concat(userGroups).ToArray();
         RegisterForRemoteNotificationsWithTags(tags);
       }
       else if (dToken != null)
