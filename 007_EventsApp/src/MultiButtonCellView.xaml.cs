@@ -227,7 +227,7 @@ namespace EventsApp
                 // Counts the real pages only; the copied first page gets no dot. With 12 items and
                 // 3 per page, (12 - 1) / 3 = 3 dots for pages 0 to 2.
                 int count = _pages = (result.Count() - 1) / MultiButtonVM.ItemPerPage;
-                var cloolorModule = App.MainContext.ResolveModule(typeof(IColorModule)) as IColorModule;
+                var colorModule = App.MainContext.ResolveModule(typeof(IColorModule)) as IColorModule;
                 for (var i = 0; i < count; i++)
                     {
                         var frame = new Frame
@@ -237,7 +237,7 @@ namespace EventsApp
                             CornerRadius = 5,
                             Padding = 0,
                             HasShadow = false,
-                            BackgroundColor = cloolorModule.GetColor(ColorTheme.SecondaryColor),
+                            BackgroundColor = colorModule.GetColor(ColorTheme.SecondaryColor),
                             BindingContext = this,
                             HorizontalOptions = LayoutOptions.Center,
                             VerticalOptions = LayoutOptions.Center,
@@ -253,7 +253,7 @@ namespace EventsApp
                         trigger.Setters.Add(new Setter
                         {
                             Property = Frame.BackgroundColorProperty,
-                            Value = cloolorModule.GetColor(ColorTheme.PrimaryColor)
+                            Value = colorModule.GetColor(ColorTheme.PrimaryColor)
                         });
                         frame.Triggers.Add(trigger);
                         pallini.Children.Add(frame);
