@@ -22,7 +22,7 @@ namespace EventsApp.Core
                 concurrentTasks = value;
 				if(wasNull && concurrentTasks > 0)
                 {
-					spamSchedulatorProcesses();
+					spawnSchedulatorProcesses();
 				}
 			}
 		}
@@ -37,7 +37,7 @@ namespace EventsApp.Core
 				// Workers are started only when the stored value goes from suspended to running;
 				// repeated Resume calls start nothing extra.
 				if( Interlocked.Exchange(ref _suspended, value ? 1L : 0L) == 1L && value == false){
-					spamSchedulatorProcesses();
+					spawnSchedulatorProcesses();
 				}
 			}
 		}
@@ -210,10 +210,10 @@ namespace EventsApp.Core
 			if(repeatCheck)
 			{
 				Task.Run(() => incomeWorkerDelegate());
-				spamSchedulatorProcess();
+				spawnSchedulatorProcess();
 			}
 		}
-		void spamSchedulatorProcess()
+		void spawnSchedulatorProcess()
 		{
 			if(!Suspended)
 			{
@@ -229,7 +229,7 @@ namespace EventsApp.Core
 				}
 			}
 		}
-		void spamSchedulatorProcesses()
+		void spawnSchedulatorProcesses()
 		{
 			if(!Suspended)
 			{
@@ -315,7 +315,7 @@ namespace EventsApp.Core
 					// the worker exits on suspension.
 					this.runningTasks--;
 				}
-				spamSchedulatorProcess();
+				spawnSchedulatorProcess();
 			}
 		}
     }
