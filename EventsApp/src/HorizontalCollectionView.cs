@@ -71,14 +71,9 @@ namespace EventsApp
         public IEnumerable<Object> DataSource
         {
             get { return (IEnumerable<Object>)GetValue(DataSourceProperty); }
-            // Stores the value in the plain field as well, because layout and viewport code read
-            // the field and not the bindable property.
-            set
-            {
-                dataSource = value;
-                SetValue(DataSourceProperty, value);
-                UpdateLayoutAndViewPort();
-            }
+            // The property's changed callback stores the value in the plain field, which layout and
+            // viewport code read, and lays the views out again.
+            set { SetValue(DataSourceProperty, value); }
         }
 
         public bool PagingEnabled
