@@ -18,19 +18,10 @@ namespace EventsApp
 			var item = BindingContext as MediaGroupItemsViewModel;
 			if (oldItems != null)
 			{
-				// Same items, or a superset, means nothing left this row, so existing counts stay and
-				// only added items are counted; a reused row rebinding would otherwise drop and re-add them.
-				if (item != null && oldItems.All(i => item.Items.Contains(i)))
+				// Exactly the same items means nothing left this row, so the counts stay; a reused
+				// row rebinding would otherwise drop and re-add them.
+				if (item != null && oldItems.Length == item.Items.Length && oldItems.All(i => item.Items.Contains(i)))
 				{
-					foreach (var i in item.Items.Where(x => !oldItems.Contains(x)))
-					{
-						i.Visiting++;
-						if (i.Visiting == 1)
-						{
-							Console.WriteLine("visited");
-						}
-					}
-					oldItems = item.Items;
 					return;
 				}
 				foreach (var i in oldItems)
