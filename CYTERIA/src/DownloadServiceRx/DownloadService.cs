@@ -111,10 +111,11 @@ namespace CYTERIA
             });
 
             // The default initializer shares one client per service, so ClientTimeout is read only
-            // when that client is first created.
+            // when that client is first created; with DisposeClientEveryRequest each request gets
+            // a new client.
             DefaultHttpClientInitializer = DefaultHttpClientInitializer ?? new HttpClientInitializerDelegate((handler, url, storagePath) =>
             {
-                if(_currentClient == null)
+                if(_currentClient == null || DisposeClientEveryRequest)
                 {
                     _currentClient = new HttpClient(handler());
                     _currentClient.Timeout = ClientTimeout;
@@ -156,12 +157,12 @@ namespace CYTERIA
                 DownloadJob job = null;
                 bool found = false;
 
-                // Jobs are taken from the end of the list, so a normal push inserted at index 0
-                // comes out next and an appended job comes out last.
+                // Jobs are taken from the front of the list, so a lifo push inserted at index 0
+                // comes out next and a normal, appended push comes out last.
                 while (_jobs.Count > 0 && !found)
                 {
-                    job = _jobs.Last();
-                    _jobs.RemoveAt(_jobs.Count - 1);
+                    job = _jobs.First();
+                    _jobs.RemoveAt(0);
 
                     // Cancelled jobs are dropped here and completed so their tasks still finish;
                     // the loop stops at the first live job.
@@ -272,7 +273,7 @@ namespace CYTERIA
 
                     // ResponseHeadersRead lets the body be streamed in chunks instead of buffered
                     // whole before the progress reports begin.
-                    var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).TimeoutAfter(msClientTimeout);
+                    using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).TimeoutAfter(msClientTimeout);
 
                     if (statusCodeCallback != null)
                     {
@@ -293,6 +294,8 @@ namespace CYTERIA
 
                     if (!response.IsSuccessStatusCode)
                     {
+                        // 503 and 502 return without a file, so the job counts them as timeouts.
+                        if (response.StatusCode == HttpStatusCode.ServiceUnavailable || response.StatusCode == HttpStatusCode.BadGateway) return;
                         throw new Exception($"The request returned with HTTP status code {response.StatusCode}");
                     }
 
@@ -321,9 +324,9 @@ namespace CYTERIA
 
                                     var read = await contentStream.ReadAsync(buffer, 0, buffer.Length, token).TimeoutAfter(msTimeout);
                                     // Checked after every read so the whole transfer, not just one
-                                    // read, is held to the client timeout; a 4096-byte read then
-                                    // costs up to 15 s on its own.
-                                    if (sv.ElapsedMilliseconds > msClientTimeout)
+                                    // read, is held to the client timeout (none when it is -1,
+                                    // infinite); a 4096-byte read then costs up to 15 s on its own.
+                                    if (msClientTimeout != -1 && sv.ElapsedMilliseconds > msClientTimeout)
                                     {
                                         throw new System.TimeoutException();
                                     }
@@ -380,8 +383,8 @@ namespace CYTERIA
             }
             finally
             {
-                // When the shared default client is disposed here, later requests through the same
-                // initializer still get that disposed client.
+                // The default initializer gives each request its own client when this is set, so
+                // no later request gets the disposed one.
                 if (this.DisposeClientEveryRequest)
                 {
                     client.Dispose();
