@@ -120,11 +120,11 @@ namespace AppCore.AppContentModule
                 await Task.WhenAll(collection.Select(j => j.Task).ToArray());
             }
 
-            // An empty key list succeeds; otherwise success needs at least one finished job, not
+            // An empty key list succeeds; otherwise success needs at least one completed job, not
             // all of them.
             return new ContentResponse()
             {
-                Success = collection.Count() == 0 || countCompleted() > 0
+                Success = collection.Count() == 0 || jobs.Any(j => j.Status == DownloadService.DownloadJobStatus.Completed)
             };
         }
 
