@@ -370,11 +370,8 @@ namespace AppCore.DeferredAppContentModule
 						actionSentWithSuccess = response.Success;
 					}
 					// The local copy is kept on failure so the postponed action can resend it
-					// later.
-					if (actionSentWithSuccess)
-					{
-						await storage.Delete(StorageType.Documents, deferredFile);
-					}
+					// later; on success Commit deletes it, unless a newer store of the key
+					// wrote it again.
 				}
 				else
 				{
@@ -444,6 +441,7 @@ namespace AppCore.DeferredAppContentModule
 				var postponed = getDeferredPostponedListInLock();
 				// One action per key: a later store or delete replaces any queued one.
 				deferred.RemoveAll(a => a.FileKey == action.FileKey);
+				action.Id = Guid.NewGuid().ToString();
 				deferred.Add(action);
 				log.Debug(() => $"{(action.Delete ? "Deleting" : "Adding")} {action.FileKey} to queue");
 				persistence.SetObject(deferredPushListKey, deferred);
@@ -474,9 +472,9 @@ namespace AppCore.DeferredAppContentModule
 			await WithLock(async () =>
 			{
 				List<DeferredFileKeyAction> deferred = getDeferredListInLock();
-				// Matching is by key only, so committing removes whatever action is now queued for
-				// this key.
-				DeferredFileKeyAction del = deferred.FirstOrDefault(a => a.FileKey == fka.FileKey);
+				// Matching is by key and Id, so an action queued for this key while this one was
+				// sent stays queued, and so does its local file.
+				DeferredFileKeyAction del = deferred.FirstOrDefault(a => a.FileKey == fka.FileKey && a.Id == fka.Id);
 				if (del != null)
 				{
 					var deferredFile = GetDeferredLocalRelativePath(del.FileKey);

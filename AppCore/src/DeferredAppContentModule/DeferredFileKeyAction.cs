@@ -20,5 +20,9 @@ namespace AppCore.DeferredAppContentModule
 
         public string FileKey { get; set; }
         public bool Delete { get; set; }
+        /// <summary>
+        /// Set when the action is queued, so a commit tells it from a newer action for the same key.
+        /// </summary>
+        public string Id { get; set; }
     }
 }
