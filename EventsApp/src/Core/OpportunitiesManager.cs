@@ -200,9 +200,8 @@ namespace EventsApp.Core
         public void Save(Dictionary<string, object> answers)
         {
             // Flags whether any of the incoming answers is a checkbox that is now ticked. The test
-            // reads the stored value's type, so it needs every incoming key to already exist in
-            // _answers; an unknown key throws here before the ContainsKey guard below is reached.
-            var isAnyAnswerUnChecked = answers.Where(a => _answers[a.Key] is bool && (bool)answers[a.Key]).Any();
+            // reads the incoming value's type, as a stored answer is null after going back.
+            var isAnyAnswerUnChecked = answers.Where(a => answers[a.Key] is bool && (bool)answers[a.Key]).Any();
 
             if (!isAnyAnswerUnChecked)
             {
