@@ -68,13 +68,9 @@ namespace EventsApp.SL
 
         public bool OpenApp(string urlSchema)
         {
-            bool res = false;
-            // The lambda runs later on the main thread, so the value returned is always false,
-            // whatever LaunchApp yields.
-            Device.BeginInvokeOnMainThread(async () =>
-            {
-                res = await Container.Default.Resolve<IAppHandler>().LaunchApp(urlSchema);
-            });
+            // LaunchApp is waited for on the calling thread, so the value returned is its result;
+            // the caller blocks the main thread while this runs, so it cannot wait for it.
+            bool res = Container.Default.Resolve<IAppHandler>().LaunchApp(urlSchema).Result;
             return res;
         }
 
