@@ -269,10 +269,12 @@ namespace EventsApp.LoginProviders
             if (string.IsNullOrEmpty(jwt)) throw new Exception("Something goes wrong while trying to validate your account");
 
             // The new access token is written before the refresh token is replaced. If the
-            // response has no refresh_token, null is stored under "jwt:refresh_token".
+            // response has no refresh_token, null is stored under "jwt:refresh_token". The cached
+            // expiry is cleared, so the next check reads it from the new token.
             authModule.WriteToken(jwt);
 
             persistenceModule.Set("jwt:refresh_token", responseParsed["refresh_token"]?.ToString());
+            context.SetItem("jwt:exp", null);
 
             return true;
         }
