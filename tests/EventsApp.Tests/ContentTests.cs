@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -52,6 +53,52 @@ namespace EventsApp.Tests
         }
     }
 
+    /// <summary>Answers every request with 503.</summary>
+    class Unavailable : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable));
+    }
+
+    /// <summary>Holds every request until opened, and notes the order of the queries asked.</summary>
+    class Gate : DelegatingHandler
+    {
+        public readonly TaskCompletionSource<bool> Opened = new TaskCompletionSource<bool>();
+        public readonly List<string> Asked = new List<string>();
+
+        public Gate() : base(new HttpClientHandler()) { }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            lock (Asked) Asked.Add(request.RequestUri.Query);
+            await Opened.Task;
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    /// <summary>The context's rest module, holding each file upload until the test lets it go.</summary>
+    class HeldUploads : IRestAppModule
+    {
+        readonly IRestAppModule rest;
+        public readonly SemaphoreSlim Sending = new SemaphoreSlim(0), Go = new SemaphoreSlim(0);
+
+        public HeldUploads(IRestAppModule rest) { this.rest = rest; }
+
+        public IAppCoreContext Context { get; set; }
+
+        public Task<RestResponse> Send(string url, HttpMethod method, string body, IDictionary<string, string> additionalHeaders = null, Encoding encoding = null) =>
+            rest.Send(url, method, body, additionalHeaders, encoding);
+
+        public async Task<RestResponse> PostFile(string url, string fileName, Stream fileContent)
+        {
+            Sending.Release();
+            await Go.WaitAsync();
+            return await rest.PostFile(url, fileName, fileContent);
+        }
+
+        public Task<RestResponse> PostFiles(string url, string[] fileNameArray, Stream[] fileContentArray) => rest.PostFiles(url, fileNameArray, fileContentArray);
+    }
+
     [Collection("server")]
     public class ContentTests
     {
@@ -95,6 +142,7 @@ namespace EventsApp.Tests
             Assert.False(contents.IsFetched("/tests/note.txt"));
             Assert.Empty(await contents.List("^/tests/"));
             Assert.Null(await contents.Open("/tests/missing.txt"));
+            Assert.False((await contents.Fetch(new[] { "/tests/missing.txt" })).Success);
         }
 
         [Fact]
@@ -120,6 +168,25 @@ namespace EventsApp.Tests
             Assert.True((await ctx.ResolveModule<IAppContentModule>().Delete("/tests/offline.txt")).Success);
         }
 
+        [Fact]
+        public async Task AKeyStoredAgainWhileItsStoreIsSentIsSentAfterIt()
+        {
+            var main = await loggedIn();
+            var rest = main.ResolveModule<IRestAppModule>();
+            var held = new HeldUploads(rest);
+            var deferred = main.Override(typeof(IRestAppModule), c => held).ResolveModule<DeferredAppContentModule>();
+
+            await deferred.Store("/tests/again.txt", new MemoryStream(Encoding.UTF8.GetBytes("first")));
+            Assert.True(await held.Sending.WaitAsync(10000));
+            await deferred.Store("/tests/again.txt", new MemoryStream(Encoding.UTF8.GetBytes("second")));
+            held.Go.Release(2);
+            await deferred.WaitForDeferredSyncTerminated();
+
+            Assert.Equal(0, await deferred.CountPending());
+            Assert.Equal("second", (await rest.Get("/contents/tests/again.txt")).Content);
+            Assert.True((await main.ResolveModule<IAppContentModule>().Delete("/tests/again.txt")).Success);
+        }
+
         static DownloadService downloads(IAppCoreContext ctx, string folder, Func<HttpMessageHandler> handler = null)
         {
             var ds = new DownloadService(new DataRepository(ctx.ResolveModule<ILocalStorageAppModule>(), folder));
@@ -142,6 +209,21 @@ namespace EventsApp.Tests
         }
 
         [Fact]
+        public async Task AQueuedDownloadWaitsItsTurnAndALifoOneGoesFirst()
+        {
+            var ctx = TestApp.Bootstrap(server.Url).MainContext;
+            var gate = new Gate();
+            var ds = new DownloadService(new DataRepository(ctx.ResolveModule<ILocalStorageAppModule>(), "queue"), 1) { MessageHandlerFactory = () => gate };
+            var url = server.Url + "/contents/languages/languages.json?";
+
+            var jobs = new[] { ds.PushDownload(url + "busy", "0.json"), ds.PushDownload(url + "a", "a.json"), ds.PushDownload(url + "b", "b.json"), ds.PushDownload(url + "now", "n.json", lifo: true) };
+            gate.Opened.SetResult(true);
+            await Task.WhenAll(jobs.Select(j => j.Task));
+
+            Assert.Equal(new[] { "?busy", "?now", "?a", "?b" }, gate.Asked);
+        }
+
+        [Fact]
         public async Task DownloadKeepsTheFileOn304AndDropsAFailedOne()
         {
             var ctx = TestApp.Bootstrap(server.Url).MainContext;
@@ -158,6 +240,15 @@ namespace EventsApp.Tests
             var missing = ds.PushDownload(server.Url + "/contents/nothing/here.json", "none.json");
             Assert.False(await missing.Task);
             Assert.Equal(DownloadService.DownloadJobStatus.Failed, missing.Status);
+            var busy = downloads(ctx, "dl", () => new Unavailable()).PushDownload(url, "lang.json");
+            Assert.False(await busy.Task);
+            Assert.True(busy.Timeout);
+
+            var fresh = downloads(ctx, "fresh");
+            fresh.DisposeClientEveryRequest = true;
+            fresh.ClientTimeout = Timeout.InfiniteTimeSpan;
+            Assert.True(await fresh.PushDownload(url, "a.json").Task);
+            Assert.True(await fresh.PushDownload(url, "b.json").Task);
 
             var stalled = downloads(ctx, "dl", () => new StalledBody());
             stalled.ResponseTimeout = TimeSpan.FromMilliseconds(300);
