@@ -261,9 +261,6 @@ namespace EventsApp.LoginProviders
 
             var responseParsed = JObject.Parse(st);
 
-            var authModule = context.ResolveModule<IAppAuthModule>() as TokenAuthModule;
-            var persistenceModule = context.ResolveModule<IPersistenceAppModule>();
-
             var jwt = responseParsed["access_token"]?.ToString();
 
             if (string.IsNullOrEmpty(jwt)) throw new Exception("Something goes wrong while trying to validate your account");
@@ -271,10 +268,7 @@ namespace EventsApp.LoginProviders
             // The new access token is written before the refresh token is replaced. If the
             // response has no refresh_token, null is stored under "jwt:refresh_token". The cached
             // expiry is cleared, so the next check reads it from the new token.
-            authModule.WriteToken(jwt);
-
-            persistenceModule.Set("jwt:refresh_token", responseParsed["refresh_token"]?.ToString());
-            context.SetItem("jwt:exp", null);
+            context.ResolveModule<LoginProviderManager>().StoreJWTToken(jwt, responseParsed["refresh_token"]?.ToString());
 
             return true;
         }
